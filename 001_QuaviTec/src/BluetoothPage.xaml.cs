@@ -1,0 +1,222 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading;
+using QuaviTec.Service;
+using QuaviTec.ViewModels;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Xaml;
+using Plugin.BLE.Abstractions;
+using Plugin.BLE.Abstractions.Contracts;
+
+
+namespace QuaviTec
+{
+    /// <summary>
+    /// Страница Bluetooth для поиска, подключения и обмена данными с устройствами
+    /// </summary>
+    public partial class BluetoothPage : ContentPage
+    {
+        #region Публичные свойства и поля
+
+        public ObservableCollection<BluetoothModel> BluetoothDevices { get; set; }
+
+        #endregion
+
+        #region Конструктор и инициализация
+
+        public BluetoothPage()
+        {
+            InitializeComponent();
+            App.bluetoothPage = this;
+
+            // Without a Bluetooth adapter the collection is never created and no events are
+            // subscribed; the search button is disabled so the scan code is not reached.
+            if (App.IsExistBluetooth)
+            {
+                BluetoothDevices = new ObservableCollection<BluetoothModel>();
+                BluetoothListView.ItemsSource = BluetoothDevices;
+                
+                // Подписываемся на события Bluetooth
+                App.BLEClass.ble.Adapter.DeviceDisconnected += Buetooth_DeviceDisconnected;
+                App.BLEClass.ble.Adapter.DeviceConnectionLost += Buetooth_DeviceConnectionLost;
+                App.BLEClass.ble.Adapter.DeviceConnectionError += Buetooth_DeviceConnectionError;
+                App.BLEClass.ble.Adapter.DeviceAdvertised += Buetooth_DeviceDiscovered;
+
+                StartScanDevice();
+            }
+            else
+            {
+                FindDeviceButton.Text = "Поиск устройств";
+                FindDeviceButton.IsEnabled = false;
+                LabelFooter.Text = "Bluetooth передатчик не найден или отключен";
+            }
+        }
+
+        #endregion
+
+        #region Bluetooth методы
+
+        public async void CheckWriteRead()
+        {
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            // Scanning stops and the handlers are removed when the page leaves the screen, so the
+            // adapter no longer calls back into this page.
+            App.BLEClass?.StopScan();
+            
+            if (App.BLEClass?.ble?.Adapter != null)
+            {
+                App.BLEClass.ble.Adapter.DeviceDisconnected -= Buetooth_DeviceDisconnected;
+                App.BLEClass.ble.Adapter.DeviceConnectionLost -= Buetooth_DeviceConnectionLost;
+                App.BLEClass.ble.Adapter.DeviceConnectionError -= Buetooth_DeviceConnectionError;
+                App.BLEClass.ble.Adapter.DeviceAdvertised -= Buetooth_DeviceDiscovered;
+            }
+        }
+
+        /// <summary>
+        /// Запуск сканирования устройств
+        /// </summary>
+        public async void StartScanDevice()
+        {
+            // Any running scan is stopped before the list is cleared, so results from the old scan
+            // do not land in the new list.
+            await App.BLEClass.StopScan();
+            BluetoothDevices.Clear();
+            
+            FindDeviceButton.Text = "Идет поиск...";
+            FindDeviceButton.IsEnabled = false;
+            LabelFooter.IsVisible = false;
+            
+            // The button stays disabled and the footer hidden until this await returns, so a
+            // second scan cannot start while one is running.
+            await App.BLEClass.StartScan();
+            
+            FindDeviceButton.Text = "Поиск устройств";
+            FindDeviceButton.IsEnabled = true;
+            LabelFooter.IsVisible = true;
+        }
+
+        private void Buetooth_DeviceConnectionError(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceErrorEventArgs e)
+        {
+        }
+
+        private void Buetooth_DeviceConnectionLost(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceErrorEventArgs e)
+        {
+            // The connection form is created on demand, because the connection can drop before any
+            // connect attempt has created it.
+            if (App.connectionContent == null)
+                App.app.CreateFormContent(this, "");
+            App.connectionContent.SetMessage("Соединение прервано");
+            App.connectionContent.SetButtonText("OK");
+        }
+
+        private void Buetooth_DeviceDisconnected(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs e)
+        {
+        }
+
+        /// <summary>
+        /// Обработчик обнаружения нового Bluetooth устройства
+        /// </summary>
+        private void Buetooth_DeviceDiscovered(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs e)
+        {
+            // Advertisement events can arrive off the UI thread, while the collection is bound to
+            // the ListView, so every change to it is made on the main thread.
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                BluetoothModel device = null;
+                if (BluetoothDevices.Count != 0)
+                    device = BluetoothDevices.FirstOrDefault(d => d.Name == e.Device.Name);
+                
+                if (device != null)
+                {
+                    device.Rssi = e.Device.Rssi.ToString() ?? "";
+                    device.device = e.Device;
+                }
+                else
+                {
+                    bool isEnable = true;
+                    // Devices without a name never get a row; a row is added only when the name is
+                    // non-empty.
+                    if ((e != null)&&(e.Device.Name != null)&&(e.Device.Name != ""))
+                    {
+                        // Every named device is listed, but the connect button is enabled only
+                        // when the name contains this marker.
+                        isEnable = e.Device.Name.Contains("Tordanex03");
+                        BluetoothDevices.Add(new BluetoothModel
+                        {
+                            device = e.Device,
+                            Name = e.Device.Name,
+                            Rssi = e.Device.Rssi.ToString(),
+                            Image = "bluetooth.png",
+                            IsEnableButton = isEnable,
+                            ButtonCommand = new Command(Connectbutton_Clicked)
+                        });
+                    }
+                }
+            });
+        }
+
+        #endregion
+
+        #region Обработчики событий UI
+
+        private void Connectbutton_Clicked(object sender)
+        {
+            if (sender != null) 
+            {
+                // The command parameter is the row's device object; when it is not an IDevice,
+                // null is passed on.
+                IDevice device = sender as IDevice;
+                ConnectToDevice(device);
+            }
+        }
+
+        private void FindDeviceButton_Clicked(object sender, EventArgs e)
+        {
+            StartScanDevice();
+        }
+
+        /// <summary>
+        /// Подключение к выбранному устройству
+        /// </summary>
+        private async void ConnectToDevice(IDevice device)
+        {
+            await App.BLEClass.StopScan();
+
+            CancellationTokenSource cancellationSource = new CancellationTokenSource();
+            // The form has to exist before the connect call, because that call receives
+            // App.connectionContent.
+            var sourceForCancelConnetButton = App.app.CreateFormContent(this, "");
+
+            // ConnectToDevice reports success with the exact string "OK"; any other result is
+            // treated as a failed connection, shown to the user, and followed by a fresh scan.
+            var result = await App.BLEClass.ConnectToDevice(device, App.connectionContent, sourceForCancelConnetButton);
+            if (result == "OK")
+            {
+                // The larger MTU is requested only after a successful connection and before the
+                // data exchange switches to Bluetooth, so the first exchange already uses the
+                // bigger packet size.
+                await device.RequestMtuAsync(255);
+                await App.dataManager.OnConnect(DataManager.connectInterface.Bluetooth);
+            }
+            else
+            {
+                App.connectionContent.SetMessage("Ошибка подключения");
+                App.connectionContent.SetButtonText("OK");
+                StartScanDevice();
+            }
+        }
+
+        private void CancelConnect()
+        {
+        }
+
+        #endregion
+    }
+}

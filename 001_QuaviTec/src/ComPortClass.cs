@@ -1,0 +1,157 @@
+using System;
+using System.IO.Ports;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Maui.ApplicationModel;
+
+namespace QuaviTec
+{
+    public class ComPortClass
+    {
+        SerialPort SerialPORT;
+        public Thread ComPortThread;
+        private CancellationTokenSource cancellationTokenSource;
+        private ComPortPage.GetedErrorHandler ComPortError;
+        private App.SendDataEventHandler SendDataEventHandler;
+        public ComPortClass()
+        {
+            SerialPORT = new SerialPort();
+            SerialPORT.Parity = Parity.None;
+            SerialPORT.DataBits = 8;
+            SerialPORT.StopBits = StopBits.One;
+            SerialPORT.Handshake = Handshake.None;
+            SerialPORT.RtsEnable = true;
+            SerialPORT.DtrEnable = true;
+            SerialPORT.WriteTimeout = -1;
+            SerialPORT.ReadTimeout = -1; // Task ReadAsync - cancel
+            SerialPORT.ReadBufferSize = 4096;
+            SerialPORT.WriteBufferSize = 4096;
+            // Handler given to the data manager so replies go back through this port.
+            SendDataEventHandler = SendData;
+        }
+        public void ClosePort()
+        {
+            try
+            {
+                SerialPORT.Close();
+            }
+            catch { }
+        }
+        public bool OpenPort(string ComPortName, int BaudRate, CancellationTokenSource cancellationTokenSource_in,
+            ComPortPage.GetedErrorHandler ComPortError_in)
+        {
+            cancellationTokenSource = cancellationTokenSource_in;
+            ComPortError = ComPortError_in;
+            try
+            {
+                // Closing first lets the same instance be reopened with a new name and speed,
+                // since those cannot change while open.
+                SerialPORT.Close();
+            }
+            catch { }
+            try
+            {
+                SerialPORT.PortName = ComPortName;
+                SerialPORT.BaudRate = BaudRate;
+                SerialPORT.Open();
+                ComPortThread = new Thread(ComPortComm);
+                ComPortThread.Start();
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+        /// <summary>
+        /// Only -1 and -2 close the port and are passed to the page handler; other codes do
+        /// nothing.
+        /// </summary>
+        private void GetedError(int Error)
+        {
+            switch (Error)
+            {
+                default:
+                    break;
+                case -2:
+                    ClosePort();
+                    ComPortError((int)-2);
+                    break;
+                case -1:
+                    ClosePort();
+                    ComPortError((int)-1);
+                    break;
+            }
+        }
+        /// <summary>
+        /// Runs on the thread started by OpenPort, but after the first await it continues on pool
+        /// threads, so the thread ends early and is not a handle on the loop's lifetime.
+        /// </summary>
+        public async void ComPortComm()
+        {
+            byte[] DataReadArray = new byte[4096];
+            int RealCountRead = 0;
+            while (true)
+            {
+                try
+                {
+                    // The read blocks until bytes arrive or the token is cancelled; with
+                    // ReadTimeout -1 cancellation is the only way to end a quiet wait. Any
+                    // exception here, including cancellation, leaves the loop without calling
+                    // GetedError, so the page is not told.
+                    RealCountRead = await SerialPORT.BaseStream.ReadAsync(DataReadArray, 0, DataReadArray.Length, cancellationTokenSource.Token).ConfigureAwait(false);
+                }
+                catch
+                {
+                    break;
+                }
+                if (cancellationTokenSource.IsCancellationRequested)
+                {
+                    GetedError((int)-1);
+                    break;
+                }
+                // A read of zero bytes means the stream has ended, so it is treated as connection
+                // loss and reported as -1.
+                if (RealCountRead <= 0)
+                {
+                    GetedError((int)-1);
+                    break;
+                }
+                // Status 1 means a complete packet was assembled; statuses 0 and 2 and any other
+                // value are ignored and reading goes on.
+                Protocol.DataPacketStruct DataPacket = App.protocolData.PripareDataForRead(DataReadArray, RealCountRead, out int PrepareStatus);
+                switch (PrepareStatus)
+                {
+                    default:
+                        break;
+                    case 0:
+                        break;
+                    case 1:
+                        // Check command
+                        await App.dataManager.DataReceiveManager(SendDataEventHandler,
+                                                                         DataPacket.Command,
+                                                                         DataPacket.Option1,
+                                                                         DataPacket.Option2,
+                                                                         DataPacket.Option3,
+                                                                         DataPacket.Option4,
+                                                                         DataPacket.Data);
+                        break;
+                    case 2:
+                        break;
+                }
+            }
+        }
+        public async Task<Int32> SendData(byte[] Data, UInt16 Command, byte Option1, byte Option2, byte Option3, byte Option4)
+        {
+            Int32 ResultInt = 0;
+            // The frame is built and written on the main thread; the returned value is always 0
+            // whatever the write does.
+            await MainThread.InvokeOnMainThreadAsync(async () =>
+            {
+                var DataToSend = App.protocolData.PripareDataForSend(Data, (UInt16)Command, Option1, Option2, Option3, Option4);
+                await SerialPORT.BaseStream.WriteAsync(DataToSend);
+            });
+            return ResultInt;
+        }
+    }
+}

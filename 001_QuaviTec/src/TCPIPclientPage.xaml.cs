@@ -1,0 +1,157 @@
+using Microsoft.Maui.Controls;
+using System;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace QuaviTec;
+
+public partial class TCPIPclientPage : ContentPage
+{
+    private TcpClient _client;
+    private NetworkStream _stream;
+    private CancellationTokenSource _cts;
+    private bool _isConnected = false;
+    public bool IsConnected => _isConnected;
+
+    public event Action<string> MessageReceived;
+    public TCPIPclientPage()
+    {
+        InitializeComponent();
+        MessageReceived += TCPIPclientPage_MessageReceived;
+    }
+    private async void ConnectOnTCPIP_Clicked(object sender, EventArgs e)
+    {
+        _cts = App.app.CreateFormContent(this, "Подключение к " + IP_Entry.Text + ":" + PORT_Entry.Text);
+        App.connectionContent.SetButtonText("Отмена");
+        if (!int.TryParse(PORT_Entry.Text, out var port))
+        {
+            App.connectionContent.SetMessage("Неверный номер порта.");
+            App.connectionContent.SetButtonText("ОК");
+            return;
+        }
+        await ConnectAsync(IP_Entry.Text, port);
+
+    }
+    public async Task ConnectAsync(string ip, int port)
+    {
+        if (_isConnected)
+            return;
+        try
+        {
+            _client = new TcpClient();
+
+            // The token source created in ConnectOnTCPIP_Clicked is replaced here, so only this
+            // one is cancelled by Disconnect and it alone stops the read loop.
+            _cts = new CancellationTokenSource();
+
+            var connectTask = _client.ConnectAsync(ip, port);
+            // Task.WhenAny never cancels the connect: after the 5000 ms delay wins, the connect
+            // keeps running until Disconnect closes the client it belongs to.
+            var completedTask = await Task.WhenAny(connectTask,Task.Delay(5000));
+            if (completedTask != connectTask)
+            {
+                App.connectionContent.SetMessage("Превышено время ожидания подключения.");
+                App.connectionContent.SetButtonText("ОК");
+                Disconnect();
+                return;
+            }
+            // Awaiting the finished task rethrows a connect failure, so it reaches the catch below
+            // instead of being lost.
+            await connectTask;
+
+            _stream = _client.GetStream();
+            _isConnected = true;
+            App.connectionContent.SetMessage("Соединение установлено");
+           // Not awaited: the loop runs in the background, and its errors are handled inside it
+           // rather than by the caller.
+           _ = ReadLoopAsync(_cts.Token);
+
+        }
+        catch (Exception ex)
+        {
+            Disconnect();
+            App.connectionContent.SetMessage($"Ошибка подключения: {ex.Message}");
+            App.connectionContent.SetButtonText("ОК");
+
+
+        }
+    }
+    private async Task ReadLoopAsync(CancellationToken token)
+    {
+        if (_stream == null)
+            return;
+        var buffer = new byte[1024];
+        try
+        {
+            while (!token.IsCancellationRequested && _client?.Connected == true)
+            {
+                var bytesRead = await _stream.ReadAsync(buffer, 0, buffer.Length, token);
+                // A read of zero bytes means the remote side closed the connection.
+                if (bytesRead == 0)
+                {
+                    // Соединение закрыто
+                    Disconnect();
+                    return;
+                }
+                // Each chunk is decoded on its own, so a multi-byte UTF-8 character split across
+                // two reads comes out damaged in both halves.
+                var received = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                MessageReceived?.Invoke(received);
+
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // нормальное завершение
+        }
+        catch (Exception)
+        {
+            Disconnect();
+        }
+    }
+
+    private void TCPIPclientPage_MessageReceived(string Message)
+    {
+    }
+    public void Disconnect()
+    {
+        // Cancel first so the read loop ends through OperationCanceledException rather than
+        // failing on a closed stream.
+        _cts?.Cancel();
+        _stream?.Close();
+        _client?.Close();
+        _stream = null;
+        _client = null;
+        _isConnected = false;
+    }
+
+    public void Dispose()
+    {
+        Disconnect();
+        _cts?.Dispose();
+    }
+    public async Task SendAsync(string message)
+    {
+        if (!_isConnected || _stream == null)
+            throw new InvalidOperationException("Нет подключения.");
+        try
+        {
+            var data = Encoding.UTF8.GetBytes(message);
+            await _stream.WriteAsync(data, 0, data.Length);
+        }
+        catch (Exception ex)
+        {
+            Disconnect();
+            // Only the message is kept; the original exception is not attached as the inner
+            // exception.
+            throw new Exception($"Ошибка отправки: {ex.Message}");
+        }
+
+    }
+
+    private void CancelConnect()
+    {
+    }
+}

@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+
+namespace SyvaRel;
+
+public partial class AppShell
+{
+	private object LoadFlyoutItemTemplate()
+	{
+		var grid = new Grid
+		{
+			Style = FindStyle("FlyoutItemContainerStyle"),
+			Padding = new Thickness(16, 10),
+			Margin = new Thickness(4, 2),
+			ColumnSpacing = 12,
+			HeightRequest = 52
+		};
+		// The icon column sizes to the image, and the title takes all remaining width.
+		grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+		grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
+
+		var icon = new Image();
+		Grid.SetColumn(icon, 0);
+		icon.SetBinding(Image.SourceProperty, "FlyoutIcon");
+		icon.Style = FindStyle("FlyoutIconStyle");
+		icon.VerticalOptions = LayoutOptions.Center;
+		grid.Children.Add(icon);
+
+		var title = new Label();
+		Grid.SetColumn(title, 1);
+		title.SetBinding(Label.TextProperty, "Title");
+		title.Style = FindStyle("FlyoutItemLabelStyle");
+		title.VerticalOptions = LayoutOptions.Center;
+		grid.Children.Add(title);
+
+		return grid;
+	}
+
+	private Style FindStyle(string key)
+	{
+		// The page's own resources take precedence over application-wide ones; a key found in
+		// neither throws, while a found value that is not a Style comes back as null.
+		if (Resources.TryGetValue(key, out var value) || (Application.Current?.Resources.TryGetValue(key, out value) ?? false))
+			return value as Style;
+		throw new KeyNotFoundException($"Resource '{key}' not found");
+	}
+}

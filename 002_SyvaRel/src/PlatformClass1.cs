@@ -1,0 +1,9 @@
+namespace SyvaRel
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class PlatformClass1
+    {
+    }
+}
