@@ -1,4 +1,3 @@
-using QuaviTec.Resources;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
@@ -35,7 +34,7 @@ namespace QuaviTec
         public static ConnectionContent connectionContent = null;
         public static DataManager dataManager;
         public CloseConnectionHandler closeConnectionHandler;
-        public static Structures.IdentificationTable IdentificationTable = null;
+        public static Structures.IdentificationTable IdentificationTable = new Structures.IdentificationTable();
         public static Protocol protocolData = null;
         private int LoginWindowWidth = 600, LoginWindowHeight = 550;
 
@@ -123,7 +122,7 @@ namespace QuaviTec
         /// Only "v3.1" loads a module; any other version returns false with the window left
         /// enlarged.
         /// </summary>
-        public async Task<bool> LoadModule(String version, SendDataEventHandler SendData, CancellationTokenSource cancellationTokenSource_in)
+        public async Task<bool> LoadModule(String version, SendDataEventHandler SendData, CancellationTokenSource cancellationTokenSource_in = null)
         {
             await MainThread.InvokeOnMainThreadAsync(() =>
             {

@@ -33,6 +33,7 @@ public partial class TCPIPserverPage : ContentPage
     {
         App.app.CreateFormContent(this, "Подключен клиент: " + connection.IPAddress);
         App.connectionContent.SetButtonText("Отмена");
+        await App.dataManager.OnConnect(DataManager.connectInterface.TcpIpServer);
     }
     private void HandleClientDisconnected(ClientConnection connection)
     {

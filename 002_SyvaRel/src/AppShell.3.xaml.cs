@@ -5,14 +5,6 @@ namespace SyvaRel;
 
 public partial class AppShell : Shell
 {
-    public AppShell()
-    {
-        InitializeComponent();
-
-        // The route string is the class name, so navigation must use nameof(InfoPage) to reach
-        // this page.
-        Routing.RegisterRoute(nameof(InfoPage), typeof(InfoPage));
-    }
 
     /// <summary>
     /// Builds the header in code: logo and module version on top, then title and company name.

@@ -37,12 +37,4 @@ public partial class AppShell
 		return grid;
 	}
 
-	private Style FindStyle(string key)
-	{
-		// The page's own resources take precedence over application-wide ones; a key found in
-		// neither throws, while a found value that is not a Style comes back as null.
-		if (Resources.TryGetValue(key, out var value) || (Application.Current?.Resources.TryGetValue(key, out value) ?? false))
-			return value as Style;
-		throw new KeyNotFoundException($"Resource '{key}' not found");
-	}
 }

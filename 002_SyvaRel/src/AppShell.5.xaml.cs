@@ -4,33 +4,6 @@ namespace SyvaRel;
 
 public partial class AppShell : Shell
 {
-    public AppShell()
-    {
-        InitializeComponent();
-        ItemTemplate = CreateFlyoutItemTemplate();
-
-        // Runs after InitializeComponent so any items declared in XAML are dropped and the flyout
-        // holds only the water-quality entry built here.
-        Items.Clear();
-        Items.Add(new FlyoutItem
-        {
-            Title = "Якість води",
-            Route = "firstpage",
-            Items =
-            {
-                new ShellContent
-                {
-                    Title = "Якість води",
-                    Route = "firstpage",
-                    ContentTemplate = new DataTemplate(typeof(FirstPage)),
-                },
-            },
-        });
-
-        // Registered as a route rather than a flyout item, so the info page is reached by
-        // navigation and never listed in the menu.
-        Routing.RegisterRoute("infopage", typeof(InfoPage));
-    }
 
     // Flyout entry: icon in an auto-sized column, caption filling the rest.
     private DataTemplate CreateFlyoutItemTemplate() => new DataTemplate(() =>
@@ -73,18 +46,4 @@ public partial class AppShell : Shell
         return new ContentView { Content = container };
     });
 
-    /// <summary>
-    /// Shell resources take precedence over application resources. Returns null when the key is
-    /// absent or holds no Style, leaving the element's default look.
-    /// </summary>
-    private Style? FindStyle(string key)
-    {
-        if (Resources.TryGetValue(key, out var value))
-            return value as Style;
-
-        if (Application.Current?.Resources.TryGetValue(key, out value) == true)
-            return value as Style;
-
-        return null;
-    }
 }

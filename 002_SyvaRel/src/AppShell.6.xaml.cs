@@ -3,10 +3,6 @@ namespace SyvaRel
 {
     public partial class AppShell : Shell
     {
-        public AppShell()
-        {
-            InitializeComponent();
-        }
 
         /// <summary>
         /// Шаблон панели с кнопкой «О программе», временем и датой устройства и кнопкой установки времени

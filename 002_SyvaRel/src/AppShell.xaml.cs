@@ -19,7 +19,7 @@ namespace SyvaRel
         public delegate void CloseConnect();
         public static CloseConnect сloseсonnect;
         public static DataManager dataManager;
-        public delegate void DataEventHandler(ushort Command, byte Option1, byte Option2, byte Option3, byte Option4, byte[] DataSend);
+        public delegate Task<int> DataEventHandler(byte[] DataSend, ushort Command, byte Option1, byte Option2, byte Option3, byte Option4);
         public static DataEventHandler SendData;
 
         public static InfoPage infoPage;
@@ -40,16 +40,17 @@ namespace SyvaRel
         public static DatchikiRasxodaPage datchikiRasxodaPage;
 
         public static PokazaniyaFunctions pokazaniyaFunctions;
+        private static double ProgressBarDivide, ProgressBarCountDouble;
 
         public delegate void SetMessageInConnectionContent(string Message);
         public static SetMessageInConnectionContent setMessageInConnectionContent;
-        public delegate void SetProgressInConnectionContent(int Message);
+        public delegate void SetProgressInConnectionContent(double Message);
         public static SetProgressInConnectionContent setProgressInConnectionContent;
         public delegate void SetButtonTextInConnectionContent(string Message);
         public static SetButtonTextInConnectionContent setButtonTextInConnectionContent;
         public delegate void CloseConnectionContent(int Delay);
         public static CloseConnectionContent closeConnectionContent;
-        public delegate void OpenConnectionContent();
+        public delegate CancellationTokenSource OpenConnectionContent(Page contentPage, string Message);
         public static OpenConnectionContent openConnectionContent;
 
         public static byte AlgoritmsCountLoadedSystemTY;
@@ -96,9 +97,18 @@ namespace SyvaRel
             InitializeComponent();
 
             Routing.RegisterRoute(nameof(InfoPage), typeof(InfoPage));
+            Routing.RegisterRoute(nameof(AlgoritmsPage), typeof(AlgoritmsPage));
+            Routing.RegisterRoute(nameof(GrafikArxivPage), typeof(GrafikArxivPage));
+            Routing.RegisterRoute(nameof(ArxivPageLoad), typeof(ArxivPageLoad));
+            Routing.RegisterRoute(nameof(ArxivPageShow), typeof(ArxivPageShow));
+            Routing.RegisterRoute(nameof(ParamColdWaterPage), typeof(ParamColdWaterPage));
+            FlyoutHeader = LoadHeaderTemplate();
+            ItemTemplate = new DataTemplate(LoadFlyoutItemTemplate);
+            FlyoutFooterTemplate = CreateTimeBarTemplate();
             VersionTracking.Track();
             Assembly appShell = Assembly.GetAssembly(typeof(AppShell));
             Version? version = appShell.GetName().Version;
+            appShellViewModel.VersionProgram = "v" + version?.ToString(3);
 
             // Room for eight accounting subsystems; the entries start at their default values
             // until data arrives.

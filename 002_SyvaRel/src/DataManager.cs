@@ -288,7 +288,7 @@ namespace SyvaRel
                         // giving the oldest text first.
                         if (DataReceive.Length != 0)
                         {
-                            string log = CONVERTS.GetStringFromBytes(DataReceive, Option2, DataReceive.Length - Option2);
+                            string log = CONVERTS.GetStringFromBytes(DataReceive, Option2, DataReceive.Length);
                             log += CONVERTS.GetStringFromBytes(DataReceive, 0, Option2);
                             AppShell.gsmPage.ShowTerminalLog(log);
                         }
@@ -315,7 +315,7 @@ namespace SyvaRel
                     case 111:
                         if (DataReceive.Length != 0)
                         {
-                            string log = CONVERTS.GetStringFromBytes(DataReceive, Option2, DataReceive.Length - Option2);
+                            string log = CONVERTS.GetStringFromBytes(DataReceive, Option2, DataReceive.Length);
                             log += CONVERTS.GetStringFromBytes(DataReceive, 0, Option2);
                             AppShell.wifiPage.ShowTerminalLog(log);
                         }

@@ -1,3 +1,5 @@
+using SyvaRel.ViewModels;
+
 namespace SyvaRel;
 public class PokazaniyaFunctions
 {
@@ -132,4 +134,103 @@ public class PokazaniyaFunctions
     public string[] ADSMeasurementCurrentName = { "I1", "I2", "I3", "I4", "I5", "I6", "I7", "I8" };
     public string[] ADSMeasurementFrequencyName = { "F1", "F2", "F3", "F4", "F5", "F6", "F7", "F8" };
     private const int NSValue = -100;
+
+    // Configuration string encoding of a subsystem's block (PodSystemsList[i].config, configLen
+    // bytes): each byte b other than 255 names one value the subsystem shows:
+    //   group = b >> 4, index = b & 0x0F;
+    //   group 0 temperature (Temperatura[index], named by the temperature labels[index]),
+    //   group 1 pressure (Davlenie[index]),
+    //   group 2 volume flow (Obemnui_rasxod[index]; summary table: accumulated volume Volume[index],
+    //           named by NacoplenVolumeName),
+    //   group 3 mass flow (Massovui_rasxod[index]; summary table: Massa[index], NacoplenMassaName),
+    //   group 4 energy (Energi[index]; summary table: Energi[index], NacoplenEnergiName);
+    //   255 ends the subsystem's block.
+    // Bytes of groups a table does not have are skipped by that table. Rows come as a "Показания
+    // на" row with the record's date first, then the groups in the order above, each in label
+    // order, then "Нештатные ситуации" (the subsystem's NS code) last. A value equal to NSValue
+    // shows as "НС". ValueED is the divider followed by the unit.
+
+    /// <summary>Whether the subsystem's block holds the byte for the given group and index.</summary>
+    bool PodSystemShows(PodSytemStruct podSystem, int group, int index)
+    {
+        for (int i = 0; i < podSystem.configLen && podSystem.config[i] != 255; i++)
+        {
+            if (podSystem.config[i] == (byte)((group << 4) | index)) return true;
+        }
+        return false;
+    }
+
+    /// <summary>Record date as "dd.MM.yyyy HH:mm:ss", which DateTime.Parse reads under ru-RU.</summary>
+    string DateText(Structures.datetime dt)
+    {
+        return dt.Day.ToString("00") + "." + dt.Month.ToString("00") + "." + (2000 + dt.Year).ToString() + " " +
+               dt.Hour.ToString("00") + ":" + dt.Minute.ToString("00") + ":" + dt.Second.ToString("00");
+    }
+
+    /// <summary>
+    /// Fills rows (cleared first) with the values of subsystem PodSystemNum from a current or
+    /// hourly/daily/monthly table. No rows for an invalid subsystem index or a record marked
+    /// "no data" (date_time.Month == 0).
+    /// </summary>
+    public unsafe void ShowPokazaniyaTable(IList<PokazaniyaListViewModel> rows, int PodSystemNum, Structures.PokazaniyaTable table, string Razdelitel,
+        string[] Temperatura, string[] Davlenie, string[] Obemnui_rasxod, string[] Massovui_rasxod, string[] Energi,
+        string Obemnui_rasxod_ed, string Massovui_rasxod_ed, string Energi_ed)
+    {
+        rows.Clear();
+        if (PodSystemNum < 0 || PodSystemNum >= PodSystemsList.Count || table.date_time.Month == 0) return;
+        PodSytemStruct podSystem = PodSystemsList[PodSystemNum];
+        rows.Add(new PokazaniyaListViewModel { GroupName = "Дата", Name = "Показания на", Value = DateText(table.date_time), ValueED = "" });
+        string[][] names = { Temperatura, Davlenie, Obemnui_rasxod, Massovui_rasxod, Energi };
+        string[] groupNames = { "Температура", "Давление", "Объемный расход", "Массовый расход", "Тепловая энергия" };
+        string[] units = { "°C", "МПа", Obemnui_rasxod_ed, Massovui_rasxod_ed, Energi_ed };
+        for (int group = 0; group < names.Length; group++)
+        {
+            for (int index = 0; index < names[group].Length; index++)
+            {
+                if (!PodSystemShows(podSystem, group, index)) continue;
+                float value = group switch
+                {
+                    0 => table.Temperatura[index],
+                    1 => table.Davlenie[index],
+                    2 => table.Obemnui_rasxod[index],
+                    3 => table.Massovui_rasxod[index],
+                    _ => table.Energi[index],
+                };
+                rows.Add(new PokazaniyaListViewModel { GroupName = groupNames[group], Name = names[group][index], Value = value == NSValue ? "НС" : value.ToString(), ValueED = Razdelitel + units[group] });
+            }
+        }
+        // The code is in the name too: the archive CSV collects only the names of this group.
+        byte ns = table.NS[PodSystemNum];
+        string nsText = ns == 0 ? "нет" : ns.ToString();
+        rows.Add(new PokazaniyaListViewModel { GroupName = "Нештатные ситуации", Name = "Код НС: " + nsText, Value = nsText, ValueED = "" });
+    }
+
+    /// <summary>
+    /// Fills rows (cleared first) with the accumulated values of subsystem PodSystemNum: volumes,
+    /// masses and energies named by the subsystem's volume-flow, mass-flow and energy bytes.
+    /// </summary>
+    public unsafe void ShowSummarnueTable(IList<PokazaniyaListViewModel> rows, int PodSystemNum, Structures.SummarnueTable table, string Razdelitel)
+    {
+        rows.Clear();
+        if (PodSystemNum < 0 || PodSystemNum >= PodSystemsList.Count) return;
+        PodSytemStruct podSystem = PodSystemsList[PodSystemNum];
+        rows.Add(new PokazaniyaListViewModel { GroupName = "Дата", Name = "Показания на", Value = DateText(table.date_time), ValueED = "" });
+        string[][] names = { NacoplenVolumeName, NacoplenMassaName, NacoplenEnergiName };
+        string[] groupNames = { "Объемный расход", "Массовый расход", "Тепловая энергия" };
+        string[] units = { "м³", "т", "Гкал" };
+        for (int group = 0; group < names.Length; group++)
+        {
+            for (int index = 0; index < names[group].Length; index++)
+            {
+                if (!PodSystemShows(podSystem, group + 2, index)) continue;
+                double value = group switch
+                {
+                    0 => table.Volume[index],
+                    1 => table.Massa[index],
+                    _ => table.Energi[index],
+                };
+                rows.Add(new PokazaniyaListViewModel { GroupName = groupNames[group], Name = names[group][index], Value = value == NSValue ? "НС" : value.ToString(), ValueED = Razdelitel + units[group] });
+            }
+        }
+    }
 }

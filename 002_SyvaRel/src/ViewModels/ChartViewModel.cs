@@ -106,8 +106,8 @@ namespace SyvaRel.ViewModels
             public List<int> SeriesScalesY;
         }
 
-        public ObservableCollection<ISeries> MeasureSeries { get; set; }
-        public ObservableCollection<ICartesianAxis> MeasureYAxes { get; set; }
+        public ObservableCollection<ISeries> MeasureSeries { get; set; } = new ObservableCollection<ISeries>();
+        public ObservableCollection<ICartesianAxis> MeasureYAxes { get; set; } = new ObservableCollection<ICartesianAxis>();
 
         static readonly SKColor s_blue = new(25, 118, 210);
         private double _chartHeight;
@@ -117,7 +117,8 @@ namespace SyvaRel.ViewModels
             get => _chartHeight;
             set => SetProperty(ref _chartHeight, value);
         }
-        public ICartesianAxis[] MeasureXAxes { get; set; }
+        /// <summary>The one X axis (ScalesXAt 0): the records' time, at least an hour per step.</summary>
+        public ICartesianAxis[] MeasureXAxes { get; set; } = { new DateTimeAxis(TimeSpan.FromHours(1), date => date.ToString("dd.MM.yyyy HH:mm")) };
 
         /// <summary>
         /// Clears the ranges along with the axes, so any ScalesYAt index taken earlier no longer

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using System;
 using System.Collections.ObjectModel;
 using System.Timers;
@@ -55,6 +56,8 @@ namespace SyvaRel.ViewModels
         private bool hasLogEntries;
 
         [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(CanConnect))]
+        [NotifyPropertyChangedFor(nameof(CanDisconnect))]
         private bool isBusy;
 
         public WIFIViewModel()
@@ -67,18 +70,18 @@ namespace SyvaRel.ViewModels
 
             // The timer runs only while the page is showing: appearing starts it and disappearing
             // stops it.
-            MessagingCenter.Subscribe<WIFIPage>(this, "PageAppearing", (sender) =>
+            WeakReferenceMessenger.Default.Register<WIFIPage, string>(this, "PageAppearing", (r, sender) =>
             {
                 StartTimer();
             });
 
-            MessagingCenter.Subscribe<WIFIPage>(this, "PageDisappearing", (sender) =>
+            WeakReferenceMessenger.Default.Register<WIFIPage, string>(this, "PageDisappearing", (r, sender) =>
             {
                 StopTimer();
             });
         }
 
-        private void StartTimer()
+        public void StartTimer()
         {
             _updateTimer.Start();
             // Refreshes at once, so the page does not wait 500 ms for its first values.
@@ -104,7 +107,7 @@ namespace SyvaRel.ViewModels
             }
         }
 
-        private void UpdateStatus()
+        public unsafe void UpdateStatus()
         {
             try
             {
@@ -112,9 +115,9 @@ namespace SyvaRel.ViewModels
 
                 // Each flag is true only when its first byte is exactly 1; any other value reads
                 // as false.
-                IsModuleEnabled = status.SwitchModule.FixedElementField == 1;
-                IsConnectedToSSID = status.IsConnectedToSSID.FixedElementField == 1;
-                IsConnectedToServer = status.IsConnectedToServer.FixedElementField == 1;
+                IsModuleEnabled = status.SwitchModule[0] == 1;
+                IsConnectedToSSID = status.IsConnectedToSSID[0] == 1;
+                IsConnectedToServer = status.IsConnectedToServer[0] == 1;
 
                 // An RSSI of 0 is shown as unknown rather than as 0 dB.
                 if (status.RSSI != 0)
@@ -129,12 +132,12 @@ namespace SyvaRel.ViewModels
                 }
 
                 // A zero first byte means an empty IP string, so the address is shown as unknown.
-                if (status.IP.FixedElementField != 0)
+                if (status.IP[0] != 0)
                 {
                     unsafe
                     {
                         // Reads at most 16 bytes from the start of the fixed IP buffer.
-                        string ipString = _converts.GetStringFromFixedBytes(&status.IP.FixedElementField, 16);
+                        string ipString = _converts.GetStringFromFixedBytes(status.IP, 16);
                         IPAddressText = $"IP адрес: {ipString}";
                     }
                 }
@@ -143,7 +146,7 @@ namespace SyvaRel.ViewModels
                     IPAddressText = "IP адрес: не определен";
                 }
 
-                UpdateStatusText(status.Status.FixedElementField);
+                UpdateStatusText(status.Status[0]);
                 // A successful poll clears the busy flag set by Connect or Disconnect, so commands
                 // re-enable within about 500 ms.
                 IsBusy = false;
@@ -255,7 +258,7 @@ namespace SyvaRel.ViewModels
 
                     // Sent once per call after all lines are added, even when every line was
                     // blank.
-                    MessagingCenter.Send(this, "ScrollLogToBottom");
+                    WeakReferenceMessenger.Default.Send(this, "ScrollLogToBottom");
                 }
             });
         }
@@ -289,8 +292,8 @@ namespace SyvaRel.ViewModels
         }
 
         /// <summary>
-        /// Re-evaluated whenever IsModuleEnabled changes, through the notifications declared on
-        /// that field.
+        /// Re-evaluated whenever IsModuleEnabled or IsBusy changes, through the notifications
+        /// declared on those fields.
         /// </summary>
         public bool CanConnect => !IsBusy && !IsModuleEnabled;
         public bool CanDisconnect => !IsBusy && IsModuleEnabled;
@@ -304,8 +307,8 @@ namespace SyvaRel.ViewModels
             _updateTimer?.Stop();
             _updateTimer?.Dispose();
 
-            MessagingCenter.Unsubscribe<WIFIPage>(this, "PageAppearing");
-            MessagingCenter.Unsubscribe<WIFIPage>(this, "PageDisappearing");
+            WeakReferenceMessenger.Default.Unregister<WIFIPage, string>(this, "PageAppearing");
+            WeakReferenceMessenger.Default.Unregister<WIFIPage, string>(this, "PageDisappearing");
         }
 
         private readonly Converts _converts = new();

@@ -1,6 +1,4 @@
-using SyvaRel.ModelView;
 using System.ComponentModel;
-using Structures = SyvaRel.Structures.Structures;
 
 namespace SyvaRel.Views;
 
@@ -607,7 +605,7 @@ public partial class AddNewPodsystemPage : ContentPage
 
     // ------------  Выход на страницу Algoritms
 
-    private async void GotoAlgoritmsPage()
+    private async Task GotoAlgoritmsPage()
     {
         // The route is absolute ("//"), so navigation replaces the stack with the algorithms page
         // instead of pushing it.
@@ -620,6 +618,50 @@ public partial class AddNewPodsystemPage : ContentPage
     private void CancelButton_Clicked(object sender, EventArgs e)
     {
         GotoAlgoritmsPage();
+    }
+
+    /// <summary>
+    /// Sends the new subsystem (command 15) once the algorithms page is back on screen, because
+    /// DataManager handles the reply only while that page is the current one.
+    /// </summary>
+    private async void AddButton_Clicked(object sender, EventArgs e)
+    {
+        Structures.PodSystemaYchetaTY podSystemaYchetaTY = GetPodSystemaYchetaTY();
+        // The reload after the reply does not read the subsystems again (command 5), so the new
+        // one is kept in the slot it takes; it counts only once the device's count includes it.
+        AppShell.PodSystemaYchetaTY[AppShell.LoadTable.CountPodSystemsYchetaTY] = podSystemaYchetaTY;
+        await GotoAlgoritmsPage();
+        AppShell.dataManager.AlgoritmsAddPodSystemaYchetaTY(podSystemaYchetaTY);
+    }
+
+    /// <summary>
+    /// The subsystem as the page sets it: it takes the first free channels, and each formula row
+    /// gives the chosen index, or 255 where the row is hidden or unchecked.
+    /// </summary>
+    private unsafe Structures.PodSystemaYchetaTY GetPodSystemaYchetaTY()
+    {
+        Structures.PodSystemaYchetaTY podSystemaYchetaTY = new Structures.PodSystemaYchetaTY();
+        // The name buffer holds 18 bytes of UTF-8, so a longer name loses its last characters.
+        string name = AlgoritmNameTextBox.Text ?? "";
+        while (System.Text.Encoding.UTF8.GetByteCount(name) > 18) name = name.Substring(0, name.Length - 1);
+        CONVERTS.GetUniFixedBytesFromString(name, podSystemaYchetaTY.Name, 0, 18);
+        podSystemaYchetaTY.CountChenals[0] = (byte)(AlgoritmCountChenalsBox.SelectedIndex + 1);
+        podSystemaYchetaTY.FirstUsedNumberChenal[0] = AppShell.LoadTable.CountUsedNumberChenal;
+        podSystemaYchetaTY.UseTemperatOkrSredu = (byte)AlgoritmUseTemperatOkrSredu.SelectedIndex;
+        podSystemaYchetaTY.MassaFormula[0] = FormulaIndex(GridMassa1, AlgoritmAddsCheckBox1, AlgoritmMassaComboBox1);
+        podSystemaYchetaTY.MassaFormula[1] = FormulaIndex(GridMassa2, AlgoritmAddsCheckBox2, AlgoritmMassaComboBox2);
+        podSystemaYchetaTY.MassaFormula[2] = FormulaIndex(GridMassa3, AlgoritmAddsCheckBox3, AlgoritmMassaComboBox3);
+        podSystemaYchetaTY.MassaFormula[3] = FormulaIndex(GridMassa4, AlgoritmAddsCheckBox4, AlgoritmMassaComboBox4);
+        podSystemaYchetaTY.QFormula[0] = FormulaIndex(GridQ1, AlgoritmQCheckBox1, AlgoritmQComboBox1);
+        podSystemaYchetaTY.QFormula[1] = FormulaIndex(GridQ2, AlgoritmQCheckBox2, AlgoritmQComboBox2);
+        podSystemaYchetaTY.QFormula[2] = FormulaIndex(GridQ3, AlgoritmQCheckBox3, AlgoritmQComboBox3);
+        podSystemaYchetaTY.QFormula[3] = FormulaIndex(GridQ4, AlgoritmQCheckBox4, AlgoritmQComboBox4);
+        return podSystemaYchetaTY;
+    }
+
+    private static byte FormulaIndex(Grid row, CheckBox checkBox, Picker formula)
+    {
+        return row.IsVisible && checkBox.IsChecked && formula.SelectedIndex >= 0 ? (byte)formula.SelectedIndex : (byte)255;
     }
 
 

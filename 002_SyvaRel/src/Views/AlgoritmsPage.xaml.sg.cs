@@ -8,6 +8,10 @@ namespace SyvaRel.Views
 {
     public partial class AlgoritmsPage : ContentPage
     {
+        private Button AlgoritmsAddSystemButton;
+        private Button AlgoritmsDeleteButton;
+        private CollectionView AlgoritmsListView;
+
         /// <summary>
         /// These attributes tell nullable analysis that the three named controls are assigned here,
         /// so callers need no null checks after this runs.
@@ -93,7 +97,7 @@ namespace SyvaRel.Views
                 Setters =
                 {
                     new Setter { Property = VisualElement.BackgroundColorProperty, Value = ThemeColor("#FFFFFF", "#333333") },
-                    new Setter { Property = Layout.PaddingProperty, Value = OnPlatformValue(new Thickness(10, 10), new Thickness(10, 10), new Thickness(20, 15)) },
+                    new Setter { Property = Microsoft.Maui.Controls.Layout.PaddingProperty, Value = OnPlatformValue(new Thickness(10, 10), new Thickness(10, 10), new Thickness(20, 15)) },
                     new Setter { Property = View.MarginProperty, Value = OnPlatformValue(new Thickness(0, 4), new Thickness(0, 4), new Thickness(0, 5)) },
                     new Setter
                     {
@@ -134,7 +138,7 @@ namespace SyvaRel.Views
                 Setters =
                 {
                     new Setter { Property = VisualElement.BackgroundColorProperty, Value = ThemeColor("#FFF3CD", "#4A351E") },
-                    new Setter { Property = Layout.PaddingProperty, Value = new Thickness(15) },
+                    new Setter { Property = Microsoft.Maui.Controls.Layout.PaddingProperty, Value = new Thickness(15) },
                     new Setter { Property = View.MarginProperty, Value = new Thickness(0, 15, 0, 0) },
                     new Setter
                     {
@@ -407,5 +411,69 @@ namespace SyvaRel.Views
             // and column widths become zero and shadow opacity 0f.
             return default!;
         }
+
+        /// <summary>
+        /// Builds one group header of AlgoritmsListView: the group's GroupName, the subsystem.
+        /// parentValues holds the template and the elements around it, innermost first.
+        /// </summary>
+        private sealed class GroupHeaderTemplateFactory
+        {
+            public object[] parentValues;
+            public AlgoritmsPage root;
+
+            public object LoadDataTemplate()
+            {
+                var header = new Label { Style = (Style)root.Resources["HeaderLabelStyle"] };
+                header.SetBinding(Label.TextProperty, "GroupName");
+                return header;
+            }
+        }
+
+        /// <summary>
+        /// Builds one row of AlgoritmsListView as a card: Name on the left, Value (the channels or
+        /// a formula) on the right.
+        /// </summary>
+        private sealed class ItemTemplateFactory
+        {
+            public object[] parentValues;
+            public AlgoritmsPage root;
+
+            public object LoadDataTemplate()
+            {
+                var name = new Label { Style = (Style)root.Resources["NameLabelStyle"] };
+                name.SetBinding(Label.TextProperty, "Name");
+                var value = new Label { Style = (Style)root.Resources["ValueLabelStyle"] };
+                value.SetBinding(Label.TextProperty, "Value");
+                Grid.SetColumn(value, 1);
+                return new ContentView
+                {
+                    Content = new Grid
+                    {
+                        Style = (Style)root.Resources["CardViewStyle"],
+                        ColumnDefinitions = { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) },
+                        Children = { name, value }
+                    }
+                };
+            }
+        }
+    }
+
+    /// <summary>
+    /// A light and a dark colour. GetBinding gives a binding that yields the one matching the app's
+    /// theme and follows its changes: Application reports UserAppTheme as changed on every theme
+    /// change, and the converter then reads RequestedTheme.
+    /// </summary>
+    public class AppThemeColor : IValueConverter
+    {
+        public Color Light { get; set; }
+        public Color Dark { get; set; }
+
+        public BindingBase GetBinding() => new Binding(nameof(Application.UserAppTheme), converter: this, source: Application.Current);
+
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) =>
+            Application.Current?.RequestedTheme == AppTheme.Dark ? Dark : Light;
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) =>
+            throw new NotSupportedException();
     }
 }

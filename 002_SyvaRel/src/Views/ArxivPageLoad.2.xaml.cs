@@ -142,8 +142,8 @@ public partial class ArxivPageLoad : ContentPage
         }
         // Only whole hours are compared, so 10:30 and 10:50 on the same day both become 10:00,
         // start equals end, and the button stays disabled.
-        DateTime start = new DateTime(StartPeriodDate_Picker.Date.Year, StartPeriodDate_Picker.Date.Month, StartPeriodDate_Picker.Date.Day, StartPeriodTime_Picker.Time.Hours, 0, 0);
-        DateTime end = new DateTime(EndPeriodDate_Picker.Date.Year, EndPeriodDate_Picker.Date.Month, EndPeriodDate_Picker.Date.Day, EndPeriodTime_Picker.Time.Hours, 0, 0);
+        DateTime start = new DateTime(StartPeriodDate_Picker.Date.Value.Year, StartPeriodDate_Picker.Date.Value.Month, StartPeriodDate_Picker.Date.Value.Day, StartPeriodTime_Picker.Time.Value.Hours, 0, 0);
+        DateTime end = new DateTime(EndPeriodDate_Picker.Date.Value.Year, EndPeriodDate_Picker.Date.Value.Month, EndPeriodDate_Picker.Date.Value.Day, EndPeriodTime_Picker.Time.Value.Hours, 0, 0);
         if (start >= end)
         {
             LoadArxivButton.IsEnabled = false;

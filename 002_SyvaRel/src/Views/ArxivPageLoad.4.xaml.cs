@@ -6,8 +6,6 @@ using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Maui;
 using LiveChartsCore.SkiaSharpView.Drawing;
 using LiveChartsCore.Defaults;
-using SkiaSharp.Views.Maui;
-using SkiaSharp.Views.Maui.Controls;
 using LiveChartsCore.SkiaSharpView.SKCharts;
 
 namespace SyvaRel.Views

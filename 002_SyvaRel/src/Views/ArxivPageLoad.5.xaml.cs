@@ -1,13 +1,10 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Networking;
-using SyvaRel.Resources.Localization;
 using SyvaRel.Views;
 using SyvaRel.ViewModels;
-using SyvaRel.Data;
 using SyvaRel.Models;
 using Microsoft.Maui.Platform;
 using CommunityToolkit.Maui.Views;
-using CommunityToolkit.Maui.Alerts;
 
 namespace SyvaRel.Views;
 
@@ -15,6 +12,9 @@ public partial class ArxivPageLoad : ContentPage
 {
     private sealed partial class gd
     {
+        /// <summary>The page whose resources FindResource looks in first.</summary>
+        internal VisualElement root;
+
         internal object LoadDataTemplate()
         {
             Label nameLabel = new Label();

@@ -12,7 +12,6 @@ using System.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Data;
 using Microsoft.Maui.Networking;
-using static SyvaRel.D;
 
 namespace SyvaRel.Views;
 
@@ -39,6 +38,8 @@ public partial class ArxivPageLoad : ContentPage
         Summarnue_CheckBox.PropertyChanged += PeriodDate_PropertyChanged;
 
         InfoArxivListView.BindingContext = new InfoListItemViewModel();
+        InfoArxivListView.GroupHeaderTemplate = CreateGroupHeaderTemplate();
+        InfoArxivListView.ItemTemplate = new DataTemplate(new gd { root = this }.LoadDataTemplate);
         InfoData = new List<InfoListItemViewModel>();
 
         AppShell.arxivPageLoad.ShowInfoArxivData();
@@ -86,7 +87,7 @@ public partial class ArxivPageLoad : ContentPage
             AppShell.ProgressBarIncrement();
 
             // Only the hour of the end time picker is used; minutes and seconds are always zero.
-            DateTime EndDateTime = new DateTime(EndPeriodDate_Picker.Date.Year, EndPeriodDate_Picker.Date.Month, EndPeriodDate_Picker.Date.Day, EndPeriodTime_Picker.Time.Hours, 0, 0);
+            DateTime EndDateTime = new DateTime(EndPeriodDate_Picker.Date.Value.Year, EndPeriodDate_Picker.Date.Value.Month, EndPeriodDate_Picker.Date.Value.Day, EndPeriodTime_Picker.Time.Value.Hours, 0, 0);
             if (StructuresTypeOfObject == typeof(Structures.PokazaniyaTable))
             {
                 AppShell.ReadArxivPokazaniyaTable = (Structures.PokazaniyaTable)CONVERTS.ByteToStructura(ReceiveArxiv_Data, AppShell.ReadArxivPokazaniyaTable);
@@ -171,8 +172,8 @@ public partial class ArxivPageLoad : ContentPage
 
         // Посчитать количество запрашиваемых записей для прогрессбара
         int CountOfRecord = 0;
-        DateTime StartDateTime = new DateTime(StartPeriodDate_Picker.Date.Year, StartPeriodDate_Picker.Date.Month, StartPeriodDate_Picker.Date.Day, StartPeriodTime_Picker.Time.Hours, 0, 0);
-        DateTime EndDateTime = new DateTime(EndPeriodDate_Picker.Date.Year, EndPeriodDate_Picker.Date.Month, EndPeriodDate_Picker.Date.Day, EndPeriodTime_Picker.Time.Hours, 0, 0);
+        DateTime StartDateTime = new DateTime(StartPeriodDate_Picker.Date.Value.Year, StartPeriodDate_Picker.Date.Value.Month, StartPeriodDate_Picker.Date.Value.Day, StartPeriodTime_Picker.Time.Value.Hours, 0, 0);
+        DateTime EndDateTime = new DateTime(EndPeriodDate_Picker.Date.Value.Year, EndPeriodDate_Picker.Date.Value.Month, EndPeriodDate_Picker.Date.Value.Day, EndPeriodTime_Picker.Time.Value.Hours, 0, 0);
         if (Chasovue_CheckBox.IsChecked == true)
         {
             // The record count is only an estimate for the progress bar. For a span of 2 days it
@@ -198,14 +199,14 @@ public partial class ArxivPageLoad : ContentPage
         Structures.datetime ArxivDateTime = new Structures.datetime();
         // Year, month and day come from the start date. Hour is set only when the hourly archive
         // is requested, so the other archives use that hour or 0.
-        ArxivDateTime.Year = (byte)(StartPeriodDate_Picker.Date.Year - 2000);
-        ArxivDateTime.Month = (byte)(StartPeriodDate_Picker.Date.Month);
-        ArxivDateTime.Day = (byte)(StartPeriodDate_Picker.Date.Day);
+        ArxivDateTime.Year = (byte)(StartPeriodDate_Picker.Date.Value.Year - 2000);
+        ArxivDateTime.Month = (byte)(StartPeriodDate_Picker.Date.Value.Month);
+        ArxivDateTime.Day = (byte)(StartPeriodDate_Picker.Date.Value.Day);
         ArxivDateTime.Minute = (byte)0;
         ArxivDateTime.Second = (byte)0;
         if (Chasovue_CheckBox.IsChecked == true)//если запрос на часовой архив
         {
-            ArxivDateTime.Hour = (byte)(StartPeriodTime_Picker.Time.Hours);
+            ArxivDateTime.Hour = (byte)(StartPeriodTime_Picker.Time.Value.Hours);
             if (!await AsyncReadArxiv(0, 0x01, ArxivDateTime, ChasovueArxiv, typeof(Structures.PokazaniyaTable)))
             {
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Часовые данные не корректны", "OK");
@@ -216,7 +217,7 @@ public partial class ArxivPageLoad : ContentPage
             else
             {
                 if (!SavePokazaniyaTableOnFile(ChasovueArxiv, SourceFolderPath,
-                    ". Часовой архив с " + StartPeriodDate_Picker.Date.ToString("dd.MM.yyyy") + " " + StartPeriodTime_Picker.Time.Hours.ToString() + "ч по " + EndPeriodDate_Picker.Date.ToString("dd.MM.yyyy") + " " + EndPeriodTime_Picker.Time.Hours.ToString() + "ч",
+                    ". Часовой архив с " + StartPeriodDate_Picker.Date.Value.ToString("dd.MM.yyyy") + " " + StartPeriodTime_Picker.Time.Value.Hours.ToString() + "ч по " + EndPeriodDate_Picker.Date.Value.ToString("dd.MM.yyyy") + " " + EndPeriodTime_Picker.Time.Value.Hours.ToString() + "ч",
                    AppShell.pokazaniyaFunctions.ChasovueTemperatura, AppShell.pokazaniyaFunctions.ChasovueDavlenie, AppShell.pokazaniyaFunctions.ChasovueObemnui_rasxod, AppShell.pokazaniyaFunctions.ChasovueMassovui_rasxod, AppShell.pokazaniyaFunctions.ChasovueEnergi,
                    AppShell.pokazaniyaFunctions.ChasovueObemnui_rasxod_ed, AppShell.pokazaniyaFunctions.ChasovueMassovui_rasxod_ed, AppShell.pokazaniyaFunctions.ChasovueEnergi_ed))
                 {
@@ -235,7 +236,7 @@ public partial class ArxivPageLoad : ContentPage
             else
             {
                 if (!SavePokazaniyaTableOnFile(SytochnueArxiv, SourceFolderPath,
-                    ". Суточный архив с " + StartPeriodDate_Picker.Date.ToString("dd.MM.yyyy") + " " + StartPeriodTime_Picker.Time.Hours.ToString() + "ч по " + EndPeriodDate_Picker.Date.ToString("dd.MM.yyyy") + " " + EndPeriodTime_Picker.Time.Hours.ToString() + "ч",
+                    ". Суточный архив с " + StartPeriodDate_Picker.Date.Value.ToString("dd.MM.yyyy") + " " + StartPeriodTime_Picker.Time.Value.Hours.ToString() + "ч по " + EndPeriodDate_Picker.Date.Value.ToString("dd.MM.yyyy") + " " + EndPeriodTime_Picker.Time.Value.Hours.ToString() + "ч",
                     AppShell.pokazaniyaFunctions.SytochnueTemperatura, AppShell.pokazaniyaFunctions.SytochnueDavlenie, AppShell.pokazaniyaFunctions.SytochnueObemnui_rasxod, AppShell.pokazaniyaFunctions.SytochnueMassovui_rasxod, AppShell.pokazaniyaFunctions.SytochnueEnergi,
                     AppShell.pokazaniyaFunctions.SytochnueObemnui_rasxod_ed, AppShell.pokazaniyaFunctions.SytochnueMassovui_rasxod_ed, AppShell.pokazaniyaFunctions.SytochnueEnergi_ed))
                 {
@@ -254,7 +255,7 @@ public partial class ArxivPageLoad : ContentPage
             else
             {
                 if (!SavePokazaniyaTableOnFile(MesyachnueArxiv, SourceFolderPath,
-                    ". Месячный архив с " + StartPeriodDate_Picker.Date.ToString("dd.MM.yyyy") + " " + StartPeriodTime_Picker.Time.Hours.ToString() + "ч по " + EndPeriodDate_Picker.Date.ToString("dd.MM.yyyy") + " " + EndPeriodTime_Picker.Time.Hours.ToString() + "ч",
+                    ". Месячный архив с " + StartPeriodDate_Picker.Date.Value.ToString("dd.MM.yyyy") + " " + StartPeriodTime_Picker.Time.Value.Hours.ToString() + "ч по " + EndPeriodDate_Picker.Date.Value.ToString("dd.MM.yyyy") + " " + EndPeriodTime_Picker.Time.Value.Hours.ToString() + "ч",
                     AppShell.pokazaniyaFunctions.MesyachnueTemperatura, AppShell.pokazaniyaFunctions.MesyachnueDavlenie, AppShell.pokazaniyaFunctions.MesyachnueObemnui_rasxod, AppShell.pokazaniyaFunctions.MesyachnueMassovui_rasxod, AppShell.pokazaniyaFunctions.MesyachnueEnergi,
                     AppShell.pokazaniyaFunctions.MesyachnueObemnui_rasxod_ed, AppShell.pokazaniyaFunctions.MesyachnueMassovui_rasxod_ed, AppShell.pokazaniyaFunctions.MesyachnueEnergi_ed))
                 {
@@ -273,7 +274,7 @@ public partial class ArxivPageLoad : ContentPage
             else
             {
                 if (!SaveSummarnueTableOnFile(SummarnueArxiv, SourceFolderPath,
-                    ". Суммарный (интегральный) архив с " + StartPeriodDate_Picker.Date.ToString("dd.MM.yyyy") + " " + StartPeriodTime_Picker.Time.Hours.ToString() + "ч по " + EndPeriodDate_Picker.Date.ToString("dd.MM.yyyy") + " " + EndPeriodTime_Picker.Time.Hours.ToString() + "ч"))
+                    ". Суммарный (интегральный) архив с " + StartPeriodDate_Picker.Date.Value.ToString("dd.MM.yyyy") + " " + StartPeriodTime_Picker.Time.Value.Hours.ToString() + "ч по " + EndPeriodDate_Picker.Date.Value.ToString("dd.MM.yyyy") + " " + EndPeriodTime_Picker.Time.Value.Hours.ToString() + "ч"))
                 {
                     await Shell.Current.DisplayAlert("Ошибка", "Ошибка сохранения файла. Нет доступа.", "OK");
                     return;

@@ -1,4 +1,3 @@
-using SyvaRel.Classes;
 using SyvaRel.ViewModels;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
@@ -70,7 +69,7 @@ public partial class ArxivPageShow : ContentPage
         // Parking the date at the 2100 upper bound marks a reset in progress. The DateSelected and
         // TimeSelected handlers skip any year-2100 value, so picker events fired while the bounds
         // are rebuilt do not start a device read.
-        SetArxivDateTime = OnDatePicker.MaximumDate;
+        SetArxivDateTime = OnDatePicker.MaximumDate.Value;
         OnDatePicker.Date = OnDatePicker.MaximumDate;
 
         switch (RazrezPicker.SelectedIndex)
@@ -401,7 +400,7 @@ public partial class ArxivPageShow : ContentPage
         // are ignored. The hour of the current selection is kept when only the day changes.
         if (SetArxivDateTime.Year != 2100)
         {
-            SetArxivDateTime = new DateTime(OnDatePicker.Date.Year, OnDatePicker.Date.Month, OnDatePicker.Date.Day, SetArxivDateTime.Hour, 0, 0);
+            SetArxivDateTime = new DateTime(OnDatePicker.Date.Value.Year, OnDatePicker.Date.Value.Month, OnDatePicker.Date.Value.Day, SetArxivDateTime.Hour, 0, 0);
             ReadArxivPokazaniyaData();
         }
     }
@@ -423,10 +422,10 @@ public partial class ArxivPageShow : ContentPage
         if (TimePicker_StartValue != OnTimePicker.Time)
         {
             IsTimePickerInAction = false;
-            SetArxivDateTime = new DateTime(SetArxivDateTime.Year, SetArxivDateTime.Month, SetArxivDateTime.Day, OnTimePicker.Time.Hours, 0, 0);
+            SetArxivDateTime = new DateTime(SetArxivDateTime.Year, SetArxivDateTime.Month, SetArxivDateTime.Day, OnTimePicker.Time.Value.Hours, 0, 0);
             ReadArxivPokazaniyaData();
         }
-        TimePicker_StartValue = OnTimePicker.Time;
+        TimePicker_StartValue = OnTimePicker.Time.Value;
     }
 
     private void OnTimePicker_Unfocused(object sender, FocusEventArgs e)
@@ -437,7 +436,7 @@ public partial class ArxivPageShow : ContentPage
             {
                 IsTimePickerInAction = false;
                 
-                TimePicker_StartValue = OnTimePicker.Time;
+                TimePicker_StartValue = OnTimePicker.Time.Value;
             }
         }
     }
@@ -448,7 +447,7 @@ public partial class ArxivPageShow : ContentPage
         {
             // Both pickers are read together, so the date is taken from the date picker and the
             // hour from the time picker.
-            SetArxivDateTime = new DateTime(OnDatePicker.Date.Year, OnDatePicker.Date.Month, OnDatePicker.Date.Day, OnTimePicker.Time.Hours, 0, 0);
+            SetArxivDateTime = new DateTime(OnDatePicker.Date.Value.Year, OnDatePicker.Date.Value.Month, OnDatePicker.Date.Value.Day, OnTimePicker.Time.Value.Hours, 0, 0);
             ReadArxivPokazaniyaData();
         }
         

@@ -1,9 +1,8 @@
-using SyvaRel.Core.Classes;
 using Microsoft.Maui.Handlers;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using static SyvaRel.Core.Classes.Structures;
+using static SyvaRel.Structures;
 
 namespace SyvaRel.Views
 {

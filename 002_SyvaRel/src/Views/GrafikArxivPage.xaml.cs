@@ -1,6 +1,5 @@
 using SyvaRel.ViewModels;
 using static SyvaRel.AppShell;
-using static SyvaRel.gRPC_BLEv3_1;
 using static SyvaRel.Structures;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Controls;
@@ -438,8 +437,8 @@ public partial class GrafikArxivPage : ContentPage
             AppShell.ProgressBarIncrement();
 
             // получение времени до которого считывать данные
-            DateTime EndDateTime = new DateTime(EndPeriodDate_Picker.Date.Year, EndPeriodDate_Picker.Date.Month, EndPeriodDate_Picker.Date.Day,
-                                EndPeriodTime_Picker.Time.Hours, 0, 0);
+            DateTime EndDateTime = new DateTime(EndPeriodDate_Picker.Date.Value.Year, EndPeriodDate_Picker.Date.Value.Month, EndPeriodDate_Picker.Date.Value.Day,
+                                EndPeriodTime_Picker.Time.Value.Hours, 0, 0);
 
             // получение очередного значения
             AppShell.ReadArxivPokazaniyaTable = (PokazaniyaTable)CONVERTS.ByteToStructura(ReceiveArxiv_Data, AppShell.ReadArxivPokazaniyaTable);
@@ -485,11 +484,11 @@ public partial class GrafikArxivPage : ContentPage
 
         // подсчет максимума
         int ReadMaxValue = 0;   // общее количество запросов
-        DateTime StartDateTime = new DateTime(StartPeriodDate_Picker.Date.Year, StartPeriodDate_Picker.Date.Month, StartPeriodDate_Picker.Date.Day,
-                            StartPeriodTime_Picker.Time.Hours, 0, 0);   // время с которого считывать данные
+        DateTime StartDateTime = new DateTime(StartPeriodDate_Picker.Date.Value.Year, StartPeriodDate_Picker.Date.Value.Month, StartPeriodDate_Picker.Date.Value.Day,
+                            StartPeriodTime_Picker.Time.Value.Hours, 0, 0);   // время с которого считывать данные
 
-        DateTime EndDateTime = new DateTime(EndPeriodDate_Picker.Date.Year, EndPeriodDate_Picker.Date.Month, EndPeriodDate_Picker.Date.Day,
-                                EndPeriodTime_Picker.Time.Hours, 0, 0);   // время до которого считывать данные
+        DateTime EndDateTime = new DateTime(EndPeriodDate_Picker.Date.Value.Year, EndPeriodDate_Picker.Date.Value.Month, EndPeriodDate_Picker.Date.Value.Day,
+                                EndPeriodTime_Picker.Time.Value.Hours, 0, 0);   // время до которого считывать данные
         if (Chasovue_CheckBox.IsChecked)
         {
             // This is the expected number of requests, used to size the progress steps. For
@@ -516,9 +515,9 @@ public partial class GrafikArxivPage : ContentPage
         datetime ArxivDateTime = new datetime();  // переменная для получения архивных данных
         // The device stores the year as an offset from 2000, so 2024 is sent as 24. Elsewhere 2000
         // is added back when reading.
-        ArxivDateTime.Year = (byte)(StartPeriodDate_Picker.Date.Year - 2000);                // год
-        ArxivDateTime.Month = (byte)StartPeriodDate_Picker.Date.Month;                         // месяц
-        ArxivDateTime.Day = (byte)StartPeriodDate_Picker.Date.Day;                           // день
+        ArxivDateTime.Year = (byte)(StartPeriodDate_Picker.Date.Value.Year - 2000);                // год
+        ArxivDateTime.Month = (byte)StartPeriodDate_Picker.Date.Value.Month;                         // месяц
+        ArxivDateTime.Day = (byte)StartPeriodDate_Picker.Date.Value.Day;                           // день
         ArxivDateTime.Minute = 0; ArxivDateTime.Second = 0; // минут, секунд
 
         // только для часового архива - час начала записи
@@ -527,7 +526,7 @@ public partial class GrafikArxivPage : ContentPage
             // Only the hourly request sets Hour. The daily and monthly requests reuse the same
             // struct. They get Hour 0 from the new struct, or the hourly start hour when the
             // hourly archive was also requested.
-            ArxivDateTime.Hour = (byte)StartPeriodTime_Picker.Time.Hours;                         // час
+            ArxivDateTime.Hour = (byte)StartPeriodTime_Picker.Time.Value.Hours;                         // час
             bool result = await AsyncReadArxiv(0, 1, ArxivDateTime, ChasovueArxiv);   // Запрос на чтение часового архива
             if (!result)
             {
@@ -604,11 +603,11 @@ public partial class GrafikArxivPage : ContentPage
             return;
         }
 
-        DateTime StartDateTime = new DateTime(StartPeriodDate_Picker.Date.Year, StartPeriodDate_Picker.Date.Month, StartPeriodDate_Picker.Date.Day,
-                            StartPeriodTime_Picker.Time.Hours, 0, 0);   // время с которого считывать данные
+        DateTime StartDateTime = new DateTime(StartPeriodDate_Picker.Date.Value.Year, StartPeriodDate_Picker.Date.Value.Month, StartPeriodDate_Picker.Date.Value.Day,
+                            StartPeriodTime_Picker.Time.Value.Hours, 0, 0);   // время с которого считывать данные
 
-        DateTime EndDateTime = new DateTime(EndPeriodDate_Picker.Date.Year, EndPeriodDate_Picker.Date.Month, EndPeriodDate_Picker.Date.Day,
-                                EndPeriodTime_Picker.Time.Hours, 0, 0);   // время до которого считывать данные
+        DateTime EndDateTime = new DateTime(EndPeriodDate_Picker.Date.Value.Year, EndPeriodDate_Picker.Date.Value.Month, EndPeriodDate_Picker.Date.Value.Day,
+                                EndPeriodTime_Picker.Time.Value.Hours, 0, 0);   // время до которого считывать данные
 
         // The start must be strictly before the end. Equal hours leave the button disabled.
         if (StartDateTime >= EndDateTime)   // если времена не корректны, то отключаем кнопку "Загрузка графика"

@@ -209,16 +209,16 @@ namespace SyvaRel.Views
             LoadTable.StartHeatdate.Second = 0;
             LoadTable.StartHeatdate.Minute = 0;
             LoadTable.StartHeatdate.Hour = 0;
-            LoadTable.StartHeatdate.Day = (byte)StartHeatdate_Picker.Date.Day;
-            LoadTable.StartHeatdate.Month = (byte)StartHeatdate_Picker.Date.Month;
+            LoadTable.StartHeatdate.Day = (byte)StartHeatdate_Picker.Date.Value.Day;
+            LoadTable.StartHeatdate.Month = (byte)StartHeatdate_Picker.Date.Value.Month;
             // The device field holds a two-digit year. It is always 14, so the season is defined
             // by day and month alone, the same as the display year 2014 in ShowOptions.
             LoadTable.StartHeatdate.Year = 14;
             LoadTable.EndHeatdate.Second = 0;
             LoadTable.EndHeatdate.Minute = 0;
             LoadTable.EndHeatdate.Hour = 0;
-            LoadTable.EndHeatdate.Day = (byte)EndHeatdate_Picker.Date.Day;
-            LoadTable.EndHeatdate.Month = (byte)EndHeatdate_Picker.Date.Month;
+            LoadTable.EndHeatdate.Day = (byte)EndHeatdate_Picker.Date.Value.Day;
+            LoadTable.EndHeatdate.Month = (byte)EndHeatdate_Picker.Date.Value.Month;
             LoadTable.EndHeatdate.Year = 14;
 
             AppShell.LoadTable = LoadTable;

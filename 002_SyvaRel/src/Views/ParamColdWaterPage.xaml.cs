@@ -38,7 +38,7 @@ namespace SyvaRel.Views
         /// Rebuilds the three mode pickers from AppShell.LoadTable. It runs on the main thread
         /// because it touches controls and may be called from outside the page.
         /// </summary>
-        public void ShowColdWaterOptions()
+        public unsafe void ShowColdWaterOptions()
         {
             MainThread.BeginInvokeOnMainThread(() =>
             {
@@ -51,9 +51,9 @@ namespace SyvaRel.Views
                 for (int i = 0; i < loadTable.CountPodSystemsYchetaTY; i++)
                 {
                     var podSystemaYchetaTY = AppShell.PodSystemaYchetaTY[i];
-                    if (podSystemaYchetaTY.CountChenals.FixedElementField == 1)
+                    if (podSystemaYchetaTY.CountChenals[0] == 1)
                     {
-                        TemperatureListOfPeremens.Add("= t" + (podSystemaYchetaTY.FirstUsedNumberChenal.FixedElementField + 1));
+                        TemperatureListOfPeremens.Add("= t" + (podSystemaYchetaTY.FirstUsedNumberChenal[0] + 1));
                     }
                 }
 
@@ -97,9 +97,9 @@ namespace SyvaRel.Views
                 for (int i = 0; i < loadTable.CountPodSystemsYchetaTY; i++)
                 {
                     var podSystemaYchetaTY = AppShell.PodSystemaYchetaTY[i];
-                    if (podSystemaYchetaTY.CountChenals.FixedElementField == 1)
+                    if (podSystemaYchetaTY.CountChenals[0] == 1)
                     {
-                        DavlenieListOfPeremens.Add("= P" + (podSystemaYchetaTY.FirstUsedNumberChenal.FixedElementField + 1));
+                        DavlenieListOfPeremens.Add("= P" + (podSystemaYchetaTY.FirstUsedNumberChenal[0] + 1));
                     }
                 }
 

@@ -1,0 +1,2 @@
+// The module uses the launcher's Converts by name.
+global using Converts = QuaviTec.Converts;
