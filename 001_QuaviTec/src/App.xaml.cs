@@ -25,6 +25,7 @@ namespace QuaviTec
         public static String DownloadPath = "", ApplicationPath = "";
         public static BluetoothPage bluetoothPage = null;
         public static TCPIPserverPage tcpIPserverPage = null;
+        public static TCPIPclientPage tcpIPclientPage = null;
         public static App app;
         public static BluetoothClass BLEClass = null;
         public static IBluetoothLE ble = null;

@@ -72,7 +72,7 @@ public class DataManager
     {
         int RES = 0;
 
-        // Interfaces with no case here, including TcpIpClient, send nothing and return 0.
+        // Interfaces with no case here send nothing and return 0.
         switch (ConnectInterface)
         {
             case connectInterface.Bluetooth:
@@ -80,6 +80,9 @@ public class DataManager
                 break;
             case connectInterface.ComPort:
                 RES = await App.ComPort.SendData(Data, Command, Option1, Option2, Option3, Option4);
+                break;
+            case connectInterface.TcpIpClient:
+                RES = await App.tcpIPclientPage.SendData(Data, Command, Option1, Option2, Option3, Option4);
                 break;
             case DataManager.connectInterface.TcpIpServer:
                 RES = await App.TCPIPserver.SendData(Data, Command, Option1, Option2, Option3, Option4);

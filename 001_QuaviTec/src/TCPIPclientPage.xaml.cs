@@ -19,6 +19,7 @@ public partial class TCPIPclientPage : ContentPage
     public TCPIPclientPage()
     {
         InitializeComponent();
+        App.tcpIPclientPage = this;
         MessageReceived += TCPIPclientPage_MessageReceived;
     }
     private async void ConnectOnTCPIP_Clicked(object sender, EventArgs e)
@@ -67,6 +68,7 @@ public partial class TCPIPclientPage : ContentPage
            // Not awaited: the loop runs in the background, and its errors are handled inside it
            // rather than by the caller.
            _ = ReadLoopAsync(_cts.Token);
+            await App.dataManager.OnConnect(DataManager.connectInterface.TcpIpClient);
 
         }
         catch (Exception ex)
@@ -95,10 +97,9 @@ public partial class TCPIPclientPage : ContentPage
                     Disconnect();
                     return;
                 }
-                // Each chunk is decoded on its own, so a multi-byte UTF-8 character split across
-                // two reads comes out damaged in both halves.
-                var received = Encoding.UTF8.GetString(buffer, 0, bytesRead);
-                MessageReceived?.Invoke(received);
+                var packet = App.protocolData.PripareDataForRead(buffer, bytesRead, out int status);
+                if (status == 1)
+                    await App.dataManager.DataReceiveManager(SendData, packet.Command, packet.Option1, packet.Option2, packet.Option3, packet.Option4, packet.Data);
 
             }
         }
@@ -131,6 +132,12 @@ public partial class TCPIPclientPage : ContentPage
     {
         Disconnect();
         _cts?.Dispose();
+    }
+    public async Task<int> SendData(byte[] Data, ushort Command, byte Option1, byte Option2, byte Option3, byte Option4)
+    {
+        var packet = App.protocolData.PripareDataForSend(Data, Command, Option1, Option2, Option3, Option4);
+        await _stream.WriteAsync(packet, 0, packet.Length);
+        return 0;
     }
     public async Task SendAsync(string message)
     {
