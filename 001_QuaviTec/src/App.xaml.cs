@@ -75,6 +75,10 @@ namespace QuaviTec
 
             protocolData = new Protocol();
 
+            // The module keeps its files in the app's folder and offers archives in Downloads.
+            ApplicationPath = FileSystem.AppDataDirectory;
+            DownloadPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+
             closeConnectionHandler = new CloseConnectionHandler(CloseConnectFromDevice);
 
             Routing.RegisterRoute(nameof(AppShell), typeof(AppShell));

@@ -5,8 +5,8 @@
 // through the app, gives the window and the pages on screen handlers, creates the Shell page on screen
 // as a renderer does, shows toolkit popups and alerts, and draws the screen as text after each typed
 // command. Commands come from standard input, one a line (see Help below); they can be piped from a file.
+// The platform's own pieces (main loop, handlers, Essentials) are in Platform.cs.
 using System.Collections;
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.Reflection;
 using System.Text;
@@ -21,16 +21,17 @@ using Microsoft.Maui.Storage;
 
 namespace MauiHost;
 
-public static class Host
+public static partial class Host
 {
     public const string Help =
         "tab TITLE            select a tab or flyout item (a flyout menu item is clicked)\n" +
-        "set NAME TEXT        type TEXT into entry NAME (no TEXT: empty it)\n" +
+        "set NAME TEXT        type TEXT into entry NAME (no TEXT: empty it); set a date or time picker\n" +
         "pick NAME ITEM       pick ITEM (its text, or #N counting from 1) in picker NAME\n" +
         "check NAME [on|off]  tick or untick check box / switch / radio button NAME (no on|off: toggle)\n" +
         "click TARGET         click a button by name or text, a toolbar or menu item by text,\n" +
         "                     or the button of list row #N (click #N [BUTTON TEXT]) or of the row holding TARGET\n" +
         "select #N            tap list row #N (selects it)\n" +
+        "back                 the navigation bar's back button (shown as [back] when a page was pushed)\n" +
         "answer TEXT          answer the open alert with one of its buttons\n" +
         "wait N               let N seconds pass (timers and background work run)\n" +
         "show                 draw the screen again\n" +
@@ -42,9 +43,11 @@ public static class Host
     static Window window;
     static readonly List<(AlertArguments Args, TaskCompletionSource<bool> Answer)> alerts = new();
     static readonly List<Target> targets = new();
+    static readonly List<Element> realized = new();
     static readonly HashSet<Shell> watchedShells = new();
 
-    /// <summary>A thing on screen a command can reach.</summary>
+    /// <summary>A thing on screen a command can reach. Row is a list row's number, or minus it for a
+    /// button inside that row.</summary>
     record Target(string Name, string Text, object Element, object Item = null, int Row = 0);
 
     /// <summary>
@@ -170,18 +173,12 @@ public static class Host
                     if (e.PropertyName is nameof(Shell.CurrentItem) or nameof(Shell.CurrentState))
                         loop.Dispatch(Present);
                 };
+            // Shell itself sends the new page Appearing once it is created under the window.
             ShellContent content = shell.CurrentItem?.CurrentItem?.CurrentItem;
             if (content != null)
-            {
-                Page created = ((IShellContentController)content).GetOrCreateContent();
-                SetHandler(created, new HostViewHandler(), context);
-                created.SendAppearing();
-            }
+                SetHandler(((IShellContentController)content).GetOrCreateContent(), new HostViewHandler(), context);
             if (shell.CurrentPage != null)
-            {
                 SetHandler(shell.CurrentPage, new HostViewHandler(), context);
-                shell.CurrentPage.SendAppearing();
-            }
         }
         foreach (Page modal in window.Navigation.ModalStack)
             SetHandler(modal, new HostViewHandler(), context);
@@ -201,6 +198,10 @@ public static class Host
     {
         Present();
         targets.Clear();
+        // Rows built for the last drawing let go of their list (it holds a listener for each).
+        foreach (Element e in realized)
+            e.Parent = null;
+        realized.Clear();
         var sb = new StringBuilder();
         sb.AppendLine($"== Window \"{((ITitledElement)window).Title}\" {window.Width:0}x{window.Height:0} at {window.X:0},{window.Y:0} ==");
         Page page = window.Navigation.ModalStack.LastOrDefault() ?? window.Page;
@@ -217,7 +218,7 @@ public static class Host
                 {
                     string title = item is MenuItem menu ? menu.Text : ((BaseShellItem)item).Title;
                     bool selected = item == shell.CurrentItem || item == shell.CurrentItem?.CurrentItem || item == shell.CurrentItem?.CurrentItem?.CurrentItem;
-                    entries.Add(selected ? $"[{title}]" : item is MenuItem ? $"{title} (menu)" : title);
+                    entries.Add(selected ? $"[{title}]" : title);
                     targets.Add(new Target(null, title, item));
                 }
                 sb.AppendLine("Flyout: " + string.Join(" | ", entries));
@@ -240,7 +241,8 @@ public static class Host
         }
         if (onScreen != null)
         {
-            sb.AppendLine($"Page \"{onScreen.Title}\" ({onScreen.GetType().Name})");
+            bool pushed = onScreen.Navigation.NavigationStack.Count > 1 || window.Navigation.ModalStack.Count > 0;
+            sb.AppendLine($"Page \"{onScreen.Title}\" ({onScreen.GetType().Name})" + (pushed ? "  [back]" : ""));
             DrawViews(sb, onScreen, "  ", Names(onScreen));
             var toolbar = onScreen.ToolbarItems.ToList();
             if (toolbar.Count > 0)
@@ -291,8 +293,8 @@ public static class Host
 
     static void DrawViews(StringBuilder sb, Element parent, string indent, Dictionary<object, string> names)
     {
-        IEnumerable<Element> children = parent == null ? Enumerable.Empty<Element>() :
-            parent is View v && !(parent is Layout) && !(parent is ContentView) && !(parent is ScrollView) && !(parent is Border) && !(parent is Frame) ? new[] { v } :
+        // A view that holds no others stands for itself (a header that is one label, a chart).
+        IEnumerable<Element> children = parent is View and not (Layout or ContentView or ScrollView or Border) ? new[] { parent } :
             ((IVisualTreeElement)parent).GetVisualChildren().OfType<Element>();
         foreach (Element child in children)
         {
@@ -300,7 +302,7 @@ public static class Host
                 continue;
             string name = NameOf(child, names);
             string text = Describe(child);
-            if (text != null)
+            if (text != null && (name != null || text.Length > 0))
             {
                 sb.AppendLine(indent + (name != null ? $"{Kind(child)} {name}: " : $"{Kind(child)}: ") + text);
                 targets.Add(new Target(name, Text(child), child));
@@ -340,6 +342,7 @@ public static class Host
     static string Text(Element e) => e switch
     {
         Button b => b.Text,
+        ImageButton ib => "image " + (ib.Source as FileImageSource)?.File,
         Label l => LabelText(l),
         RadioButton r => r.Content?.ToString(),
         _ => null
@@ -352,18 +355,18 @@ public static class Host
     {
         string text = e switch
         {
-            Label l => LabelText(l),
+            Label l => LabelText(l) ?? "",
             Entry or Editor => $"\"{((InputView)e).Text}\"" + (string.IsNullOrEmpty(((InputView)e).Text) && ((InputView)e).Placeholder != null ? $" ({((InputView)e).Placeholder})" : ""),
-            Picker p => (p.Title != null ? p.Title + ": " : "") + (p.Items.Count == 0 ? "(no items)" : string.Join(" |", p.Items.Select((s, i) => i == p.SelectedIndex ? $" [{s}]" : " " + s)).TrimStart()),
+            Picker p => (!string.IsNullOrEmpty(p.Title) ? p.Title + ": " : "") + (p.Items.Count == 0 ? "(no items)" : string.Join(" |", p.Items.Select((s, i) => i == p.SelectedIndex ? $" [{s}]" : " " + s)).TrimStart()),
             CheckBox c => c.IsChecked ? "[x]" : "[ ]",
             Switch s => s.IsToggled ? "on" : "off",
             RadioButton r => (r.IsChecked ? "(*) " : "( ) ") + r.Content,
             Button b => $"({b.Text})",
-            ImageButton ib => "(image)",
+            ImageButton ib => $"({Text(ib)})",
             ProgressBar pb => $"{pb.Progress * 100:0}%",
             ActivityIndicator a => a.IsRunning ? "running" : "stopped",
-            DatePicker d => d.Date?.ToString(d.Format ?? "d", CultureInfo.CurrentCulture),
-            TimePicker t => t.Time?.ToString(),
+            DatePicker d => d.Date?.ToString(d.Format, CultureInfo.CurrentCulture),
+            TimePicker t => t.Time is TimeSpan time ? DateTime.Today.Add(time).ToString(t.Format, CultureInfo.CurrentCulture) : "",
             ListView or ItemsView => $"{Rows(e).Count(r => r.Item != null)} rows",
             _ => null
         };
@@ -404,6 +407,7 @@ public static class Host
             var content = (Element)template.CreateContent();
             content.Parent = list;
             content.BindingContext = edge;
+            realized.Add(content);
             DrawViews(sb, content is ViewCell cell ? cell.View : content, indent, names);
         }
         else if (edge != null)
@@ -454,6 +458,7 @@ public static class Host
         var content = (Element)template.CreateContent();
         content.Parent = list;
         content.BindingContext = item;
+        realized.Add(content);
         return content;
     }
 
@@ -519,15 +524,19 @@ public static class Host
                     Click(tab.Element);
                 break;
             case "set":
-                if (Find(first) is InputView input)
-                {
-                    if (input.IsEnabled && !input.IsReadOnly)
-                        input.Text = second;
-                    else
-                        Write($"! {first} is disabled");
-                }
+                Element field = Find(first);
+                if (field is VisualElement { IsEnabled: false } || field is InputView { IsReadOnly: true })
+                    Write($"! {first} is disabled");
+                else if (field is InputView input)
+                    input.Text = second;
+                else if (field is DatePicker date && (DateTime.TryParseExact(second, date.Format, CultureInfo.CurrentCulture, DateTimeStyles.None, out DateTime day)
+                    || DateTime.TryParse(second, CultureInfo.CurrentCulture, DateTimeStyles.None, out day)))
+                    date.Date = day;
+                else if (field is TimePicker time && (DateTime.TryParseExact(second, time.Format, CultureInfo.CurrentCulture, DateTimeStyles.None, out DateTime clock)
+                    || DateTime.TryParse(second, CultureInfo.CurrentCulture, DateTimeStyles.None, out clock)))
+                    time.Time = clock.TimeOfDay;
                 else
-                    Write($"! no entry \"{first}\"");
+                    Write($"! no entry, date or time \"{first}\" taking \"{second}\"");
                 break;
             case "pick":
                 if (Find(first) is Picker picker)
@@ -579,6 +588,10 @@ public static class Host
                     Write($"! no list row \"{rest}\"");
                 else
                     Tap((Element)line.Element, line.Item);
+                break;
+            case "back":
+                if (!window.Page.SendBackButtonPressed() && window.Navigation.ModalStack.Count > 0)
+                    window.Navigation.PopModalAsync();
                 break;
             case "answer":
                 lock (alerts)
@@ -649,19 +662,18 @@ public static class Host
     {
         if (list is ListView lv)
         {
-            int groupIndex = 0, index = 0;
+            int groupIndex = -1, index = 0;
             foreach (var (group, row) in Rows(lv))
             {
-                if (row == null && group != null && index > 0)
+                if (row == null)
                 {
                     groupIndex++;
                     index = 0;
                 }
-                if (row == null)
-                    continue;
-                if (row == item)
+                else if (row == item)
                     break;
-                index++;
+                else
+                    index++;
             }
             if (lv.IsGroupingEnabled)
                 lv.NotifyRowTapped(groupIndex, index);
@@ -670,235 +682,6 @@ public static class Host
         }
         else if (list is SelectableItemsView sv)
             sv.SelectedItem = item;
-    }
-    #endregion
-
-    #region Platform pieces
-    /// <summary>The main thread: runs queued work in order and serves as dispatcher and synchronization context.</summary>
-    sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherProvider
-    {
-        readonly BlockingCollection<Action> queue = new();
-        readonly Thread thread;
-
-        public MainLoop()
-        {
-            thread = new Thread(() =>
-            {
-                SetSynchronizationContext(this);
-                foreach (Action action in queue.GetConsumingEnumerable())
-                {
-                    try { action(); }
-                    catch (Exception e) { Report(e); }
-                }
-            }) { IsBackground = true, Name = "main" };
-            thread.Start();
-        }
-
-        public void Stop() => queue.CompleteAdding();
-
-        /// <summary>Runs action on the main thread and waits for it; what it throws is reported and returned.</summary>
-        public Exception Invoke(Action action)
-        {
-            Exception error = null;
-            using var done = new ManualResetEventSlim();
-            Dispatch(() =>
-            {
-                try { action(); }
-                catch (Exception e) { Report(error = e); }
-                finally { done.Set(); }
-            });
-            done.Wait();
-            return error;
-        }
-
-        public override void Post(SendOrPostCallback d, object state) => Dispatch(() => d(state));
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            if (IsDispatchRequired)
-                Invoke(() => d(state));
-            else
-                d(state);
-        }
-        public override SynchronizationContext CreateCopy() => this;
-
-        public bool IsDispatchRequired => Thread.CurrentThread != thread;
-
-        public bool Dispatch(Action action)
-        {
-            try
-            {
-                queue.Add(action);
-                return true;
-            }
-            catch (InvalidOperationException)
-            {
-                return false; // the host has stopped
-            }
-        }
-
-        public bool DispatchDelayed(TimeSpan delay, Action action)
-        {
-            Task.Delay(delay).ContinueWith(_ => Dispatch(action));
-            return true;
-        }
-
-        public IDispatcherTimer CreateTimer() => new LoopTimer(this);
-
-        public IDispatcher GetForCurrentThread() => IsDispatchRequired ? null : this;
-    }
-
-    sealed class LoopTimer(MainLoop loop) : IDispatcherTimer
-    {
-        Timer timer;
-        public TimeSpan Interval { get; set; }
-        public bool IsRepeating { get; set; } = true;
-        public bool IsRunning { get; private set; }
-        public event EventHandler Tick;
-
-        public void Start()
-        {
-            if (IsRunning)
-                return;
-            IsRunning = true;
-            TimeSpan interval = Interval > TimeSpan.Zero ? Interval : TimeSpan.FromMilliseconds(1);
-            timer = new Timer(_ => loop.Dispatch(OnTick), null, interval, IsRepeating ? interval : Timeout.InfiniteTimeSpan);
-        }
-
-        void OnTick()
-        {
-            if (!IsRunning)
-                return;
-            if (!IsRepeating)
-                Stop();
-            Tick?.Invoke(this, EventArgs.Empty);
-        }
-
-        public void Stop()
-        {
-            IsRunning = false;
-            timer?.Dispose();
-            timer = null;
-        }
-    }
-
-    /// <summary>The app's services plus the keyed service that answers Page.DisplayAlert.</summary>
-    sealed class HostServices(IServiceProvider services) : IKeyedServiceProvider
-    {
-        const string AlertKey = "Microsoft.Maui.Controls.DisplayAlert";
-        static readonly Func<Page, AlertArguments, Task<bool>> alert = ShowAlert;
-
-        public object GetService(Type serviceType) => services.GetService(serviceType);
-
-        public object GetKeyedService(Type serviceType, object serviceKey) =>
-            AlertKey.Equals(serviceKey) && serviceType == alert.GetType() ? alert : ((IKeyedServiceProvider)services).GetKeyedService(serviceType, serviceKey);
-
-        public object GetRequiredKeyedService(Type serviceType, object serviceKey) =>
-            GetKeyedService(serviceType, serviceKey) ?? throw new InvalidOperationException($"No keyed service {serviceType} {serviceKey}");
-    }
-
-    /// <summary>A handler with no platform view behind it, as the app and window get from the platform.</summary>
-    sealed class HostElementHandler() : ElementHandler<IElement, object>(new PropertyMapper<IElement, HostElementHandler>())
-    {
-        protected override object CreatePlatformElement() => new object();
-    }
-
-    /// <summary>The same for pages and views.</summary>
-    sealed class HostViewHandler() : ViewHandler<IView, object>(new PropertyMapper<IView, HostViewHandler>())
-    {
-        protected override object CreatePlatformView() => new object();
-    }
-
-    sealed class DesktopDevice : IDeviceInfo
-    {
-        public string Model => "Desktop";
-        public string Manufacturer => "MauiHost";
-        public string Name => Environment.MachineName;
-        public string VersionString => "10.0.19045";
-        public Version Version => new(10, 0, 19045);
-        public DevicePlatform Platform => DevicePlatform.WinUI;
-        public DeviceIdiom Idiom => DeviceIdiom.Desktop;
-        public DeviceType DeviceType => DeviceType.Physical;
-    }
-
-    sealed class DesktopDisplay : IDeviceDisplay
-    {
-        public bool KeepScreenOn { get; set; }
-        public DisplayInfo MainDisplayInfo => new(1920, 1080, 1, DisplayOrientation.Landscape, DisplayRotation.Rotation0, 60);
-        public event EventHandler<DisplayInfoChangedEventArgs> MainDisplayInfoChanged { add { } remove { } }
-    }
-
-    sealed class MemoryPreferences : IPreferences
-    {
-        readonly ConcurrentDictionary<(string, string), object> values = new();
-        public bool ContainsKey(string key, string sharedName = null) => values.ContainsKey((sharedName, key));
-        public void Remove(string key, string sharedName = null) => values.TryRemove((sharedName, key), out _);
-        public void Clear(string sharedName = null)
-        {
-            foreach (var k in values.Keys.Where(k => k.Item1 == sharedName))
-                values.TryRemove(k, out _);
-        }
-        public void Set<T>(string key, T value, string sharedName = null) => values[(sharedName, key)] = value;
-        public T Get<T>(string key, T defaultValue, string sharedName = null) =>
-            values.TryGetValue((sharedName, key), out object v) && v is T t ? t : defaultValue;
-    }
-
-    /// <summary>Version tracking of one run: the app's assembly version is the only one seen.</summary>
-    sealed class MemoryVersionTracking : IVersionTracking
-    {
-        readonly List<string> versions = new(), builds = new();
-        static string Version => (Application.Current?.GetType().Assembly ?? Assembly.GetEntryAssembly()).GetName().Version.ToString(3);
-        static string Build => (Application.Current?.GetType().Assembly ?? Assembly.GetEntryAssembly()).GetName().Version.Revision.ToString();
-        public bool IsFirstLaunchEver => true;
-        public bool IsFirstLaunchForCurrentVersion => true;
-        public bool IsFirstLaunchForCurrentBuild => true;
-        public string CurrentVersion => Version;
-        public string CurrentBuild => Build;
-        public string PreviousVersion => null;
-        public string PreviousBuild => null;
-        public string FirstInstalledVersion => CurrentVersion;
-        public string FirstInstalledBuild => CurrentBuild;
-        public IReadOnlyList<string> VersionHistory => versions;
-        public IReadOnlyList<string> BuildHistory => builds;
-        public void Track()
-        {
-            if (!versions.Contains(Version)) versions.Add(Version);
-            if (!builds.Contains(Build)) builds.Add(Build);
-        }
-        public bool IsFirstLaunchForVersion(string version) => version == CurrentVersion;
-        public bool IsFirstLaunchForBuild(string build) => build == CurrentBuild;
-    }
-
-    /// <summary>App folders under one temporary folder per run; package files next to the program.</summary>
-    sealed class TempFileSystem : IFileSystem
-    {
-        readonly string root = Directory.CreateTempSubdirectory("MauiHost-").FullName;
-        public string CacheDirectory => Directory.CreateDirectory(Path.Combine(root, "Cache")).FullName;
-        public string AppDataDirectory => Directory.CreateDirectory(Path.Combine(root, "AppData")).FullName;
-        public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, filename)));
-        public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, filename)));
-    }
-
-    /// <summary>Share prints what it was given instead of opening the system share sheet.</summary>
-    sealed class PrintShare : IShare
-    {
-        public Task RequestAsync(ShareTextRequest request)
-        {
-            Write($"[share] {request.Title}: {request.Text} {request.Uri}");
-            return Task.CompletedTask;
-        }
-
-        public Task RequestAsync(ShareFileRequest request)
-        {
-            Write($"[share] {request.Title}: {request.File.FullPath} ({new FileInfo(request.File.FullPath).Length} bytes)");
-            return Task.CompletedTask;
-        }
-
-        public Task RequestAsync(ShareMultipleFilesRequest request)
-        {
-            foreach (ShareFile file in request.Files)
-                Write($"[share] {request.Title}: {file.FullPath} ({new FileInfo(file.FullPath).Length} bytes)");
-            return Task.CompletedTask;
-        }
     }
     #endregion
 }

@@ -78,8 +78,10 @@ public partial class ArxivPageLoad : ContentPage
     /// </summary>
     async Task<bool> AsyncReadArxiv(int ArxivNum, byte ParamReadArxiv, Structures.datetime ArxivDateTime, object ListArxiv, Type StructuresTypeOfObject)
     {
+        // The wait is set up before the request, so a quick answer cannot come before it.
+        Task answer = WaitForArxivAnswerAsync();
         AppShell.dataManager.ReadArxivData(ArxivNum, ParamReadArxiv, ArxivDateTime);
-        await WaitForArxivAnswerAsync();
+        await answer;
 
         if (ReceiveArxiv_Option1 == 1)//если архив пришел
         {

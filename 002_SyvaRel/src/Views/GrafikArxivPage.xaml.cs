@@ -420,15 +420,16 @@ public partial class GrafikArxivPage : ContentPage
     public async Task WaitForArxivAnswerAsync()
     {
         // A new completion source is made for every request, and LoadArxivData completes it. If an
-        // answer arrives before the first request, the null check drops it. An answer arriving
-        // while no wait is pending completes the old source and is lost.
+        // answer arrives before the first request, the null check drops it.
         _arxivAnswerTcs = new TaskCompletionSource<bool>();
         await _arxivAnswerTcs.Task;
     }
     private async Task<bool> AsyncReadArxiv(int ArxivNum, byte ParamReadArxiv, datetime ArxivDateTime, object ListArxiv)
     {
+        // The wait is set up before the request, so a quick answer cannot come before it.
+        Task answer = WaitForArxivAnswerAsync();
         dataManager.ReadArxivData(ArxivNum, ParamReadArxiv, ArxivDateTime);    // Запрос на чтение строки в архиве
-        await WaitForArxivAnswerAsync();
+        await answer;
         // Option1 == 1 means a record came back. Any other value ends the read as a success and
         // keeps the records already collected, so an archive that runs out before the end hour is
         // not an error.
