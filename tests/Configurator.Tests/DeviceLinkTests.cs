@@ -1,0 +1,70 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+/// <summary>
+/// The whole first path: the configurator (through the platform stand-in) waits on the TCP/IP
+/// server tab, the device stand-in connects, the launcher identifies it and loads the module.
+/// </summary>
+public class DeviceLinkTests
+{
+    static string RunWithDevice(string deviceData, string closing)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+        string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        start.ArgumentList.Add(Path.Combine(root, "stubs/Device/bin", config, "net10.0/Device.dll"));
+        start.ArgumentList.Add("--connect");
+        start.ArgumentList.Add("127.0.0.1:" + port);
+        if (deviceData != null)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, deviceData);
+            start.ArgumentList.Add("--data");
+            start.ArgumentList.Add(file);
+        }
+        using var device = Process.Start(start);
+        device.OutputDataReceived += (s, e) => { };
+        device.BeginOutputReadLine();
+        try
+        {
+            var screens = new StringWriter();
+            MauiHost.Host.Run(QuaviTec.MauiProgram.CreateMauiApp, new StringReader(string.Join("\n",
+                "tab TCP/IP сервер", "set PORT_Entry " + port, "click WaitConnectButton", "wait 12", "show", closing, "quit") + "\n"), screens);
+            return screens.ToString();
+        }
+        finally
+        {
+            device.Kill();
+        }
+    }
+
+    [Fact]
+    public void DeviceOnServerTabIsIdentifiedAndInfoPageShowsItsData()
+    {
+        string screens = RunWithDevice(null, "click Отключиться от устройства");
+        string last = screens[screens.LastIndexOf("> show", StringComparison.Ordinal)..];
+
+        Assert.Contains("== Window \"Tordanex 03 Configurator\" 1100x850", last);
+        Assert.Contains("Версия прошивки: | v3.1.7", last);
+        Assert.Contains("Серийный номер: | 210457", last);
+        Assert.Contains("ГВС | Каналы: 3", last);
+        Assert.Contains("Количество часовых записей: | 72", last);
+    }
+
+    [Fact]
+    public void OtherFirmwareVersionIsNotSupported()
+    {
+        string screens = RunWithDevice("{ \"version\": \"v2.4.1\" }", "click OK");
+        string last = screens[screens.LastIndexOf("> show", StringComparison.Ordinal)..];
+
+        Assert.Contains("Версия ПО тепловычислителя (v2.4) не поддерживается данным конфигуратором", last);
+        Assert.DoesNotContain("Tordanex 03 Configurator", last);
+    }
+}
