@@ -31,6 +31,9 @@ namespace QuaviTec
         }
         public void ClosePort()
         {
+            // The read loop's token is cancelled first, so a read that fails because the port was
+            // closed here is not taken for a dropped line.
+            cancellationTokenSource?.Cancel();
             try
             {
                 SerialPORT.Close();
@@ -40,15 +43,11 @@ namespace QuaviTec
         public bool OpenPort(string ComPortName, int BaudRate, CancellationTokenSource cancellationTokenSource_in,
             ComPortPage.GetedErrorHandler ComPortError_in)
         {
+            // Closing first lets the same instance be reopened with a new name and speed,
+            // since those cannot change while open.
+            ClosePort();
             cancellationTokenSource = cancellationTokenSource_in;
             ComPortError = ComPortError_in;
-            try
-            {
-                // Closing first lets the same instance be reopened with a new name and speed,
-                // since those cannot change while open.
-                SerialPORT.Close();
-            }
-            catch { }
             try
             {
                 SerialPORT.PortName = ComPortName;
@@ -91,18 +90,23 @@ namespace QuaviTec
         {
             byte[] DataReadArray = new byte[4096];
             int RealCountRead = 0;
+            CancellationTokenSource cancellation = cancellationTokenSource;
             while (true)
             {
                 try
                 {
                     // The read blocks until bytes arrive or the token is cancelled; with
-                    // ReadTimeout -1 cancellation is the only way to end a quiet wait. Any
-                    // exception here, including cancellation, leaves the loop without calling
+                    // ReadTimeout -1 cancellation is the only way to end a quiet wait. A cancelled
+                    // read (the user's cancel, or ClosePort) leaves the loop without calling
                     // GetedError, so the page is not told.
                     RealCountRead = await SerialPORT.BaseStream.ReadAsync(DataReadArray, 0, DataReadArray.Length, cancellationTokenSource.Token).ConfigureAwait(false);
                 }
                 catch
                 {
+                    // Any other failure is the line dropping: on Linux a line that goes away
+                    // (an adapter pulled out) fails the read instead of ending it with zero bytes.
+                    if (!cancellation.IsCancellationRequested)
+                        GetedError((int)-1);
                     break;
                 }
                 if (cancellationTokenSource.IsCancellationRequested)

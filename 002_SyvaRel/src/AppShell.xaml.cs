@@ -184,6 +184,18 @@ namespace SyvaRel
         {
             await dataManager.DataReceiveManager(Command, Option1, Option2, Option3, Option4, DataReceive);
         }
+        /// <summary>
+        /// The launcher calls this when the link to the device drops: the user is told and the
+        /// launcher's login shell comes back.
+        /// </summary>
+        public void GetErrorConnect()
+        {
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                Shell.Current.DisplayAlert("Ошибка соединения", "Соединение прервано", "OK");
+                сloseсonnect();
+            });
+        }
         private void CloseConnect_OnMenuItemClicked(object sender, EventArgs e)
         {
             сloseсonnect();

@@ -11,6 +11,9 @@ public class DeviceLinkTests
 {
     static string RunWithDevice(string deviceData, string closing)
     {
+        // Earlier tests of this process may have left a module or a popup in the launcher's statics.
+        QuaviTec.App.ModuleClass = null;
+        QuaviTec.App.connectionContent = null;
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
