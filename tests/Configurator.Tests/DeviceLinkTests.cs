@@ -9,7 +9,11 @@ using Xunit;
 /// </summary>
 public class DeviceLinkTests
 {
-    static string RunWithDevice(string deviceData, string closing)
+    /// <summary>
+    /// Starts the device stand-in (with deviceData as its data file, if given) connecting to the
+    /// TCP/IP server tab, waits for the info chain, then types commands; returns the screens.
+    /// </summary>
+    public static string RunWithDevice(string deviceData, params string[] commands)
     {
         // Earlier tests of this process may have left a module or a popup in the launcher's statics.
         QuaviTec.App.ModuleClass = null;
@@ -19,10 +23,14 @@ public class DeviceLinkTests
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
 
-        string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-        string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+        // Device.dll lies in the same layout as this test's output: bin/<config>/net10.0 of its
+        // project, or bin/Device/<config> under an artifacts path.
+        string here = AppContext.BaseDirectory;
+        string device = here.Contains("/bin/Configurator.Tests/")
+            ? here.Replace("/bin/Configurator.Tests/", "/bin/Device/")
+            : Path.Combine(here, "../../../../../stubs/Device/bin", new DirectoryInfo(here).Parent.Name, "net10.0");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        start.ArgumentList.Add(Path.Combine(root, "stubs/Device/bin", config, "net10.0/Device.dll"));
+        start.ArgumentList.Add(Path.Combine(device, "Device.dll"));
         start.ArgumentList.Add("--connect");
         start.ArgumentList.Add("127.0.0.1:" + port);
         if (deviceData != null)
@@ -32,19 +40,19 @@ public class DeviceLinkTests
             start.ArgumentList.Add("--data");
             start.ArgumentList.Add(file);
         }
-        using var device = Process.Start(start);
-        device.OutputDataReceived += (s, e) => { };
-        device.BeginOutputReadLine();
+        using var process = Process.Start(start);
+        process.OutputDataReceived += (s, e) => { };
+        process.BeginOutputReadLine();
         try
         {
             var screens = new StringWriter();
             MauiHost.Host.Run(QuaviTec.MauiProgram.CreateMauiApp, new StringReader(string.Join("\n",
-                "tab TCP/IP сервер", "set PORT_Entry " + port, "click WaitConnectButton", "wait 12", "show", closing, "quit") + "\n"), screens);
+                new[] { "tab TCP/IP сервер", "set PORT_Entry " + port, "click WaitConnectButton", "wait 12", "show" }.Concat(commands).Append("quit")) + "\n"), screens);
             return screens.ToString();
         }
         finally
         {
-            device.Kill();
+            process.Kill();
         }
     }
 
