@@ -97,9 +97,11 @@ public partial class TCPIPclientPage : ContentPage
                     Disconnect();
                     return;
                 }
-                var packet = App.protocolData.PripareDataForRead(buffer, bytesRead, out int status);
-                if (status == 1)
-                    await App.dataManager.DataReceiveManager(SendData, packet.Command, packet.Option1, packet.Option2, packet.Option3, packet.Option4, packet.Data);
+                // One read may hold several packets: they are taken until Protocol has no whole one.
+                for (var packet = App.protocolData.PripareDataForRead(buffer, bytesRead, out int status); status != 0;
+                     packet = App.protocolData.PripareDataForRead(buffer, 0, out status))
+                    if (status == 1)
+                        await App.dataManager.DataReceiveManager(SendData, packet.Command, packet.Option1, packet.Option2, packet.Option3, packet.Option4, packet.Data);
 
             }
         }

@@ -81,11 +81,13 @@ namespace QuaviTec
                     MainThread.BeginInvokeOnMainThread(() => ClientDisconnected(connection));
                     break;
                 }
-                // Status 1 means a complete packet was assembled; other statuses are ignored and
-                // reading goes on.
+                // Status 1 means a complete packet was assembled; one read may hold several, so
+                // the packets kept by Protocol are taken until it has no whole one (status 0).
                 Protocol.DataPacketStruct DataPacket = App.protocolData.PripareDataForRead(DataReadArray, RealCountRead, out int PrepareStatus);
-                if (PrepareStatus == 1)
+                for (; PrepareStatus != 0; DataPacket = App.protocolData.PripareDataForRead(DataReadArray, 0, out PrepareStatus))
                 {
+                    if (PrepareStatus != 1)
+                        continue;
                     await App.dataManager.DataReceiveManager(SendDataEventHandler,
                                                              DataPacket.Command,
                                                              DataPacket.Option1,

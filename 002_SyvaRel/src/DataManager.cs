@@ -41,8 +41,10 @@ namespace SyvaRel
 
             // The info page loads everything in one chain: 27, 24, 2, 26, 4, 9, then 5 once per
             // subsystem, then 7, 30, 32 and 6. Each case stores its table and requests the next,
-            // so reordering breaks the chain unless the next command is moved with it.
-            if (CurrentPage == AppShell.infoPage)
+            // so reordering breaks the chain unless the next command is moved with it. The chain
+            // starts as the shell is shown: until the shell has made its first page, the info page,
+            // CurrentPage is null while AppShell.infoPage may still hold an earlier connection's page.
+            if (CurrentPage == AppShell.infoPage || CurrentPage == null)
             {
                 switch (Command)
                 {
@@ -353,8 +355,10 @@ namespace SyvaRel
                         }
                         if (Option1 == 3)
                         {
+                            // Nothing more is read, so the overlay of the save closes here.
                             MainThread.BeginInvokeOnMainThread(() =>
                             {
+                                AppShell.closeConnectionContent(0);
                                 Shell.Current.DisplayAlert("Ошибка", "Внутренняя ошибка устройства - нет связи с МК!", "OK");
                             });
                             return 1;

@@ -23,6 +23,11 @@ public class DeviceData
     /// <summary>First and last hourly record; daily, monthly and summary records cover the same span.</summary>
     public DateTime ArchiveFrom { get; set; }
     public DateTime ArchiveTo { get; set; }
+    /// <summary>
+    /// An archive date whose hourly, daily and monthly records read back with an impossible month
+    /// (13), as from a damaged cell; none if not given.
+    /// </summary>
+    public DateTime? DamagedRecord { get; set; }
     public bool WriteProtection { get; set; }
     public List<SubsystemData> Subsystems { get; set; }
     public float[] Temperature { get; set; }
@@ -77,6 +82,7 @@ public unsafe class HeatComputer
     DateTime ClockSetAt;
     readonly bool WriteProtection;
     readonly string Version;
+    readonly DateTime? DamagedRecord;
 
     LoadTable Load;
     NotSecurityOptionsTable Options;
@@ -103,6 +109,7 @@ public unsafe class HeatComputer
         ClockSetAt = DateTime.Now;
         WriteProtection = data.WriteProtection;
         Version = data.Version;
+        DamagedRecord = data.DamagedRecord;
 
         Temperature = Fill(data.Temperature, 14, NS);
         Pressure = Fill(data.Pressure, 13, NS);
@@ -145,18 +152,18 @@ public unsafe class HeatComputer
         Load.switch_RasxodColdWater = 0;
         for (int k = 0; k < 8; k++)
         {
-            byte used = (byte)(k < Subsystems.Sum(x => x.CountChenals[0]) ? 1 : 0);
-            Load.switch_temperatura[k] = used;
+            // Every channel is measured by its sensor (mode 0), so a subsystem added later finds it so.
+            Load.switch_temperatura[k] = 0;
             Load.temperatura_value[k] = Temperature[k] == NS ? 0 : Temperature[k];
             Load.temperatura_MinValue[k] = 0;
             Load.temperatura_MaxValue[k] = 150;
-            Load.switch_davlenie[k] = used;
+            Load.switch_davlenie[k] = 0;
             Load.davlenie_P_max[k] = 1.6f;
             Load.davlenie_Io[k] = 4;
             Load.davlenie_Imax[k] = 20;
             Load.davlenie_value[k] = Pressure[k] == NS ? 0 : Pressure[k];
             Load.davlenie_value_ON_NS[k] = Load.davlenie_value[k];
-            Load.switch_volume[k] = used;
+            Load.switch_volume[k] = 0;
             Load.rasxod_Bimpulsa[k] = 0.01f;
             Load.rasxod_MinValue[k] = 0.1f;
             Load.rasxod_PerValue[k] = 1;
@@ -248,7 +255,9 @@ public unsafe class HeatComputer
                     int i = Find(list.Select(r => FromDevice(r.date_time)).ToList(), data, packet.Option1);
                     note = i < 0 ? "no record" : "record " + Text(FromDevice(list[i].date_time));
                     if (i < 0) return (0, 0, new byte[0]);
-                    return (1, 0, CONVERTS.StructuraToByte(list[i]));
+                    PokazaniyaTable record = list[i];
+                    if (FromDevice(record.date_time) == DamagedRecord) record.date_time.Month = 13;
+                    return (1, 0, CONVERTS.StructuraToByte(record));
                 }
             case 56:
                 {
@@ -346,6 +355,8 @@ public unsafe class HeatComputer
                         note = "bad date";
                         return (2, 0, new byte[0]);
                     }
+                    // Setting the clock adds no consumption: the accumulated values move with it.
+                    AccumulatedAt += set - Clock();
                     ClockBase = set;
                     ClockSetAt = DateTime.Now;
                     note = "clock set to " + Text(set);
@@ -353,10 +364,19 @@ public unsafe class HeatComputer
                 }
 
             case 90:
-                if (Gsm.GSM_NowMode != 3) Gsm.GSM_NowMode = Options.switch_GSM_modul != 0 ? (byte)4 : (byte)0;
-                Gsm.GSM_ATOK = Gsm.AT_CSMINS = Gsm.AT_CREG = Gsm.GSM_NowMode != 0 ? (byte)1 : (byte)0;
-                note = "GSM mode " + Gsm.GSM_NowMode;
-                return (0, 0, CONVERTS.StructuraToByte(Gsm));
+                {
+                    if (Gsm.GSM_NowMode != 3) Gsm.GSM_NowMode = Options.switch_GSM_modul != 0 ? (byte)4 : (byte)0;
+                    Gsm.GSM_ATOK = Gsm.AT_CSMINS = Gsm.AT_CREG = Gsm.GSM_NowMode != 0 ? (byte)1 : (byte)0;
+                    note = "GSM mode " + Gsm.GSM_NowMode;
+                    // A modem that is off reports no voltage, signal or balance.
+                    GSMStatus answer = Gsm;
+                    if (Gsm.GSM_NowMode == 0)
+                    {
+                        answer.AT_CBC = answer.AT_CSQ = 0;
+                        answer.AT_BALANCE = 0;
+                    }
+                    return (0, 0, CONVERTS.StructuraToByte(answer));
+                }
             case 91:
                 {
                     var (log, position) = GsmLog.Take();
@@ -378,7 +398,7 @@ public unsafe class HeatComputer
             case 94:
                 {
                     string number = CONVERTS.GetStringFromBytes(data, 0, data.Length).TrimEnd('\0');
-                    GsmLog.Write("AT+CMGS=\"+7" + number + "\"\r\n+CMGS: 1\r\nOK\r\n");
+                    GsmLog.Write("AT+CMGS=\"" + number + "\"\r\n+CMGS: 1\r\nOK\r\n");
                     note = "SMS to " + number;
                     return (Done, 0, new byte[0]);
                 }
@@ -476,19 +496,24 @@ public unsafe class HeatComputer
 
     static float Vary(float value, double k, double hours) => value == NS ? NS : (float)(value * (1 + k) * hours);
 
-    /// <summary>Accumulated values at time t: those held plus the rates over the hours since.</summary>
+    /// <summary>
+    /// Accumulated values at time t: those held plus the rates over the hours since; a value held
+    /// as -100 (not available) stays -100.
+    /// </summary>
     SummarnueTable Accumulated(DateTime t)
     {
         double hours = (t - AccumulatedAt).TotalHours;
         var r = new SummarnueTable { date_time = ToDevice(t) };
         for (int i = 0; i < 13; i++)
         {
-            r.Volume[i] = Math.Max(0, VolumeTotal[i] + Rate(VolumeFlow[i]) * hours);
-            r.Massa[i] = Math.Max(0, MassTotal[i] + Rate(MassFlow[i]) * hours);
+            r.Volume[i] = Total(VolumeTotal[i], VolumeFlow[i], hours);
+            r.Massa[i] = Total(MassTotal[i], MassFlow[i], hours);
         }
-        for (int i = 0; i < 12; i++) r.Energi[i] = Math.Max(0, EnergyTotal[i] + Rate(Energy[i]) * hours);
+        for (int i = 0; i < 12; i++) r.Energi[i] = Total(EnergyTotal[i], Energy[i], hours);
         return r;
     }
+
+    static double Total(double held, float rate, double hours) => held == NS ? NS : Math.Max(0, held + Rate(rate) * hours);
 
     static double Rate(float value) => value == NS ? 0 : value;
 

@@ -1,5 +1,6 @@
 using Microsoft.Maui.Devices.Sensors;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Windows.Input;
 
@@ -164,10 +165,10 @@ namespace SyvaRel.ViewModels
                 {
                     Davlenie_P_max_color = Microsoft.Maui.Graphics.Colors.White;
                 }
-                // Dots are turned into commas before parsing, so under a comma-decimal culture
+                // Commas are turned into dots and the text read in the invariant culture, so
                 // both "1.2" and "1,2" read as 1.2. The red color overrides the yellow or white
                 // set above.
-                if (!double.TryParse(value.Replace('.', ','), out double result))
+                if (!double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double result))
                 {
                     Davlenie_P_max_color = Microsoft.Maui.Graphics.Colors.Red;
                     // A rejected entry is not stored, so the getter keeps returning the last
@@ -220,7 +221,7 @@ namespace SyvaRel.ViewModels
                 {
                     Davlenie_Io_color = Microsoft.Maui.Graphics.Colors.White;
                 }
-                if (!double.TryParse(value.Replace('.', ','), out double result))
+                if (!double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double result))
                 {
                     Davlenie_Io_color = Microsoft.Maui.Graphics.Colors.Red;
                     return;
@@ -270,7 +271,7 @@ namespace SyvaRel.ViewModels
                 {
                     Davlenie_Imax_color = Microsoft.Maui.Graphics.Colors.White;
                 }
-                if (!double.TryParse(value.Replace('.', ','), out double result))
+                if (!double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double result))
                 {
                     Davlenie_Imax_color = Microsoft.Maui.Graphics.Colors.Red;
                     return;
@@ -319,7 +320,7 @@ namespace SyvaRel.ViewModels
                 {
                     Davlenie_value_color = Microsoft.Maui.Graphics.Colors.White;
                 }
-                if (!double.TryParse(value.Replace('.', ','), out double result))
+                if (!double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double result))
                 {
                     Davlenie_value_color = Microsoft.Maui.Graphics.Colors.Red;
                     return;
@@ -369,7 +370,7 @@ namespace SyvaRel.ViewModels
                 {
                     Davlenie_value_ON_NS_color = Microsoft.Maui.Graphics.Colors.White;
                 }
-                if (!double.TryParse(value.Replace('.', ','), out double result))
+                if (!double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double result))
                 {
                     Davlenie_value_ON_NS_color = Microsoft.Maui.Graphics.Colors.Red;
                     return;

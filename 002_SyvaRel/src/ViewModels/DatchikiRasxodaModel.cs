@@ -1,6 +1,7 @@
 using SyvaRel.Services;
 using Microsoft.Maui.Graphics;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
@@ -165,11 +166,10 @@ namespace SyvaRel.ViewModels
 
 
                 double value_dd;
-                // Dots are turned into commas before parsing, which is then done with the current
-                // culture. Under a culture whose decimal separator is a comma, "1.5" and "1,5"
-                // both read as 1.5.
-                var str = value.Replace('.', ',');
-                if (!Double.TryParse(str, out value_dd))
+                // Commas are turned into dots before parsing, which is then done in the invariant
+                // culture, so "1.5" and "1,5" both read as 1.5.
+                var str = value.Replace(',', '.');
+                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     // On a parse failure the red colour replaces the yellow or white set above.
                     // The backing field keeps its last valid value while the entry shows the
@@ -235,8 +235,8 @@ namespace SyvaRel.ViewModels
 
 
                 double value_dd;
-                var str = value.Replace('.', ',');
-                if (!Double.TryParse(str, out value_dd))
+                var str = value.Replace(',', '.');
+                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     Rasxod_MinValue_color = Colors.Red;
                     return;
@@ -298,8 +298,8 @@ namespace SyvaRel.ViewModels
 
 
                 double value_dd;
-                var str = value.Replace('.', ',');
-                if (!Double.TryParse(str, out value_dd))
+                var str = value.Replace(',', '.');
+                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     Rasxod_PerValue_color = Colors.Red;
                     return;
@@ -361,8 +361,8 @@ namespace SyvaRel.ViewModels
 
 
                 double value_dd;
-                var str = value.Replace('.', ',');
-                if (!Double.TryParse(str, out value_dd))
+                var str = value.Replace(',', '.');
+                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     Rasxod_MaxValue_color = Colors.Red;
                     return;

@@ -1,6 +1,7 @@
 using SyvaRel.Services;
 using Microsoft.Maui.Graphics;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
@@ -280,10 +281,10 @@ namespace SyvaRel.ViewModels
 
 
                 double value_dd;
-                // The dot is mapped to a comma and then parsed with the current culture, as on the
+                // The comma is mapped to a dot and then parsed in the invariant culture, as on the
                 // flow screen.
-                var str = value.Replace('.', ',');
-                if (!Double.TryParse(str, out value_dd))
+                var str = value.Replace(',', '.');
+                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     Temperatura_color = Colors.Red;
                     return;
@@ -346,8 +347,8 @@ namespace SyvaRel.ViewModels
 
 
                 double value_dd;
-                var str = value.Replace('.', ',');
-                if (!Double.TryParse(str, out value_dd))
+                var str = value.Replace(',', '.');
+                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     Temperatura_MinValue_color = Colors.Red;
                     return;
@@ -428,8 +429,8 @@ namespace SyvaRel.ViewModels
 
 
                 double value_dd;
-                var str = value.Replace('.', ',');
-                if (!Double.TryParse(str, out value_dd))
+                var str = value.Replace(',', '.');
+                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     Temperatura_MaxValue_color = Colors.Red;
                     return;

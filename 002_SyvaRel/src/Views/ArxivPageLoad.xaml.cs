@@ -211,6 +211,8 @@ public partial class ArxivPageLoad : ContentPage
             ArxivDateTime.Hour = (byte)(StartPeriodTime_Picker.Time.Value.Hours);
             if (!await AsyncReadArxiv(0, 0x01, ArxivDateTime, ChasovueArxiv, typeof(Structures.PokazaniyaTable)))
             {
+                // The load ends here, so its progress popup closes before the error is shown.
+                AppShell.closeConnectionContent(0);
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Часовые данные не корректны", "OK");
                 // Loading stops at the first archive that fails. CSV files already written stay in
                 // the folder and are not zipped.
@@ -223,6 +225,7 @@ public partial class ArxivPageLoad : ContentPage
                    AppShell.pokazaniyaFunctions.ChasovueTemperatura, AppShell.pokazaniyaFunctions.ChasovueDavlenie, AppShell.pokazaniyaFunctions.ChasovueObemnui_rasxod, AppShell.pokazaniyaFunctions.ChasovueMassovui_rasxod, AppShell.pokazaniyaFunctions.ChasovueEnergi,
                    AppShell.pokazaniyaFunctions.ChasovueObemnui_rasxod_ed, AppShell.pokazaniyaFunctions.ChasovueMassovui_rasxod_ed, AppShell.pokazaniyaFunctions.ChasovueEnergi_ed))
                 {
+                    AppShell.closeConnectionContent(0);
                     await Shell.Current.DisplayAlert("Ошибка", "Ошибка сохранения файла. Нет доступа.", "OK");
                     return;
                 }
@@ -232,6 +235,7 @@ public partial class ArxivPageLoad : ContentPage
         {
             if (!await AsyncReadArxiv(1, 0x01, ArxivDateTime, SytochnueArxiv, typeof(Structures.PokazaniyaTable)))
             {
+                AppShell.closeConnectionContent(0);
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Суточные данные не корректны", "OK");
                 return;
             }
@@ -242,6 +246,7 @@ public partial class ArxivPageLoad : ContentPage
                     AppShell.pokazaniyaFunctions.SytochnueTemperatura, AppShell.pokazaniyaFunctions.SytochnueDavlenie, AppShell.pokazaniyaFunctions.SytochnueObemnui_rasxod, AppShell.pokazaniyaFunctions.SytochnueMassovui_rasxod, AppShell.pokazaniyaFunctions.SytochnueEnergi,
                     AppShell.pokazaniyaFunctions.SytochnueObemnui_rasxod_ed, AppShell.pokazaniyaFunctions.SytochnueMassovui_rasxod_ed, AppShell.pokazaniyaFunctions.SytochnueEnergi_ed))
                 {
+                    AppShell.closeConnectionContent(0);
                     await Shell.Current.DisplayAlert("Ошибка", "Ошибка сохранения файла. Нет доступа.", "OK");
                     return;
                 }
@@ -251,6 +256,7 @@ public partial class ArxivPageLoad : ContentPage
         {
             if (!await AsyncReadArxiv(2, 0x01, ArxivDateTime, MesyachnueArxiv, typeof(Structures.PokazaniyaTable)))
             {
+                AppShell.closeConnectionContent(0);
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Месячные данные не корректны", "OK");
                 return;
             }
@@ -261,6 +267,7 @@ public partial class ArxivPageLoad : ContentPage
                     AppShell.pokazaniyaFunctions.MesyachnueTemperatura, AppShell.pokazaniyaFunctions.MesyachnueDavlenie, AppShell.pokazaniyaFunctions.MesyachnueObemnui_rasxod, AppShell.pokazaniyaFunctions.MesyachnueMassovui_rasxod, AppShell.pokazaniyaFunctions.MesyachnueEnergi,
                     AppShell.pokazaniyaFunctions.MesyachnueObemnui_rasxod_ed, AppShell.pokazaniyaFunctions.MesyachnueMassovui_rasxod_ed, AppShell.pokazaniyaFunctions.MesyachnueEnergi_ed))
                 {
+                    AppShell.closeConnectionContent(0);
                     await Shell.Current.DisplayAlert("Ошибка", "Ошибка сохранения файла. Нет доступа.", "OK");
                     return;
                 }
@@ -270,6 +277,7 @@ public partial class ArxivPageLoad : ContentPage
         {
             if (!await AsyncReadArxiv(3, 0x01, ArxivDateTime, SummarnueArxiv, typeof(Structures.SummarnueTable)))
             {
+                AppShell.closeConnectionContent(0);
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Суммарные (интегральные) данные не корректны", "OK");
                 return;
             }
@@ -278,6 +286,7 @@ public partial class ArxivPageLoad : ContentPage
                 if (!SaveSummarnueTableOnFile(SummarnueArxiv, SourceFolderPath,
                     ". Суммарный (интегральный) архив с " + StartPeriodDate_Picker.Date.Value.ToString("dd.MM.yyyy") + " " + StartPeriodTime_Picker.Time.Value.Hours.ToString() + "ч по " + EndPeriodDate_Picker.Date.Value.ToString("dd.MM.yyyy") + " " + EndPeriodTime_Picker.Time.Value.Hours.ToString() + "ч"))
                 {
+                    AppShell.closeConnectionContent(0);
                     await Shell.Current.DisplayAlert("Ошибка", "Ошибка сохранения файла. Нет доступа.", "OK");
                     return;
                 }
@@ -291,6 +300,7 @@ public partial class ArxivPageLoad : ContentPage
             {
                 if (!await tryToSaveArxivInTempPath(SourceFolderPath, ArxivFolderName))
                 {
+                    AppShell.closeConnectionContent(0);
                     await Shell.Current.DisplayAlert("Ошибка", "Ошибка архивирования файлов", "OK");
                     return;
                 }

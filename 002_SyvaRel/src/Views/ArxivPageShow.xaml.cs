@@ -281,7 +281,7 @@ public partial class ArxivPageShow : ContentPage
             HourPlusButton.IsEnabled = false;
             SetArxivDateTime = SetArxivDateTime.AddHours(1);
             IsDatePickerInAction = true;
-            OnTimePicker.Time = new TimeSpan(SetArxivDateTime.Hour, 0, 0);
+            ShowSteppedHour();
         }
     }
 
@@ -292,10 +292,24 @@ public partial class ArxivPageShow : ContentPage
             HourMinusButton.IsEnabled = false;
             SetArxivDateTime = SetArxivDateTime.AddHours(-1);
             IsDatePickerInAction = true;
-            OnTimePicker.Time = new TimeSpan(SetArxivDateTime.Hour, 0, 0);
+            ShowSteppedHour();
         }
     }
 
+
+    /// <summary>
+    /// Shows the stepped hour: a step over midnight moves the date picker too (TimeSelected takes
+    /// the day from it), its DateSelected skipped through the year-2100 marker, so the time change
+    /// alone reads the record (one request, one answer).
+    /// </summary>
+    private void ShowSteppedHour()
+    {
+        DateTime next = SetArxivDateTime;
+        SetArxivDateTime = new DateTime(2100, 1, 1);
+        OnDatePicker.Date = next.Date;
+        SetArxivDateTime = next;
+        OnTimePicker.Time = new TimeSpan(next.Hour, 0, 0);
+    }
 
     /// <summary>
     /// The table builder receives the value and unit arrays that match the chosen archive kind.

@@ -151,7 +151,7 @@ public partial class GrafikArxivPage : ContentPage
                                                          statusTable.StartMesyachnueMagazinZapDateTime.Hour, statusTable.StartMesyachnueMagazinZapDateTime.Minute, statusTable.StartMesyachnueMagazinZapDateTime.Second);
                 // Each archive label falls back to "нет данных" when its device dates cannot form
                 // a valid DateTime.
-                DateTime MesMaxDateTime = new DateTime(2000 + AppShell.StatusTable.EndMesyachnueMagazinZapDateTime.Year, AppShell.StatusTable.EndMesyachnueMagazinZapDateTime.Month, AppShell.StatusTable.EndSytochnueMagazinZapDateTime.Day,
+                DateTime MesMaxDateTime = new DateTime(2000 + AppShell.StatusTable.EndMesyachnueMagazinZapDateTime.Year, AppShell.StatusTable.EndMesyachnueMagazinZapDateTime.Month, AppShell.StatusTable.EndMesyachnueMagazinZapDateTime.Day,
                                                          AppShell.StatusTable.EndMesyachnueMagazinZapDateTime.Hour, 0, 0);
                 Mesyachnue_CheckBox.Content = "Месячный (c " + MesMinDateTime.ToString("dd.MM.yyyy HH:mm") + " по " + MesMaxDateTime.ToString("dd.MM.yyyy HH:mm") + ")";
             }
@@ -531,6 +531,8 @@ public partial class GrafikArxivPage : ContentPage
             bool result = await AsyncReadArxiv(0, 1, ArxivDateTime, ChasovueArxiv);   // Запрос на чтение часового архива
             if (!result)
             {
+                // The load ends here, so its progress popup closes before the error is shown.
+                AppShell.closeConnectionContent(0);
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Часовые данные не корректны", "OK");
                 TypeLoadArxivLabel.Text = "Архив: не загружен";
                 PeriodLoadArxivLabel.Text = "Загруженный период: нет данных";
@@ -545,6 +547,7 @@ public partial class GrafikArxivPage : ContentPage
             bool result = await AsyncReadArxiv(1, 1, ArxivDateTime, SytochnueArxiv);   // Запрос на чтение суточного архива
             if (!result)
             {
+                AppShell.closeConnectionContent(0);
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Суточные данные не корректны", "OK");
                 TypeLoadArxivLabel.Text = "Архив: не загружен";
                 PeriodLoadArxivLabel.Text = "Загруженный период: нет данных";
@@ -559,6 +562,7 @@ public partial class GrafikArxivPage : ContentPage
             bool result = await AsyncReadArxiv(2, 1, ArxivDateTime, MesyachnueArxiv);   // Запрос на чтение месячного архива
             if (!result)
             {
+                AppShell.closeConnectionContent(0);
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Месячные данные не корректны", "OK");
                 TypeLoadArxivLabel.Text = "Архив: не загружен";
                 PeriodLoadArxivLabel.Text = "Загруженный период: нет данных";
@@ -622,6 +626,12 @@ public partial class GrafikArxivPage : ContentPage
     private void PodSystemPicker_SelectedIndexChanged(object sender, EventArgs e)
     {
         PripareDataOnPodSystem();  // готовим графики для измерительной системы
+        // The new subsystem's boxes follow the ticked groups, as after a load.
+        TemperatureCheckboxContainer.MakeCheckAllCheckBox(TemperatureChartCheckBox.IsChecked);
+        PressureCheckboxContainer.MakeCheckAllCheckBox(PressureChartCheckBox.IsChecked);
+        VolumeFlowCheckboxContainer.MakeCheckAllCheckBox(VolumeFlowChartCheckBox.IsChecked);
+        MassFlowCheckboxContainer.MakeCheckAllCheckBox(MassFlowChartCheckBox.IsChecked);
+        EnergyCheckboxContainer.MakeCheckAllCheckBox(EnergyChartCheckBox.IsChecked);
         ShowCharts(null, null);
     }
 
