@@ -35,29 +35,8 @@ public class SettingsPagesTests
     {
         QuaviTec.App.ModuleClass = null;
         QuaviTec.App.connectionContent = null;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
-        string here = AppContext.BaseDirectory;
-        string device = here.Contains("/bin/Configurator.Tests/")
-            ? here.Replace("/bin/Configurator.Tests/", "/bin/Device/")
-            : Path.Combine(here, "../../../../../stubs/Device/bin", new DirectoryInfo(here).Parent.Name, "net10.0");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        start.ArgumentList.Add(Path.Combine(device, "Device.dll"));
-        start.ArgumentList.Add("--connect");
-        start.ArgumentList.Add("127.0.0.1:" + port);
-        if (deviceData != null)
-        {
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, deviceData);
-            start.ArgumentList.Add("--data");
-            start.ArgumentList.Add(file);
-        }
-        using var process = Process.Start(start);
-        process.OutputDataReceived += (s, e) => { };
-        process.BeginOutputReadLine();
+        int port = DeviceLinkTests.FreePort();
+        using var process = DeviceLinkTests.StartDevice(deviceData, "--connect", "127.0.0.1:" + port);
         try
         {
             var screens = new StringWriter();
