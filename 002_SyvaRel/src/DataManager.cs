@@ -37,13 +37,14 @@ namespace SyvaRel
         /// </summary>
         public async Task<int> DataReceiveManager(ushort Command, byte Option1, byte Option2, byte Option3, byte Option4, byte[] DataReceive)
         {
-            Page CurrentPage = Shell.Current.CurrentPage;
+            Page CurrentPage = Shell.Current?.CurrentPage;
 
             // The info page loads everything in one chain: 27, 24, 2, 26, 4, 9, then 5 once per
             // subsystem, then 7, 30, 32 and 6. Each case stores its table and requests the next,
             // so reordering breaks the chain unless the next command is moved with it. The chain
-            // starts as the shell is shown: until the shell has made its first page, the info page,
-            // CurrentPage is null while AppShell.infoPage may still hold an earlier connection's page.
+            // starts as the shell is shown: until the shell is on screen and has made its first page,
+            // the info page, CurrentPage is null while AppShell.infoPage may still hold an earlier
+            // connection's page.
             if (CurrentPage == AppShell.infoPage || CurrentPage == null)
             {
                 switch (Command)
