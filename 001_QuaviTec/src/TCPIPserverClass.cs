@@ -118,9 +118,12 @@ namespace QuaviTec
         {
             Int32 ResultInt = 0;
             // As in ComPortClass, the frame is built and written on the main thread and 0 is
-            // returned; a failed write throws.
+            // returned; a failed write throws. A request made by an answer still on its way when
+            // DisconnectAndStopWait (also on the main thread) closed the link is not sent.
             await MainThread.InvokeOnMainThreadAsync(async () =>
             {
+                if (cancellationTokenSource.IsCancellationRequested)
+                    return;
                 var DataToSend = App.protocolData.PripareDataForSend(Data, Command, Option1, Option2, Option3, Option4);
                 await ClientStream.WriteAsync(DataToSend);
             });
