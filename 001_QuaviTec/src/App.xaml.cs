@@ -106,6 +106,7 @@ namespace QuaviTec
             {
                 App.TCPIPserver.DisconnectAndStopWait();
             }
+            App.tcpIPclientPage?.Disconnect();
             // Returns to the login shell, centred in device-independent units. For example, a 2880
             // px wide display at density 2 gives X = (2880 / 2 - 600) / 2 = 420.
             this.MainPage = new AppShell();

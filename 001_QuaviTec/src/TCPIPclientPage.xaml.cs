@@ -137,8 +137,14 @@ public partial class TCPIPclientPage : ContentPage
     }
     public async Task<int> SendData(byte[] Data, ushort Command, byte Option1, byte Option2, byte Option3, byte Option4)
     {
-        var packet = App.protocolData.PripareDataForSend(Data, Command, Option1, Option2, Option3, Option4);
-        await _stream.WriteAsync(packet, 0, packet.Length);
+        // Written on the main thread as the other links do; after Disconnect (also on the main
+        // thread) there is no stream and nothing is sent.
+        await MainThread.InvokeOnMainThreadAsync(async () =>
+        {
+            var packet = App.protocolData.PripareDataForSend(Data, Command, Option1, Option2, Option3, Option4);
+            if (_stream != null)
+                await _stream.WriteAsync(packet, 0, packet.Length);
+        });
         return 0;
     }
     public async Task SendAsync(string message)
