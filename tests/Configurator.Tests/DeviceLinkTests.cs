@@ -76,7 +76,8 @@ public class DeviceLinkTests
     [Fact]
     public void DeviceOnServerTabIsIdentifiedAndInfoPageShowsItsData()
     {
-        string screens = RunWithDevice(null, "click Отключиться от устройства");
+        // A cold first load of the module may take longer than the usual wait.
+        string screens = RunWithDevice(null, "wait 10", "show", "click Отключиться от устройства");
         string last = screens[screens.LastIndexOf("> show", StringComparison.Ordinal)..];
 
         Assert.Contains("== Window \"Tordanex 03 Configurator\" 1100x850", last);
