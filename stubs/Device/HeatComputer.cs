@@ -252,7 +252,7 @@ public unsafe class HeatComputer
             case 54:
                 {
                     var list = packet.Command == 50 ? Hourly : packet.Command == 52 ? Daily : Monthly;
-                    int i = Find(list.Select(r => FromDevice(r.date_time)).ToList(), data, packet.Option1);
+                    int i = Find(list.Select(r => FromDevice(r.date_time)).ToList(), data, packet.Option1, packet.Command);
                     note = i < 0 ? "no record" : "record " + Text(FromDevice(list[i].date_time));
                     if (i < 0) return (0, 0, new byte[0]);
                     PokazaniyaTable record = list[i];
@@ -570,14 +570,17 @@ public unsafe class HeatComputer
 
     /// <summary>
     /// The record asked for by an archive request (its data a datetime): 1 the first at or after
-    /// that date, 2 the first after it, 3 the one at it; -1 when there is none.
+    /// that date (for a daily or monthly request, the one whose day or month holds it, else the
+    /// first after it), 2 the first after it, 3 the one at it; -1 when there is none.
     /// </summary>
-    int Find(List<DateTime> dates, byte[] data, byte mode)
+    int Find(List<DateTime> dates, byte[] data, byte mode, ushort command = 0)
     {
         DateTime at = FromDevice((datetime)CONVERTS.ByteToStructura(data, new datetime()));
+        // A daily (52) or monthly (54) record stands for its whole day or month.
+        DateTime period = command == 52 ? at.Date : command == 54 ? new DateTime(at.Year, at.Month, 1) : at;
         switch (mode)
         {
-            case 1: return dates.FindIndex(d => d >= at);
+            case 1: return dates.FindIndex(d => d >= period);
             case 2: return dates.FindIndex(d => d > at);
             case 3: return dates.FindIndex(d => d == at);
         }

@@ -11,6 +11,8 @@ using System.Globalization;
 using System.Reflection;
 using System.Text;
 using CommunityToolkit.Maui.Views;
+using LiveChartsCore.Defaults;
+using LiveChartsCore.SkiaSharpView.Maui;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Controls.Internals;
@@ -27,7 +29,9 @@ public static partial class Host
         "tab TITLE            select a tab or flyout item (a flyout menu item is clicked)\n" +
         "set NAME TEXT        type TEXT into entry NAME (no TEXT: empty it); set a date or time picker\n" +
         "pick NAME ITEM       pick ITEM (its text, or #N counting from 1) in picker NAME\n" +
-        "check NAME [on|off]  tick or untick check box / switch / radio button NAME (no on|off: toggle)\n" +
+        "check NAME [on|off]  tick or untick check box / switch / radio button NAME (no on|off: toggle);\n" +
+        "                     a check box with no name is named by the label beside it\n" +
+        "                     with set, pick and check, NAME #N.K is the K-th field of list row #N\n" +
         "click TARGET         click a button by name or text, a toolbar or menu item by text,\n" +
         "                     or the button of list row #N (click #N [BUTTON TEXT]) or of the row holding TARGET\n" +
         "select #N            tap list row #N (selects it)\n" +
@@ -44,6 +48,9 @@ public static partial class Host
     static readonly List<(AlertArguments Args, TaskCompletionSource<bool> Answer)> alerts = new();
     static readonly List<Target> targets = new();
     static readonly List<Element> realized = new();
+    /// <summary>List rows built by this drawing and the last one, kept while their item is shown, as
+    /// a list keeps the row views on screen (with what was typed into them).</summary>
+    static Dictionary<(Element List, object Item, bool Header), Element> rows = new(), lastRows = new();
     static readonly HashSet<Shell> watchedShells = new();
 
     /// <summary>A thing on screen a command can reach. Row is a list row's number, or minus it for a
@@ -202,6 +209,7 @@ public static partial class Host
         foreach (Element e in realized)
             e.Parent = null;
         realized.Clear();
+        (lastRows, rows) = (rows, lastRows);
         var sb = new StringBuilder();
         sb.AppendLine($"== Window \"{((ITitledElement)window).Title}\" {window.Width:0}x{window.Height:0} at {window.X:0},{window.Y:0} ==");
         Page page = window.Navigation.ModalStack.LastOrDefault() ?? window.Page;
@@ -267,6 +275,10 @@ public static partial class Host
         lock (alerts)
             foreach (var (args, _) in alerts.Take(1))
                 sb.AppendLine($"-- Alert \"{args.Title}\": {args.Message}  " + (args.Accept != null ? $"[{args.Accept}] " : "") + $"[{args.Cancel}] --");
+        // Rows no longer shown let go of their list (it holds a listener for each).
+        foreach (Element e in lastRows.Values)
+            e.Parent = null;
+        lastRows.Clear();
         return sb.ToString().TrimEnd('\n', '\r');
     }
 
@@ -305,7 +317,11 @@ public static partial class Host
             if (text != null && (name != null || text.Length > 0))
             {
                 sb.AppendLine(indent + (name != null ? $"{Kind(child)} {name}: " : $"{Kind(child)}: ") + text);
-                targets.Add(new Target(name, Text(child), child));
+                targets.Add(new Target(name ?? (child is CheckBox ? LabelBeside(child) : null), Text(child), child));
+                if (child is CartesianChart chart)
+                    foreach (var series in chart.Series ?? [])
+                        sb.AppendLine(indent + $"  series {series.Name}: " + string.Join(" | ", (series.Values ?? Array.Empty<object>()).Cast<object>()
+                            .Select(p => p is DateTimePoint dp ? $"{dp.DateTime:dd.MM.yyyy HH:mm} {dp.Value?.ToString(CultureInfo.InvariantCulture)}" : p.ToString())));
             }
             if (child is ListView || child is ItemsView)
             {
@@ -350,6 +366,10 @@ public static partial class Host
 
     static string LabelText(Label l) => l.FormattedText != null ? string.Concat(l.FormattedText.Spans.Select(s => s.Text)) : l.Text;
 
+    /// <summary>The text of the label just after a view in its layout (a check box's caption).</summary>
+    static string LabelBeside(Element e) =>
+        e.Parent is IVisualTreeElement layout && layout.GetVisualChildren().SkipWhile(c => c != e).Skip(1).FirstOrDefault() is Label l ? LabelText(l) : null;
+
     /// <summary>One line for a view a user reads or works; null for a container.</summary>
     static string Describe(Element e)
     {
@@ -368,10 +388,14 @@ public static partial class Host
             DatePicker d => d.Date?.ToString(d.Format, CultureInfo.CurrentCulture),
             TimePicker t => t.Time is TimeSpan time ? DateTime.Today.Add(time).ToString(t.Format, CultureInfo.CurrentCulture) : "",
             ListView or ItemsView => $"{Rows(e).Count(r => r.Item != null)} rows",
+            CartesianChart c => $"{c.Series?.Count() ?? 0} series",
             _ => null
         };
         if (text != null && e is VisualElement ve && !ve.IsEnabled)
             text += " disabled";
+        // A colour the page gives a view (white, the window's own, and transparent are not shown).
+        if (text != null && e is VisualElement { BackgroundColor: Color bg } && bg.Alpha > 0 && !bg.Equals(Colors.White))
+            text += " background " + (typeof(Colors).GetFields().FirstOrDefault(f => bg.Equals(f.GetValue(null)))?.Name.ToLowerInvariant() ?? bg.ToArgbHex());
         return text;
     }
 
@@ -455,17 +479,23 @@ public static partial class Host
             template = selector.SelectTemplate(item, list);
         if (template == null)
             return null;
+        var key = (list, item, header);
+        if (!rows.ContainsKey(key) && lastRows.Remove(key, out Element kept))
+            return rows[key] = kept;
         var content = (Element)template.CreateContent();
         content.Parent = list;
         content.BindingContext = item;
-        realized.Add(content);
+        if (!rows.TryAdd(key, content))
+            realized.Add(content);
         return content;
     }
 
-    /// <summary>A realized row on one line: its texts and buttons.</summary>
+    /// <summary>A realized row on one line: its texts, fields and buttons. Its entries, pickers and
+    /// check boxes are targets named #row.K, counted from 1 in the order shown.</summary>
     static string Inline(Element cell, object item, int row)
     {
         var parts = new List<string>();
+        int field = 0;
         void Walk(Element e)
         {
             if (e is VisualElement ve && !ve.IsVisible)
@@ -489,6 +519,8 @@ public static partial class Host
                     string d = Describe(e);
                     if (!string.IsNullOrEmpty(d))
                         parts.Add(d);
+                    if (row > 0 && e is InputView or Picker or CheckBox)
+                        targets.Add(new Target($"#{row}.{++field}", d, e));
                     return;
             }
             foreach (Element child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>())

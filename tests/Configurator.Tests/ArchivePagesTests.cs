@@ -1,8 +1,5 @@
 using System.IO.Compression;
 using System.Text.RegularExpressions;
-using LiveChartsCore.Defaults;
-using LiveChartsCore.SkiaSharpView;
-using LiveChartsCore.SkiaSharpView.Maui;
 using Xunit;
 
 /// <summary>
@@ -84,8 +81,8 @@ public class ArchivePagesTests
                 "tab Архив", "tab Загрузка архива", "wait 1",
                 "check Sytochnue_CheckBox on",
                 "set EndPeriodDate_Picker 27.02.2025", "set EndPeriodTime_Picker 00:00",
-                "set EndPeriodDate_Picker 28.02.2025", "set EndPeriodTime_Picker 05:00",
-                "check Chasovue_CheckBox on", "check Summarnue_CheckBox on",
+                "set EndPeriodDate_Picker 28.02.2025", "set EndPeriodTime_Picker 05:00", "set StartPeriodTime_Picker 22:00",
+                "check Chasovue_CheckBox on", "check Mesyachnue_CheckBox on", "check Summarnue_CheckBox on",
                 "click LoadArxivButton", "wait 2", "answer OK", "wait 1",
                 "set EndPeriodDate_Picker 01.03.2025", "set EndPeriodTime_Picker 23:00", "click LoadArxivButton", "wait 3", "answer OK",
                 "click Отключиться от устройства");
@@ -107,25 +104,28 @@ public class ArchivePagesTests
         using var zip = ZipFile.OpenRead(share.Groups[2].Value);
         string Csv(string name)
         {
-            using var reader = new StreamReader(zip.GetEntry(name + " архив с 27.02.2025 0ч по 28.02.2025 5ч.csv").Open());
+            using var reader = new StreamReader(zip.GetEntry(name + " архив с 27.02.2025 22ч по 28.02.2025 5ч.csv").Open());
             return reader.ReadToEnd();
         }
-        Assert.Equal(6, zip.Entries.Count);
+        Assert.Equal(8, zip.Entries.Count);
 
         string[] hourly = Csv("Отопление. Часовой").TrimEnd().Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal("Номер;Показания на;t1ч, °C;t2ч, °C;tokrч, °C;P1ч, МПа;P2ч, МПа;Go1ч, м³;Go2ч, м³;Gm1ч, т;Gm2ч, т;dGm1ч, т;Q1ч, Гкал;Q2ч, Гкал;Qaч, Гкал;Нештатные ситуации", hourly[0]);
-        Assert.Equal(1 + 30, hourly.Length);
-        Assert.Equal("1;27.02.2025 00:00:00;85.3;55.5;-5.3;0.62;0.45;12.5;12.3;12.1;12.05;0.05;1.032;0.669;0.363;\"Код НС: нет; \"", hourly[1]);
-        Assert.StartsWith("7;27.02.2025 06:00:00;89.565;58.275;-5.565;0.651;0.4725;13.125;12.915;", hourly[7]);
-        Assert.StartsWith("30;28.02.2025 05:00:00;", hourly[30]);
+        Assert.Equal(1 + 8, hourly.Length);
+        Assert.StartsWith("1;27.02.2025 22:00:00;", hourly[1]);
+        Assert.Equal("3;28.02.2025 00:00:00;85.3;55.5;-5.3;0.62;0.45;12.5;12.3;12.1;12.05;0.05;1.032;0.669;0.363;\"Код НС: нет; \"", hourly[3]);
+        Assert.StartsWith("8;28.02.2025 05:00:00;", hourly[8]);
 
         string[] daily = Csv("ГВС. Суточный").TrimEnd().Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(new[] { "Номер;Показания на;t3с, °C;P3с, МПа;Go3с, м³;Gm3с, т;Q3с, Гкал;Нештатные ситуации" }, daily[..1]);
+        // A daily or monthly record stands for its whole day or month: the period's start hour finds it.
         Assert.Equal(new[] { "1;27.02.2025 00:00:00", "2;28.02.2025 00:00:00" }, daily[1..].Select(l => string.Join(";", l.Split(';')[..2])));
+        Assert.StartsWith("1;01.02.2025 00:00:00;85.3;55.5;-5.3;0.62;0.45;", Csv("Отопление. Месячный").Split('\n')[1]);
+        Assert.StartsWith("1;01.02.2025 00:00:00;60.1;0.5;", Csv("ГВС. Месячный").Split('\n')[1]);
 
         string[] summary = Csv("Отопление. Суммарный (интегральный)").TrimEnd().Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal("Номер;Показания на;V1, м³;V2, м³;M1, т;M2, т;dM1, т;Q1, Гкал;Q2, Гкал;Qa, Гкал", summary[0]);
-        Assert.Equal(3, summary.Length);
+        Assert.Equal(2, summary.Length);
 
         // A record with an impossible date ends the load with the database error, its popup closed.
         string damaged = After(screens, ref at, "wait 3");
@@ -142,34 +142,27 @@ public class ArchivePagesTests
             "set StartPeriodDate_Picker 28.02.2025", "set EndPeriodDate_Picker 28.02.2025", "set EndPeriodTime_Picker 05:00",
             "click LoadArxivButton", "wait 2",
             "check Chasovue_CheckBox on", "click LoadArxivButton", "wait 2",
-            "check PressureChartCheckBox on",
-            "pick PodSystemPicker ГВС", "wait 1",
+            "check TemperatureChartCheckBox off", "check t1ч on", "check P1ч on",
+            "pick PodSystemPicker ГВС", "check t3ч on", "check P3ч on",
             "click Отключиться от устройства");
         int at = 0;
 
         Assert.Contains("radio Mesyachnue_CheckBox: ( ) Месячный (c 01.02.2025 00:00 по 01.03.2025 00:00)", After(screens, ref at, "wait 1"));
-        // No monthly record lies in the period.
-        string none = After(screens, ref at, "wait 2");
-        Assert.Contains("label TypeLoadArxivLabel: Архив: месячный", none);
-        Assert.Contains("label NoDataLabel: Нет данных для отображения", none);
+        // The monthly record of February holds the period.
+        string monthly = After(screens, ref at, "wait 2");
+        Assert.Contains("label TypeLoadArxivLabel: Архив: месячный", monthly);
+        Assert.Contains("CartesianChart MeasureChart: 3 series\n    series t1м: 01.02.2025 00:00 85.3\n", monthly);
         string hourly = After(screens, ref at, "wait 2");
         Assert.Contains("label TypeLoadArxivLabel: Архив: часовой", hourly);
         Assert.DoesNotContain("NoDataLabel", hourly);
-        Assert.Contains("checkbox TemperatureChartCheckBox: [x]\n  label: Температура\n  checkbox: [x]\n  label: t1ч\n  checkbox: [x]\n  label: t2ч\n  checkbox: [x]\n  label: tokrч\n  checkbox PressureChartCheckBox: [ ]", hourly);
-        Assert.Contains("checkbox: [x]\n  label: t3ч\n  checkbox PressureChartCheckBox: [x]\n  label: Давление\n  checkbox: [x]\n  label: P3ч\n", After(screens, ref at, "wait 1"));
 
-        // The chart holds what the page computed for ГВС: t3ч and P3ч, one point per hourly record.
-        var page = SyvaRel.AppShell.grafikArxivPage;
-        var chart = page.FindByName<CartesianChart>("MeasureChart");
-        Assert.Same(page.ChartModel.MeasureSeries, chart.Series);
-        Assert.Same(page.ChartModel.MeasureYAxes, chart.YAxes);
-        var series = chart.Series.Cast<LineSeries<DateTimePoint>>().ToList();
-        Assert.Equal(new[] { "t3ч", "P3ч" }, series.Select(s => s.Name));
-        Assert.Equal(new[] { "t3ч", "P3ч" }, chart.YAxes.Select(a => a.Name));
-        Assert.Equal(new[] { 0, 1 }, series.Select(s => s.ScalesYAt));
-        var points = series[0].Values.ToList();
-        Assert.Equal(Enumerable.Range(0, 6).Select(h => new DateTime(2025, 2, 28, h, 0, 0)), points.Select(p => p.DateTime));
-        Assert.Equal(60.1, points[0].Value);
-        Assert.Equal(0.5, series[1].Values.First().Value);
+        // One series per ticked parameter, one point per hourly record, in order.
+        string two = After(screens, ref at, "check P1ч on");
+        Assert.Contains("CartesianChart MeasureChart: 2 series\n    series t1ч: 28.02.2025 00:00 85.3 | 28.02.2025 01:00 86.404 |", two);
+        Assert.Matches(@"series t1ч: (28\.02\.2025 0[0-5]:00 [\d.]+( \| |\n)){6}    series P1ч: 28\.02\.2025 00:00 0\.62 \|", two);
+        string hotWater = After(screens, ref at, "check P3ч on");
+        Assert.Contains("CartesianChart MeasureChart: 2 series\n    series t3ч: 28.02.2025 00:00 60.1 |", hotWater);
+        Assert.Contains("series P3ч: 28.02.2025 00:00 0.5 |", hotWater);
+        Assert.DoesNotContain("series t1ч", hotWater);
     }
 }

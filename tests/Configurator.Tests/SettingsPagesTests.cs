@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using Microsoft.Maui.Controls;
-using SyvaRel.ViewModels;
 using Xunit;
 
 /// <summary>
@@ -27,9 +25,7 @@ public class SettingsPagesTests
 
     /// <summary>
     /// As DeviceLinkTests.RunWithDevice, but the commands know the port (so they can disconnect and
-    /// wait for the same device again), and a command "@temperature ROW PROPERTY VALUE" types VALUE
-    /// into a field of a temperature sensor row, as the row's two-way binding does (the platform
-    /// stand-in reaches only the buttons of list rows).
+    /// wait for the same device again).
     /// </summary>
     static string Run(string deviceData, Func<int, string[]> commands)
     {
@@ -41,33 +37,12 @@ public class SettingsPagesTests
         {
             var screens = new StringWriter();
             MauiHost.Host.Run(QuaviTec.MauiProgram.CreateMauiApp,
-                new TypingReader(Connect(port).Append("show").Concat(commands(port)).Append("quit")), screens);
+                new StringReader(string.Join("\n", Connect(port).Append("show").Concat(commands(port)).Append("quit"))), screens);
             return screens.ToString();
         }
         finally
         {
             process.Kill();
-        }
-    }
-
-    /// <summary>Hands the host one command a line, doing the "@temperature" ones itself.</summary>
-    class TypingReader(IEnumerable<string> lines) : TextReader
-    {
-        readonly IEnumerator<string> next = lines.GetEnumerator();
-
-        public override string ReadLine()
-        {
-            if (!next.MoveNext())
-                return null;
-            string[] words = next.Current.Split(' ');
-            if (words[0] != "@temperature")
-                return next.Current;
-            Application.Current.Dispatcher.DispatchAsync(() =>
-            {
-                var rows = (IList<DatchikiTemperatureModel>)SyvaRel.AppShell.datchikiTemperaturePage.FindByName<CollectionView>("PeremensListView").ItemsSource;
-                typeof(DatchikiTemperatureModel).GetProperty(words[2]).SetValue(rows[int.Parse(words[1]) - 1], words[3]);
-            }).Wait();
-            return "show";
         }
     }
 
@@ -128,15 +103,24 @@ public class SettingsPagesTests
     }
 
     [Fact]
-    public void DatchikiPages_LimitWithDecimalPointIsSavedAndReadBackAfterReconnecting()
+    public void DatchikiPages_HandSetTemperatureAndChangedLimitsAreReadBackAndAnOutOfRangeValueIsRefused()
     {
-        string screens = Run(null, port => new[] { "tab Датчики", "@temperature 2 Temperatura_MaxValue 125.5",
-            "click #2 Сохранить", "wait 2", "click Отключиться от устройства" }
-            .Concat(Connect(port)).Concat(new[] { "tab Датчики", "click Отключиться от устройства" }).ToArray());
+        string screens = Run(null, port => new[] { "tab Датчики", "pick #1.1 Задан вручную", "set #1.4 30,5",
+            "click #1 Сохранить", "wait 2", "set #1.4 200", "click #1 Сохранить", "wait 2",
+            "tab Давление", "set #2.2 1,2", "click #2 Сохранить", "wait 2",
+            "tab Расход", "set #1.4 0,25", "click #1 Сохранить", "wait 2", "click Отключиться от устройства" }
+            .Concat(Connect(port)).Concat(new[] { "tab Датчики", "tab Давление", "tab Расход", "click Отключиться от устройства" }).ToArray());
 
-        Assert.Contains("Макс. значение, °C | \"125.5\"", Screen(screens, "click #2 Сохранить"));
+        Assert.Contains("#1 Переменная t1 | Режим | Измеряется | [Задан вручную] | Не используется background yellow", Screen(screens, "pick #1.1 Задан вручную"));
+        Assert.Contains("Значение, °C | \"200\" background red", Screen(screens, "set #1.4 200"));
+        Assert.Contains("Значение, °C | \"30.5\" |", Screen(screens, "wait 2", 1));
         string again = Screen(screens, "tab Датчики", 1);
-        Assert.Contains("Макс. значение, °C | \"125.5\"", again[again.IndexOf("#2 ")..]);
+        Assert.Contains("#1 Переменная t1 | Режим | Измеряется | [Задан вручную] |", again);
+        Assert.Contains("Значение, °C | \"30.5\" |", again[..again.IndexOf("#2 ")]);
+        string pressure = Screen(screens, "tab Давление", 1);
+        Assert.Contains("Верхний предел Pmax, МПа | \"1.2\"", pressure[pressure.IndexOf("#2 ")..]);
+        string flow = Screen(screens, "tab Расход", 1);
+        Assert.Contains("Переходный расход, м³/ч | \"0.25\"", flow[..flow.IndexOf("#2 ")]);
     }
 
     [Fact]
