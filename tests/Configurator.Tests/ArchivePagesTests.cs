@@ -98,7 +98,9 @@ public class ArchivePagesTests
         Assert.DoesNotContain("LoadArxivButton: (Загрузить архив) disabled", After(screens, ref at, "set EndPeriodTime_Picker 05:00"));
         Assert.Contains("-- Alert \"Загрузка архива успешно завершена\"", After(screens, ref at, "wait 2"));
 
-        Match share = Regex.Match(After(screens, ref at, "answer OK"), @"\[share\] (ArxivFolder_#210457_\d{14}\.zip): (.+\.zip) \(");
+        // The archive is shared once the alert is answered, before the next command's screen or during it.
+        After(screens, ref at, "answer OK");
+        Match share = Regex.Match(screens[at..], @"\[share\] (ArxivFolder_#210457_\d{14}\.zip): (.+\.zip) \(");
         Assert.True(share.Success, screens);
         Assert.Equal(Path.Combine(home, "Downloads", share.Groups[1].Value), share.Groups[2].Value);
         using var zip = ZipFile.OpenRead(share.Groups[2].Value);
