@@ -66,6 +66,9 @@ public static partial class Host
         output = output_in;
         lock (alerts) alerts.Clear();
         watchedShells.Clear();
+        // A new start of the platform shows no popup that an earlier run in this process left open.
+        foreach (Popup popup in Popup.OpenPopups.ToList())
+            popup.CloseAsync();
         loop = new MainLoop();
         if (loop.Invoke(() => Start(createMauiApp)) != null)
         {

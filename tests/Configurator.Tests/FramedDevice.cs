@@ -34,6 +34,9 @@ static class FramedDevice
     /// <summary>Starts the configurator through stubs/MauiHost in this process and returns its screens.</summary>
     public static string RunHost(string commands)
     {
+        // Earlier tests of this process may have left a module or a popup in the launcher's statics.
+        QuaviTec.App.ModuleClass = null;
+        QuaviTec.App.connectionContent = null;
         var screens = new StringWriter();
         MauiHost.Host.Run(QuaviTec.MauiProgram.CreateMauiApp, new StringReader(commands), screens);
         return screens.ToString();
