@@ -32,15 +32,7 @@ static class FramedDevice
     }
 
     /// <summary>Starts the configurator through stubs/MauiHost in this process and returns its screens.</summary>
-    public static string RunHost(string commands)
-    {
-        // Earlier tests of this process may have left a module or a popup in the launcher's statics.
-        QuaviTec.App.ModuleClass = null;
-        QuaviTec.App.connectionContent = null;
-        var screens = new StringWriter();
-        MauiHost.Host.Run(QuaviTec.MauiProgram.CreateMauiApp, new StringReader(commands), screens);
-        return screens.ToString();
-    }
+    public static string RunHost(string commands) => DeviceLinkTests.RunHost(commands.Split('\n', StringSplitOptions.RemoveEmptyEntries));
 
     /// <summary>The screen drawn after the command, up to the next command.</summary>
     public static string After(string screens, string command)
