@@ -243,6 +243,10 @@ namespace QuaviTec
         {
             ble = ble_in;
             SendDataEventHandler = SendData;
+            // Subscribed once here, not on every scan, so handlers do not pile up.
+            ble.StateChanged += (s, e) =>
+            {
+            };
         }
         public async Task StopScan()
         {
@@ -254,10 +258,6 @@ namespace QuaviTec
         public async Task StartScan()
         {
             var state = ble.State;
-
-            ble.StateChanged += (s, e) =>
-            {
-            };
 
             // 30000 ms, so each scan runs for 30 seconds.
             ble.Adapter.ScanTimeout = 30000;   // Длительность сканирования
@@ -337,6 +337,7 @@ namespace QuaviTec
                     if ((IsHaveCharacteristicForRead == false) || (IsHaveCharacteristicForWrite == false))
                     {
                         cancelToken.Cancel();
+                        await ble.Adapter.DisconnectDeviceAsync(device);
                         return "Устройство НЕ передает характристики на чтение и запись";
                     }
                 }
@@ -344,6 +345,7 @@ namespace QuaviTec
             if (IsHaveNeedServices == false)
             {
                 cancelToken.Cancel();
+                await ble.Adapter.DisconnectDeviceAsync(device);
                 return "Нет нужного сервиса. Устройство НЕ Аксиома-03";
             }
             return "OK";

@@ -62,6 +62,24 @@ namespace QuaviTec
         {
         }
 
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            // The handlers removed in OnDisappearing are attached again when the page comes back;
+            // each is removed first, so the constructor's subscription is not doubled.
+            if (App.IsExistBluetooth)
+            {
+                App.BLEClass.ble.Adapter.DeviceDisconnected -= Buetooth_DeviceDisconnected;
+                App.BLEClass.ble.Adapter.DeviceConnectionLost -= Buetooth_DeviceConnectionLost;
+                App.BLEClass.ble.Adapter.DeviceConnectionError -= Buetooth_DeviceConnectionError;
+                App.BLEClass.ble.Adapter.DeviceAdvertised -= Buetooth_DeviceDiscovered;
+                App.BLEClass.ble.Adapter.DeviceDisconnected += Buetooth_DeviceDisconnected;
+                App.BLEClass.ble.Adapter.DeviceConnectionLost += Buetooth_DeviceConnectionLost;
+                App.BLEClass.ble.Adapter.DeviceConnectionError += Buetooth_DeviceConnectionError;
+                App.BLEClass.ble.Adapter.DeviceAdvertised += Buetooth_DeviceDiscovered;
+            }
+        }
+
         protected override void OnDisappearing()
         {
             base.OnDisappearing();

@@ -97,21 +97,20 @@ namespace QuaviTec
                 {
                     // The read blocks until bytes arrive or the token is cancelled; with
                     // ReadTimeout -1 cancellation is the only way to end a quiet wait. A cancelled
-                    // read (the user's cancel, or ClosePort) leaves the loop without calling
-                    // GetedError, so the page is not told.
+                    // read (the user's cancel, or ClosePort) closes the port and is reported as -2,
+                    // which the page does not show.
                     RealCountRead = await SerialPORT.BaseStream.ReadAsync(DataReadArray, 0, DataReadArray.Length, cancellationTokenSource.Token).ConfigureAwait(false);
                 }
                 catch
                 {
                     // Any other failure is the line dropping: on Linux a line that goes away
                     // (an adapter pulled out) fails the read instead of ending it with zero bytes.
-                    if (!cancellation.IsCancellationRequested)
-                        GetedError((int)-1);
+                    GetedError(cancellation.IsCancellationRequested ? (int)-2 : (int)-1);
                     break;
                 }
                 if (cancellationTokenSource.IsCancellationRequested)
                 {
-                    GetedError((int)-1);
+                    GetedError((int)-2);
                     break;
                 }
                 // A read of zero bytes means the stream has ended, so it is treated as connection

@@ -95,6 +95,7 @@ public partial class ComPortPage : ContentPage
             // Не удалось открыть COM-порт
             App.connectionContent.SetMessage("Невозможно открыть порт " + comPort);
             App.connectionContent.SetButtonText("OK");
+            timer.Start();
         }
     }
 
@@ -104,6 +105,8 @@ public partial class ComPortPage : ContentPage
     /// <param name="Error"></param>
     private void ConnectError(int Error)
     {
+        // The port list is refreshed again once the connection has ended.
+        Dispatcher.Dispatch(timer.Start);
         switch (Error)
         {
             // A user cancel needs no message, since the user closed the form.

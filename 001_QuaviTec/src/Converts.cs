@@ -18,7 +18,7 @@ public class Converts
 
         IntPtr ptr = Marshal.AllocHGlobal(size);//аллоцируем глобальную память
 
-        Marshal.StructureToPtr(structura, ptr, true);
+        Marshal.StructureToPtr(structura, ptr, false);//память новая, старого содержимого в ней нет
 
         Marshal.Copy(ptr, arr, 0, size);//копируем в массив байт
 
@@ -75,9 +75,9 @@ public class Converts
     unsafe public void GetFixedBytesFromAnsiString(string str, sbyte* data, int MaxLenData)
     {
         int i = 0;
-        // Nothing stops str from being longer than MaxLenData; the rest of the buffer is zero
-        // filled only when it is shorter.
-        for (; i < str.Length; i++) data[i] = (sbyte)str[i];
+        // At most MaxLenData chars are written, so a longer str is cut; the rest of the buffer is
+        // zero filled only when it is shorter.
+        for (; i < str.Length && i < MaxLenData; i++) data[i] = (sbyte)str[i];
         for (; i < MaxLenData; i++) data[i] = 0;
     }
 
@@ -115,8 +115,8 @@ public class Converts
         for (int i = 0; i < bufferMAXLen; i++)
             arr[i] = buffer[i];
 
-        // Every byte is decoded, so zero padding after the text stays in the result as '\0' chars.
-        return utf8.GetString(arr);
+        // Every byte is decoded; the zero padding after the text is trimmed from the result.
+        return utf8.GetString(arr).TrimEnd('\0');
 
     }
 
@@ -126,8 +126,8 @@ public class Converts
         byte[] arr = (new UTF8Encoding()).GetBytes(str);
         int i = 0;
         // The buffer is written from StartDataIndex; MaxLenData counts bytes from there, so
-        // padding fills StartDataIndex..StartDataIndex+MaxLenData-1.
-        for (; i < arr.Length; i++) data[i + StartDataIndex] = arr[i];
+        // padding fills StartDataIndex..StartDataIndex+MaxLenData-1; bytes past that are not written.
+        for (; i < arr.Length && i < MaxLenData; i++) data[i + StartDataIndex] = arr[i];
         for (; i < MaxLenData; i++) data[i + StartDataIndex] = 0;
     }
 

@@ -76,7 +76,7 @@ public class BleStandInTests
         Environment.SetEnvironmentVariable(TcpAdapter.SettingName, "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + ";Tordanex03-test");
         try
         {
-            screens = FramedDevice.RunHost("tab Bluetooth\nclick #1 Подключить\nwait 2\nclick OK\nquit\n");
+            screens = FramedDevice.RunHost("tab Bluetooth\ntab COM порт\ntab Bluetooth\nclick FindDeviceButton\nclick #1 Подключить\nwait 2\nclick OK\nquit\n");
         }
         finally
         {
@@ -87,6 +87,8 @@ public class BleStandInTests
         string found = FramedDevice.After(screens, "tab Bluetooth");
         Assert.Contains("#1 Tordanex03-test | Сигнал: | -50 | dBm | (Подключить)", found);
         Assert.DoesNotContain("disabled", found.Split("list BluetoothListView")[1]);
+        // Back on the same page after another tab, a new search lists the device again.
+        Assert.Contains("#1 Tordanex03-test | Сигнал:", FramedDevice.After(screens, "click FindDeviceButton"));
         // Command 1's 600-byte answer came back in pieces that Protocol joined, so command 2 followed.
         lock (commands)
             Assert.Equal(new ushort[] { 1, 2 }, commands);

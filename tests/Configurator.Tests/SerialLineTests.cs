@@ -52,26 +52,52 @@ public class SerialLineTests
                 StandardOutputEncoding = Encoding.UTF8
             };
             start.Environment["LD_PRELOAD"] = shim;
-            using var host = Process.Start(start);
+            // Starts the host, connects on the COM tab and waits for the device's version to be refused.
+            Process Connect(StringBuilder output)
+            {
+                var host = Process.Start(start);
+                host.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                host.BeginOutputReadLine();
+                host.StandardInput.WriteLine("pick ComPort_Picker ttyUSB90");
+                host.StandardInput.WriteLine("click ПОДКЛЮЧИТЬ");
+                host.StandardInput.Flush();
+                for (int i = 0; i < 300 && !output.ToString().Contains("не поддерживается"); i++)
+                    Thread.Sleep(100);
+                return host;
+            }
+            void Quit(Process host, string last)
+            {
+                host.StandardInput.WriteLine(last);
+                host.StandardInput.WriteLine("quit");
+                host.StandardInput.Flush();
+                Assert.True(host.WaitForExit(30000));
+                host.WaitForExit(); // without a timeout it also waits for the last output lines
+            }
+
+            // The user's OK on the popup cancels the link, and the port is closed: the host holds
+            // no descriptor of the line's pty any more.
+            string pty = File.ResolveLinkTarget(Port, true).FullName;
+            using (var cancelled = Connect(new StringBuilder()))
+            {
+                bool Holds() => new DirectoryInfo("/proc/" + cancelled.Id + "/fd").GetFiles().Any(fd => fd.LinkTarget == pty);
+                Assert.True(Holds());
+                cancelled.StandardInput.WriteLine("click OK");
+                cancelled.StandardInput.Flush();
+                for (int i = 0; i < 50 && Holds(); i++)
+                    Thread.Sleep(100);
+                Assert.False(Holds(), "the port stays open after the user's cancel");
+                Quit(cancelled, "show");
+            }
+
             var output = new StringBuilder();
-            host.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            host.BeginOutputReadLine();
-            host.StandardInput.WriteLine("pick ComPort_Picker ttyUSB90");
-            host.StandardInput.WriteLine("click ПОДКЛЮЧИТЬ");
-            host.StandardInput.Flush();
-            for (int i = 0; i < 300 && !output.ToString().Contains("не поддерживается"); i++)
-                Thread.Sleep(100);
+            using var host = Connect(output);
             StopSocat();
-            host.StandardInput.WriteLine("wait 1");
-            host.StandardInput.WriteLine("quit");
-            host.StandardInput.Flush();
-            Assert.True(host.WaitForExit(30000));
-            host.WaitForExit(); // without a timeout it also waits for the last output lines
+            Quit(host, "wait 1");
 
             screens = output.ToString();
             Assert.Contains("Версия ПО тепловычислителя (v3.2) не поддерживается", FramedDevice.After(screens, "click ПОДКЛЮЧИТЬ"));
             lock (commands)
-                Assert.Equal(new ushort[] { 1, 2 }, commands);
+                Assert.Equal(new ushort[] { 1, 2, 1, 2 }, commands);
             Assert.Contains("label MessageLabel: Соединение прервано", FramedDevice.After(screens, "wait 1"));
         }
         finally
