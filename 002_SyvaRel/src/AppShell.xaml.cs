@@ -129,9 +129,9 @@ namespace SyvaRel
         }
         public static void ProgressBarIncrement()                                   // ManagerSave
         {
-            // Once the running total passes 99 further increments are ignored, so the completion
+            // Once the running total reaches 100 further increments are ignored, so the completion
             // branch in ProgressBarShowPercent is not re-entered by extra steps.
-            if (ProgressBarCountDouble > 99)
+            if (ProgressBarCountDouble >= 100)
             {
                 return;
             }

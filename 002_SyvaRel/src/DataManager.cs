@@ -478,6 +478,7 @@ namespace SyvaRel
                                 AppShell.closeConnectionContent(0);
                                 Shell.Current.DisplayAlert("Ошибка", "Внутренняя ошибка устройства - нет связи с МК!", "OK");
                             });
+                            return 1;
                         }
                         AppShell.NotSecurityOptionsTable = (Structures.NotSecurityOptionsTable)CONVERTS.ByteToStructura(DataReceive, AppShell.NotSecurityOptionsTable);
                         if (AppShell.optionsPage != null)

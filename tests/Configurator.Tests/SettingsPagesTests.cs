@@ -74,7 +74,7 @@ public class SettingsPagesTests
     public void ParamColdWaterPage_HandSetValueIsReadBackAfterReconnecting()
     {
         string screens = Run(null, port => new[] { "tab Параметры хол. воды/подпитки", "set tx_summer_Entry 17.5",
-            "set Px_winter_Entry 0.45", "click Сохранить", "wait 2", "click Отключиться от устройства" }
+            "set Px_winter_Entry 0.45", "set Px_summer_Entry 0,3", "click Сохранить", "wait 2", "click Отключиться от устройства" }
             .Concat(Connect(port)).Concat(new[] { "tab Параметры хол. воды/подпитки", "click Отключиться от устройства" }).ToArray());
 
         string saved = Screen(screens, "wait 2");
@@ -82,6 +82,8 @@ public class SettingsPagesTests
         string again = Screen(screens, "tab Параметры хол. воды/подпитки", 1);
         Assert.Contains("entry tx_summer_Entry: \"17.5\"", again);
         Assert.Contains("entry Px_winter_Entry: \"0.45\"", again);
+        // A comma is taken as the decimal mark whatever the culture.
+        Assert.Contains("entry Px_summer_Entry: \"0.3\"", again);
     }
 
     [Fact]

@@ -196,7 +196,7 @@ public partial class ArxivPageLoad : ContentPage
             CountOfRecord += (int)((EndDateTime - StartDateTime).TotalDays);
         }
         AppShell.openConnectionContent(this, "Загрузка архива ...");
-        AppShell.ProgressBarClearAndSetDivides(100.0 / CountOfRecord);
+        AppShell.ProgressBarClearAndSetDivides(100.0 / Math.Max(CountOfRecord, 1));
 
         Structures.datetime ArxivDateTime = new Structures.datetime();
         // Year, month and day come from the start date. Hour is set only when the hourly archive

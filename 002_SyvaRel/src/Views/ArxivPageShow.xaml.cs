@@ -169,10 +169,7 @@ public partial class ArxivPageShow : ContentPage
                     OnDatePicker.MaximumDate = MaximumArxivDateTime;
                     MinimumArxivDateTime = new DateTime(2000 + AppShell.StatusTable.StartMesyachnueMagazinZapDateTime.Year,
                                                 AppShell.StatusTable.StartMesyachnueMagazinZapDateTime.Month,
-                                                AppShell.StatusTable.StartMesyachnueMagazinZapDateTime.Day,
-                                                AppShell.StatusTable.StartMesyachnueMagazinZapDateTime.Hour,
-                                                AppShell.StatusTable.StartMesyachnueMagazinZapDateTime.Minute,
-                                                AppShell.StatusTable.StartMesyachnueMagazinZapDateTime.Second);
+                                                1, 0, 0, 0);
                     OnDatePicker.MinimumDate = MinimumArxivDateTime;
                 }
                 catch

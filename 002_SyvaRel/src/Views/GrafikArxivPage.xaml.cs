@@ -510,7 +510,7 @@ public partial class GrafikArxivPage : ContentPage
         // Начинаем обмен с БЛОком
         AppShell.openConnectionContent.Invoke(this, "Загрузка графика ...");
         // Each successful record advances the bar by 100 / ReadMaxValue percent.
-        AppShell.ProgressBarClearAndSetDivides(100.0 / ReadMaxValue);   // обнуление шкалы загрузки
+        AppShell.ProgressBarClearAndSetDivides(100.0 / Math.Max(ReadMaxValue, 1));   // обнуление шкалы загрузки
 
         // формируем время для запроса в БЛОК
         datetime ArxivDateTime = new datetime();  // переменная для получения архивных данных

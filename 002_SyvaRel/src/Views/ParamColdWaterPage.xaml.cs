@@ -1,5 +1,6 @@
 using SyvaRel.Views;
 using System.Runtime.CompilerServices;
+using System.Globalization;
 
 namespace SyvaRel.Views
 {
@@ -176,9 +177,9 @@ namespace SyvaRel.Views
                         this.tx_winter_Entry.IsEnabled = false;
                         break;
                     case "Исп. переменная":
-                        // Shares the page's list instance, which ShowColdWaterOptions clears and
-                        // refills in place.
-                        Peremen_TemperaturaColdWater_Picker.ItemsSource = TemperatureListOfPeremens;
+                        // A copy of the page's list, which ShowColdWaterOptions clears and refills in
+                        // place, so the picker takes the items of each reload.
+                        Peremen_TemperaturaColdWater_Picker.ItemsSource = TemperatureListOfPeremens.ToList();
                         // Stored channel numbers are 0-based and labels are 1-based, so channel 2
                         // selects "= t3".
                         Peremen_TemperaturaColdWater_Picker.SelectedItem = "= t" + (loadTable.NumChenal_TemperaturaColdWater + 1); // Устанавливаем выбранный элемент
@@ -226,7 +227,7 @@ namespace SyvaRel.Views
                         Px_winter_Entry.IsEnabled = false;
                         break;
                     case "Исп. переменная":
-                        Peremen_DavlenieColdWater_Picker.ItemsSource = DavlenieListOfPeremens;
+                        Peremen_DavlenieColdWater_Picker.ItemsSource = DavlenieListOfPeremens.ToList();
                         // 0-based stored channel shown as a 1-based label: channel 0 selects "=
                         // P1".
                         Peremen_DavlenieColdWater_Picker.SelectedItem = "= P" + (loadTable.NumChenal_DavlenieColdWater + 1); // Устанавливаем выбранный элемент
@@ -266,7 +267,7 @@ namespace SyvaRel.Views
                         Peremen_RasxodColdWater_Picker.IsEnabled = false;
                         break;
                     case "Исп. переменная":
-                        Peremen_RasxodColdWater_Picker.ItemsSource = RasxodListOfPeremens;
+                        Peremen_RasxodColdWater_Picker.ItemsSource = RasxodListOfPeremens.ToList();
                         // The list holds only the next free channel. If the stored channel differs
                         // from it, this selection does not match any item.
                         Peremen_RasxodColdWater_Picker.SelectedItem = "= V" + (loadTable.NumChenal_RasxodColdWater + 1);
@@ -325,10 +326,10 @@ namespace SyvaRel.Views
                 switch (selectedDavlenie)
                 {
                     case "Задан вручную":
-                        // double.TryParse uses the current culture, so the decimal separator the
-                        // user must type depends on it. Text such as "---" fails and shows the
+                        // Commas are turned into dots and the text read in the invariant culture, so
+                        // both "0.3" and "0,3" read as 0.3. Text such as "---" fails and shows the
                         // range alert.
-                        if (double.TryParse(Px_summer_Entry.Text, out var Px_summer))
+                        if (double.TryParse(Px_summer_Entry.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var Px_summer))
                         { // Преобразуем построчный вывод варианта числа в число для перевода в байты структуры
                             // Both bounds are inclusive: 0 and 1.6 MPa are accepted. Summer is
                             // checked before winter, so only the first bad value is reported.
@@ -343,7 +344,7 @@ namespace SyvaRel.Views
                             await Shell.Current.DisplayAlert("Ошибка", $"Введите значение давления от 0 до 1,6 МПа.", "OK");
                             return false;
                         }
-                        if (double.TryParse(Px_winter_Entry.Text, out var Px_winter))
+                        if (double.TryParse(Px_winter_Entry.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var Px_winter))
                         {
                             if (Px_winter < 0 || Px_winter > 1.6)
                             {
@@ -392,7 +393,7 @@ namespace SyvaRel.Views
                 switch (selectedTemperature)
                 {
                     case "Задан вручную":
-                        if (double.TryParse(tx_summer_Entry.Text, out var tx_summer))
+                        if (double.TryParse(tx_summer_Entry.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var tx_summer))
                         {
                             if (tx_summer < 0 || tx_summer > 180)
                             {
@@ -406,7 +407,7 @@ namespace SyvaRel.Views
                             return false;
                         }
 
-                        if (double.TryParse(tx_winter_Entry.Text, out var tx_winter))
+                        if (double.TryParse(tx_winter_Entry.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var tx_winter))
                         { // Преобразуем построчный вывод варианта числа в число для перевода в байты структуры
                             if (tx_winter < 0 || tx_winter > 180)
                             {

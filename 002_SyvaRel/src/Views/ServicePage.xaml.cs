@@ -64,17 +64,18 @@ namespace SyvaRel.Views
 
         /// <summary>
         /// Sends local time to the device. The year is stored as an offset from 2000, so 2025
-        /// becomes 25. Each field reads DateTime.Now separately.
+        /// becomes 25. DateTime.Now is read once, so all fields are of the same moment.
         /// </summary>
         private void SetDateTimeButton_Clicked(object sender, EventArgs e)
         {
             Structures.datetime datetime = default;
-            datetime.Year = (byte)(DateTime.Now.Date.Year - 2000);
-            datetime.Month = (byte)DateTime.Now.Month;
-            datetime.Day = (byte)DateTime.Now.Day;
-            datetime.Hour = (byte)DateTime.Now.Hour;
-            datetime.Minute = (byte)DateTime.Now.Minute;
-            datetime.Second = (byte)DateTime.Now.Second;
+            DateTime now = DateTime.Now;
+            datetime.Year = (byte)(now.Date.Year - 2000);
+            datetime.Month = (byte)now.Month;
+            datetime.Day = (byte)now.Day;
+            datetime.Hour = (byte)now.Hour;
+            datetime.Minute = (byte)now.Minute;
+            datetime.Second = (byte)now.Second;
             
             AppShell.dataManager.SetDateTime(datetime);
         }
