@@ -103,8 +103,8 @@ namespace QuaviTec
                 }
                 catch
                 {
-                    // Any other failure is the line dropping: on Linux a line that goes away
-                    // (an adapter pulled out) fails the read instead of ending it with zero bytes.
+                    // A failure without the cancel is the line dropping: on Linux a line that goes
+                    // away (an adapter pulled out) fails the read instead of ending it with zero bytes.
                     GetedError(cancellation.IsCancellationRequested ? (int)-2 : (int)-1);
                     break;
                 }
