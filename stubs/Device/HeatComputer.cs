@@ -611,7 +611,7 @@ public unsafe class HeatComputer
     string SubsystemText(PodSystemaYchetaTY s)
     {
         int first = s.FirstUsedNumberChenal[0] + 1;
-        return "\"" + CONVERTS.GetUniStringFromFixedBytes(s.Name, 18).TrimEnd('\0') + "\" channels " + first + "-" + (first + s.CountChenals[0] - 1);
+        return "\"" + CONVERTS.GetUniStringFromFixedBytes(s.Name, 18) + "\" channels " + first + "-" + (first + s.CountChenals[0] - 1);
     }
 
     /// <summary>The server address (0), its port (1) or the Wi-Fi network name (2) from the options.</summary>

@@ -90,7 +90,7 @@ namespace SyvaRel.Views
                 if (count >= 2 && count <= 3 && podSystema.QFormula[count] != 255) qLetter++;
                 if (count >= 2 && count <= 3 && podSystema.MassaFormula[count] != 255) dGm++;
 
-                string name = CONVERTS.GetUniStringFromFixedBytes(podSystema.Name, 18).Replace("\0", "");
+                string name = CONVERTS.GetUniStringFromFixedBytes(podSystema.Name, 18);
                 groups.Add(new Grouping<string, PokazaniyaListViewModel>((i + 1) + ". " + name, rows));
             }
             return groups;

@@ -39,7 +39,7 @@ public partial class InfoPage : ContentPage
 				// Channels are 0-based in the device and shown from 1.
 				int first = podSystem.FirstUsedNumberChenal[0] + 1;
 				int last = podSystem.FirstUsedNumberChenal[0] + podSystem.CountChenals[0];
-				InfoData.Add(new InfoListItemViewModel() { GroupName = "Подсистемы учета", Name = converts.GetUniStringFromFixedBytes(podSystem.Name, 18).TrimEnd('\0'), Value = "Каналы: " + first + (last > first ? " - " + last : "") });
+				InfoData.Add(new InfoListItemViewModel() { GroupName = "Подсистемы учета", Name = converts.GetUniStringFromFixedBytes(podSystem.Name, 18), Value = "Каналы: " + first + (last > first ? " - " + last : "") });
 			}
 			InfoData.Add(new InfoListItemViewModel() { GroupName = "Архив", Name = "Часовой архив:", Value = DateText(stat.StartChasovueMagazinZapDateTime) + " - " + DateText(stat.EndChasovueMagazinZapDateTime) });
 			InfoData.Add(new InfoListItemViewModel() { GroupName = "Архив", Name = "Количество часовых записей:", Value = stat.CountChasovueArxivZap.ToString() });
