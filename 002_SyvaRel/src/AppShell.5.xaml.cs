@@ -36,7 +36,7 @@ public partial class AppShell : Shell
             Style = FindStyle("FlyoutItemLabelStyle"),
             VerticalOptions = LayoutOptions.Center,
         };
-        caption.SetBinding(Label.TextProperty, new Binding("Text"));
+        caption.SetBinding(Label.TextProperty, new Binding("Title"));
         Grid.SetColumn(caption, 1);
         row.Children.Add(caption);
 
