@@ -39,7 +39,7 @@ public partial class ArxivPageLoad : ContentPage
 
         InfoArxivListView.BindingContext = new InfoListItemViewModel();
         InfoArxivListView.GroupHeaderTemplate = CreateGroupHeaderTemplate();
-        InfoArxivListView.ItemTemplate = new DataTemplate(new gd { root = this }.LoadDataTemplate);
+        InfoArxivListView.ItemTemplate = new DataTemplate(new ItemTemplateFactory { root = this }.LoadDataTemplate);
         InfoData = new List<InfoListItemViewModel>();
 
         AppShell.arxivPageLoad.ShowInfoArxivData();

@@ -10,7 +10,7 @@ namespace SyvaRel.Views;
 
 public partial class ArxivPageLoad : ContentPage
 {
-    private sealed partial class gd
+    private sealed partial class ItemTemplateFactory
     {
         /// <summary>The page whose resources FindResource looks in first.</summary>
         internal VisualElement root;
