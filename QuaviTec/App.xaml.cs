@@ -188,8 +188,7 @@ namespace QuaviTec
         public CancellationTokenSource CreateFormContent(Page contentPage, string Message)
         {
             CancellationTokenSource cts = new CancellationTokenSource();
-            CancellationToken ct = cts.Token;
-            ct.Register(() => {; });
+            cts.Token.Register(() => {; });
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 if (App.connectionContent == null)
@@ -208,9 +207,8 @@ namespace QuaviTec
             displayInfo = Microsoft.Maui.Devices.DeviceDisplay.Current.MainDisplayInfo;
             window = base.CreateWindow(activationState); // Window
             window.Destroying += Window_Destroying;
-            int width = LoginWindowWidth, height = LoginWindowHeight;
-            window.Width = width;
-            window.Height = height;
+            window.Width = LoginWindowWidth;
+            window.Height = LoginWindowHeight;
             window.X = ((displayInfo.Width) / displayInfo.Density - window.Width) / 2;
             window.Y = ((displayInfo.Height) / displayInfo.Density - window.Height) / 2;
 
@@ -230,9 +228,9 @@ namespace QuaviTec
         public readonly IBluetoothLE ble;
         private App.SendDataEventHandler SendDataEventHandler;
         private IService OurBLEservice;
-        private static ICharacteristic СharacteristicsForRead;
-        private static ICharacteristic СharacteristicsForWrite;
-        private IDevice ConnectOndevice;
+        private static ICharacteristic CharacteristicsForRead;
+        private static ICharacteristic CharacteristicsForWrite;
+        private IDevice connectedDevice;
 
         readonly string SERVICE_UUID = "6e400001-b5a3-f393-e0a9-e50e24dcca9e";
         readonly string CHARACTERISTIC_UUID_RX = "6e400002-b5a3-f393-e0a9-e50e24dcca9e";
@@ -270,12 +268,12 @@ namespace QuaviTec
         #region CONNECT
 
         /// <summary>
-        /// Returns "OK" on success, otherwise a message. Every failure path cancels cancelToken
+        /// Returns "OK" on success, otherwise a message. Every failure path cancels cancelSource
         /// first.
         /// </summary>
-        public async Task<string> ConnectToDevice(IDevice device, ConnectionContent connectionContent, CancellationTokenSource cancelToken)
+        public async Task<string> ConnectToDevice(IDevice device, ConnectionContent connectionContent, CancellationTokenSource cancelSource)
         {
-            ConnectOndevice = device;
+            connectedDevice = device;
 
             connectionContent.SetMessage("Установка соединения с " + device.Name);
 
@@ -285,18 +283,18 @@ namespace QuaviTec
             }
             catch (DeviceConnectionException exceptEx)
             {
-                cancelToken.Cancel();
+                cancelSource.Cancel();
                 return "Не удается подключиться к устройству " + exceptEx.Message;
             }
             catch (Exception ex)
             {
-                cancelToken.Cancel();
+                cancelSource.Cancel();
                 return "Не удается подключиться к устройству " + ex.Message;
             }
 
             connectionContent.SetMessage("Соединение установлено");
 
-            IReadOnlyList<IService> ServiceList = await device.GetServicesAsync(cancelToken.Token);
+            IReadOnlyList<IService> ServiceList = await device.GetServicesAsync(cancelSource.Token);
 
             connectionContent.SetMessage("Сервисы извлечены");
 
@@ -318,25 +316,25 @@ namespace QuaviTec
                         if (characteristic.Uuid.ToString().StartsWith(CHARACTERISTIC_UUID_TX) && characteristic.Properties == Plugin.BLE.Abstractions.CharacteristicPropertyType.Indicate)
                         {
                             IsHaveCharacteristicForRead = true;
-                            СharacteristicsForRead = characteristic;
+                            CharacteristicsForRead = characteristic;
                             // Removing the handler before adding it keeps one subscription when
                             // this runs again for the same characteristic.
-                            СharacteristicsForRead.ValueUpdated -= СharacteristicsForRead_ValueUpdated;
-                            СharacteristicsForRead.ValueUpdated += СharacteristicsForRead_ValueUpdated;
+                            CharacteristicsForRead.ValueUpdated -= CharacteristicsForRead_ValueUpdated;
+                            CharacteristicsForRead.ValueUpdated += CharacteristicsForRead_ValueUpdated;
                             await Task.Delay(1000);
-                            await characteristic.StartUpdatesAsync(cancelToken.Token);                            
+                            await characteristic.StartUpdatesAsync(cancelSource.Token);                            
                         }
                         if (characteristic.Uuid.ToString().StartsWith(CHARACTERISTIC_UUID_RX) && characteristic.Properties == Plugin.BLE.Abstractions.CharacteristicPropertyType.Write)
                         {
                             IsHaveCharacteristicForWrite = true;
-                            СharacteristicsForWrite = characteristic;
+                            CharacteristicsForWrite = characteristic;
                         }
                     }
                     // This is checked for each matching service; one lacking either characteristic
                     // ends the connect at once.
                     if ((IsHaveCharacteristicForRead == false) || (IsHaveCharacteristicForWrite == false))
                     {
-                        cancelToken.Cancel();
+                        cancelSource.Cancel();
                         await ble.Adapter.DisconnectDeviceAsync(device);
                         return "Устройство НЕ передает характристики на чтение и запись";
                     }
@@ -344,7 +342,7 @@ namespace QuaviTec
             }
             if (IsHaveNeedServices == false)
             {
-                cancelToken.Cancel();
+                cancelSource.Cancel();
                 await ble.Adapter.DisconnectDeviceAsync(device);
                 return "Нет нужного сервиса. Устройство НЕ Аксиома-03";
             }
@@ -355,14 +353,12 @@ namespace QuaviTec
         /// Only packets for which PripareDataForRead reports 1 are passed to the data manager;
         /// other results are dropped.
         /// </summary>
-        private async void СharacteristicsForRead_ValueUpdated(object sender, Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs e)
+        private async void CharacteristicsForRead_ValueUpdated(object sender, Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs e)
         {
             Byte[] ReceiveData = e.Characteristic.Value;
 
-            Protocol.DataPacketStruct Packet = new Protocol.DataPacketStruct();
-            Int32 Value = 0;
-            Packet = App.protocolData.PripareDataForRead(ReceiveData, ReceiveData.Length, out Value);
-            switch (Value)
+            Protocol.DataPacketStruct Packet = App.protocolData.PripareDataForRead(ReceiveData, ReceiveData.Length, out int status);
+            switch (status)
             {
                 case 1:
                     await App.dataManager.DataReceiveManager(SendDataEventHandler, Packet.Command, Packet.Option1, Packet.Option2, Packet.Option3, Packet.Option4, Packet.Data);
@@ -380,7 +376,7 @@ namespace QuaviTec
             await Microsoft.Maui.Controls.Device.InvokeOnMainThreadAsync(async () =>
             {
                 byte[] DataPacket = App.protocolData.PripareDataForSend(Data, Command, Option1, Option2, Option3, Option4);
-                Answer = await СharacteristicsForWrite.WriteAsync(DataPacket);
+                Answer = await CharacteristicsForWrite.WriteAsync(DataPacket);
             });
             return Answer;
         }
@@ -393,21 +389,21 @@ namespace QuaviTec
         /// </summary>
         public async void DisconnectDevice()
         {
-            if (СharacteristicsForRead != null)
+            if (CharacteristicsForRead != null)
             {
-                await СharacteristicsForRead.StopUpdatesAsync();
+                await CharacteristicsForRead.StopUpdatesAsync();
                 // Updates are stopped and the handler removed before the services are disposed and
                 // the device disconnected.
-                СharacteristicsForRead.ValueUpdated -= СharacteristicsForRead_ValueUpdated;
-                ((IDisposable)СharacteristicsForRead.Service).Dispose();
-                СharacteristicsForRead = null;
-                ((IDisposable)СharacteristicsForWrite?.Service)?.Dispose();
-                СharacteristicsForWrite = null;
-                ((IDisposable)OurBLEservice).Dispose();
+                CharacteristicsForRead.ValueUpdated -= CharacteristicsForRead_ValueUpdated;
+                CharacteristicsForRead.Service.Dispose();
+                CharacteristicsForRead = null;
+                CharacteristicsForWrite?.Service?.Dispose();
+                CharacteristicsForWrite = null;
+                OurBLEservice.Dispose();
                 OurBLEservice = null;
-                await ble.Adapter.DisconnectDeviceAsync(ConnectOndevice);
-                ((IDisposable)ConnectOndevice).Dispose();
-                ConnectOndevice = null;
+                await ble.Adapter.DisconnectDeviceAsync(connectedDevice);
+                connectedDevice.Dispose();
+                connectedDevice = null;
             }
         }
 

@@ -39,10 +39,10 @@ namespace QuaviTec
                 BluetoothListView.ItemsSource = BluetoothDevices;
                 
                 // Подписываемся на события Bluetooth
-                App.BLEClass.ble.Adapter.DeviceDisconnected += Buetooth_DeviceDisconnected;
-                App.BLEClass.ble.Adapter.DeviceConnectionLost += Buetooth_DeviceConnectionLost;
-                App.BLEClass.ble.Adapter.DeviceConnectionError += Buetooth_DeviceConnectionError;
-                App.BLEClass.ble.Adapter.DeviceAdvertised += Buetooth_DeviceDiscovered;
+                App.BLEClass.ble.Adapter.DeviceDisconnected += Bluetooth_DeviceDisconnected;
+                App.BLEClass.ble.Adapter.DeviceConnectionLost += Bluetooth_DeviceConnectionLost;
+                App.BLEClass.ble.Adapter.DeviceConnectionError += Bluetooth_DeviceConnectionError;
+                App.BLEClass.ble.Adapter.DeviceAdvertised += Bluetooth_DeviceAdvertised;
 
                 StartScanDevice();
             }
@@ -69,14 +69,14 @@ namespace QuaviTec
             // each is removed first, so the constructor's subscription is not doubled.
             if (App.IsExistBluetooth)
             {
-                App.BLEClass.ble.Adapter.DeviceDisconnected -= Buetooth_DeviceDisconnected;
-                App.BLEClass.ble.Adapter.DeviceConnectionLost -= Buetooth_DeviceConnectionLost;
-                App.BLEClass.ble.Adapter.DeviceConnectionError -= Buetooth_DeviceConnectionError;
-                App.BLEClass.ble.Adapter.DeviceAdvertised -= Buetooth_DeviceDiscovered;
-                App.BLEClass.ble.Adapter.DeviceDisconnected += Buetooth_DeviceDisconnected;
-                App.BLEClass.ble.Adapter.DeviceConnectionLost += Buetooth_DeviceConnectionLost;
-                App.BLEClass.ble.Adapter.DeviceConnectionError += Buetooth_DeviceConnectionError;
-                App.BLEClass.ble.Adapter.DeviceAdvertised += Buetooth_DeviceDiscovered;
+                App.BLEClass.ble.Adapter.DeviceDisconnected -= Bluetooth_DeviceDisconnected;
+                App.BLEClass.ble.Adapter.DeviceConnectionLost -= Bluetooth_DeviceConnectionLost;
+                App.BLEClass.ble.Adapter.DeviceConnectionError -= Bluetooth_DeviceConnectionError;
+                App.BLEClass.ble.Adapter.DeviceAdvertised -= Bluetooth_DeviceAdvertised;
+                App.BLEClass.ble.Adapter.DeviceDisconnected += Bluetooth_DeviceDisconnected;
+                App.BLEClass.ble.Adapter.DeviceConnectionLost += Bluetooth_DeviceConnectionLost;
+                App.BLEClass.ble.Adapter.DeviceConnectionError += Bluetooth_DeviceConnectionError;
+                App.BLEClass.ble.Adapter.DeviceAdvertised += Bluetooth_DeviceAdvertised;
             }
         }
 
@@ -89,10 +89,10 @@ namespace QuaviTec
             
             if (App.BLEClass?.ble?.Adapter != null)
             {
-                App.BLEClass.ble.Adapter.DeviceDisconnected -= Buetooth_DeviceDisconnected;
-                App.BLEClass.ble.Adapter.DeviceConnectionLost -= Buetooth_DeviceConnectionLost;
-                App.BLEClass.ble.Adapter.DeviceConnectionError -= Buetooth_DeviceConnectionError;
-                App.BLEClass.ble.Adapter.DeviceAdvertised -= Buetooth_DeviceDiscovered;
+                App.BLEClass.ble.Adapter.DeviceDisconnected -= Bluetooth_DeviceDisconnected;
+                App.BLEClass.ble.Adapter.DeviceConnectionLost -= Bluetooth_DeviceConnectionLost;
+                App.BLEClass.ble.Adapter.DeviceConnectionError -= Bluetooth_DeviceConnectionError;
+                App.BLEClass.ble.Adapter.DeviceAdvertised -= Bluetooth_DeviceAdvertised;
             }
         }
 
@@ -119,11 +119,11 @@ namespace QuaviTec
             LabelFooter.IsVisible = true;
         }
 
-        private void Buetooth_DeviceConnectionError(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceErrorEventArgs e)
+        private void Bluetooth_DeviceConnectionError(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceErrorEventArgs e)
         {
         }
 
-        private void Buetooth_DeviceConnectionLost(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceErrorEventArgs e)
+        private void Bluetooth_DeviceConnectionLost(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceErrorEventArgs e)
         {
             // The connection form is created on demand, because the connection can drop before any
             // connect attempt has created it.
@@ -133,27 +133,27 @@ namespace QuaviTec
             App.connectionContent.SetButtonText("OK");
         }
 
-        private void Buetooth_DeviceDisconnected(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs e)
+        private void Bluetooth_DeviceDisconnected(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs e)
         {
         }
 
         /// <summary>
         /// Обработчик обнаружения нового Bluetooth устройства
         /// </summary>
-        private void Buetooth_DeviceDiscovered(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs e)
+        private void Bluetooth_DeviceAdvertised(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs e)
         {
             // Advertisement events can arrive off the UI thread, while the collection is bound to
             // the ListView, so every change to it is made on the main thread.
             MainThread.BeginInvokeOnMainThread(() =>
             {
-                BluetoothModel device = null;
+                BluetoothModel row = null;
                 if (BluetoothDevices.Count != 0)
-                    device = BluetoothDevices.FirstOrDefault(d => d.Name == e.Device.Name);
+                    row = BluetoothDevices.FirstOrDefault(d => d.Name == e.Device.Name);
                 
-                if (device != null)
+                if (row != null)
                 {
-                    device.Rssi = e.Device.Rssi.ToString() ?? "";
-                    device.device = e.Device;
+                    row.Rssi = e.Device.Rssi.ToString() ?? "";
+                    row.device = e.Device;
                 }
                 else
                 {
@@ -183,14 +183,13 @@ namespace QuaviTec
 
         #region Обработчики событий UI
 
-        private void Connectbutton_Clicked(object sender)
+        private void Connectbutton_Clicked(object parameter)
         {
-            if (sender != null) 
+            if (parameter != null) 
             {
                 // The command parameter is the row's device object; when it is not an IDevice,
                 // null is passed on.
-                IDevice device = sender as IDevice;
-                ConnectToDevice(device);
+                ConnectToDevice(parameter as IDevice);
             }
         }
 
@@ -206,14 +205,13 @@ namespace QuaviTec
         {
             await App.BLEClass.StopScan();
 
-            CancellationTokenSource cancellationSource = new CancellationTokenSource();
             // The form has to exist before the connect call, because that call receives
             // App.connectionContent.
-            var sourceForCancelConnetButton = App.app.CreateFormContent(this, "");
+            var sourceForCancelConnectButton = App.app.CreateFormContent(this, "");
 
             // ConnectToDevice reports success with the exact string "OK"; any other result is
             // treated as a failed connection, shown to the user, and followed by a fresh scan.
-            var result = await App.BLEClass.ConnectToDevice(device, App.connectionContent, sourceForCancelConnetButton);
+            var result = await App.BLEClass.ConnectToDevice(device, App.connectionContent, sourceForCancelConnectButton);
             if (result == "OK")
             {
                 // The larger MTU is requested only after a successful connection and before the

@@ -85,10 +85,9 @@ public class CRCclass
 
     public byte[] ComputeChecksumBytes(byte[] bytes)
     {
-        ushort crc = ComputeChecksum(bytes, bytes.Length);
         // BitConverter uses the machine byte order, which is usually little-endian, so the low CRC
         // byte comes first.
-        return BitConverter.GetBytes(crc);
+        return BitConverter.GetBytes(ComputeChecksum(bytes, bytes.Length));
     }
 
     public byte[] ComputeMD5Checksum(string FilePath)

@@ -8,24 +8,24 @@ namespace QuaviTec
 {
     public class ComPortClass
     {
-        SerialPort SerialPORT;
+        SerialPort serialPort;
         public Thread ComPortThread;
         private CancellationTokenSource cancellationTokenSource;
         private ComPortPage.GetedErrorHandler ComPortError;
         private App.SendDataEventHandler SendDataEventHandler;
         public ComPortClass()
         {
-            SerialPORT = new SerialPort();
-            SerialPORT.Parity = Parity.None;
-            SerialPORT.DataBits = 8;
-            SerialPORT.StopBits = StopBits.One;
-            SerialPORT.Handshake = Handshake.None;
-            SerialPORT.RtsEnable = true;
-            SerialPORT.DtrEnable = true;
-            SerialPORT.WriteTimeout = -1;
-            SerialPORT.ReadTimeout = -1; // Task ReadAsync - cancel
-            SerialPORT.ReadBufferSize = 4096;
-            SerialPORT.WriteBufferSize = 4096;
+            serialPort = new SerialPort();
+            serialPort.Parity = Parity.None;
+            serialPort.DataBits = 8;
+            serialPort.StopBits = StopBits.One;
+            serialPort.Handshake = Handshake.None;
+            serialPort.RtsEnable = true;
+            serialPort.DtrEnable = true;
+            serialPort.WriteTimeout = -1;
+            serialPort.ReadTimeout = -1; // Task ReadAsync - cancel
+            serialPort.ReadBufferSize = 4096;
+            serialPort.WriteBufferSize = 4096;
             // Handler given to the data manager so replies go back through this port.
             SendDataEventHandler = SendData;
         }
@@ -36,7 +36,7 @@ namespace QuaviTec
             cancellationTokenSource?.Cancel();
             try
             {
-                SerialPORT.Close();
+                serialPort.Close();
             }
             catch { }
         }
@@ -50,9 +50,9 @@ namespace QuaviTec
             ComPortError = ComPortError_in;
             try
             {
-                SerialPORT.PortName = ComPortName;
-                SerialPORT.BaudRate = BaudRate;
-                SerialPORT.Open();
+                serialPort.PortName = ComPortName;
+                serialPort.BaudRate = BaudRate;
+                serialPort.Open();
                 ComPortThread = new Thread(ComPortComm);
                 ComPortThread.Start();
                 return true;
@@ -74,11 +74,11 @@ namespace QuaviTec
                     break;
                 case -2:
                     ClosePort();
-                    ComPortError((int)-2);
+                    ComPortError(-2);
                     break;
                 case -1:
                     ClosePort();
-                    ComPortError((int)-1);
+                    ComPortError(-1);
                     break;
             }
         }
@@ -99,25 +99,25 @@ namespace QuaviTec
                     // ReadTimeout -1 cancellation is the only way to end a quiet wait. A cancelled
                     // read (the user's cancel, or ClosePort) closes the port and is reported as -2,
                     // which the page does not show.
-                    RealCountRead = await SerialPORT.BaseStream.ReadAsync(DataReadArray, 0, DataReadArray.Length, cancellationTokenSource.Token).ConfigureAwait(false);
+                    RealCountRead = await serialPort.BaseStream.ReadAsync(DataReadArray, 0, DataReadArray.Length, cancellationTokenSource.Token).ConfigureAwait(false);
                 }
                 catch
                 {
                     // A failure without the cancel is the line dropping: on Linux a line that goes
                     // away (an adapter pulled out) fails the read instead of ending it with zero bytes.
-                    GetedError(cancellation.IsCancellationRequested ? (int)-2 : (int)-1);
+                    GetedError(cancellation.IsCancellationRequested ? -2 : -1);
                     break;
                 }
                 if (cancellationTokenSource.IsCancellationRequested)
                 {
-                    GetedError((int)-2);
+                    GetedError(-2);
                     break;
                 }
                 // A read of zero bytes means the stream has ended, so it is treated as connection
                 // loss and reported as -1.
                 if (RealCountRead <= 0)
                 {
-                    GetedError((int)-1);
+                    GetedError(-1);
                     break;
                 }
                 // Status 1 means a complete packet was assembled; statuses 0 and 2 and any other
@@ -146,15 +146,14 @@ namespace QuaviTec
         }
         public async Task<Int32> SendData(byte[] Data, UInt16 Command, byte Option1, byte Option2, byte Option3, byte Option4)
         {
-            Int32 ResultInt = 0;
             // The frame is built and written on the main thread; the returned value is always 0
             // whatever the write does.
             await MainThread.InvokeOnMainThreadAsync(async () =>
             {
-                var DataToSend = App.protocolData.PripareDataForSend(Data, (UInt16)Command, Option1, Option2, Option3, Option4);
-                await SerialPORT.BaseStream.WriteAsync(DataToSend);
+                var DataToSend = App.protocolData.PripareDataForSend(Data, Command, Option1, Option2, Option3, Option4);
+                await serialPort.BaseStream.WriteAsync(DataToSend);
             });
-            return ResultInt;
+            return 0;
         }
     }
 }

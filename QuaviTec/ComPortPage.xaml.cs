@@ -16,15 +16,15 @@ public partial class ComPortPage : ContentPage
 
         Interface_Picker.SelectedIndex = 0;
 
-        UpDateListPorts();
+        UpdateListPorts();
         
         timer = this.Dispatcher.CreateTimer();
         timer.Interval = TimeSpan.FromMilliseconds(1000);
-        timer.Tick += (s, e) => UpDateListPorts();
+        timer.Tick += (s, e) => UpdateListPorts();
         timer.Start();
     }
 
-    private void UpDateListPorts()
+    private void UpdateListPorts()
     {
         // Получаем список описаний всех доступных COM-портов
         PortDescription[] ports = SerialPortStream.GetPortDescriptions();
@@ -78,12 +78,10 @@ public partial class ComPortPage : ContentPage
         // The speed is read from the picker's strings, so 115200 parses to the int 115200.
         int speed = Convert.ToInt32(Speed_Picker.SelectedItem.ToString()); // Получаем выбранную скорость
 
-        CancellationTokenSource cancell = App.app.CreateFormContent(this, "Подключение к " + comPort); // Создаем форму подключения и задаем текст
+        CancellationTokenSource cancellation = App.app.CreateFormContent(this, "Подключение к " + comPort); // Создаем форму подключения и задаем текст
         App.connectionContent.SetButtonText("Отмена"); // Устанавливаем текст на кнопке
 
-        GetedErrorHandler error = new GetedErrorHandler(ConnectError); // Создаем обработчик событий
-
-        if (App.ComPort.OpenPort(comPort, speed, cancell, error)) // Пытаемся открыть выбранный COM-порт
+        if (App.ComPort.OpenPort(comPort, speed, cancellation, ConnectError)) // Пытаемся открыть выбранный COM-порт
         {
             // Соединение установлено
             App.connectionContent.SetMessage("Соединение установлено");

@@ -60,13 +60,13 @@ public class Converts
         return res;
     }
 
-    public string GetStringFromBytes(byte[] buffer, int Start, int Len)
+    public string GetStringFromBytes(byte[] buffer, int Start, int End)
     {
         string str = "";
 
-        // Len is the end index, not a count: bytes Start through Len-1 are read, so Start=2, Len=5
+        // End is the end index, not a count: bytes Start through End-1 are read, so Start=2, End=5
         // gives three chars.
-        for (int i = Start; i < Len; i++)
+        for (int i = Start; i < End; i++)
             str += (char)(buffer[i]);
 
         return str;

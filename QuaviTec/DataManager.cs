@@ -70,26 +70,26 @@ public class DataManager
 
     public async Task<int> ConnectedSendData(byte[] Data, UInt16 Command, byte Option1, byte Option2, byte Option3, byte Option4)
     {
-        int RES = 0;
+        int result = 0;
 
         // Interfaces with no case here send nothing and return 0.
         switch (ConnectInterface)
         {
             case connectInterface.Bluetooth:
-                RES = await App.BLEClass.SendData(Data, Command, Option1, Option2, Option3, Option4);
+                result = await App.BLEClass.SendData(Data, Command, Option1, Option2, Option3, Option4);
                 break;
             case connectInterface.ComPort:
-                RES = await App.ComPort.SendData(Data, Command, Option1, Option2, Option3, Option4);
+                result = await App.ComPort.SendData(Data, Command, Option1, Option2, Option3, Option4);
                 break;
             case connectInterface.TcpIpClient:
-                RES = await App.tcpIPclientPage.SendData(Data, Command, Option1, Option2, Option3, Option4);
+                result = await App.tcpIPclientPage.SendData(Data, Command, Option1, Option2, Option3, Option4);
                 break;
             case DataManager.connectInterface.TcpIpServer:
-                RES = await App.TCPIPserver.SendData(Data, Command, Option1, Option2, Option3, Option4);
+                result = await App.TCPIPserver.SendData(Data, Command, Option1, Option2, Option3, Option4);
                 break;
         }
 
-        return RES;
+        return result;
     }
 
 

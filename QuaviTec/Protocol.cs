@@ -98,7 +98,7 @@ public class Protocol
             }
             byte[] frame = Received.GetRange(0, total).ToArray();
             ushort crc = CRC.ComputeChecksum(frame, HeaderLength + dataLength);
-            if (frame[total - 2] != (byte)crc || frame[total - 1] != (byte)(crc >> 8))
+            if (frame[total - CrcLength] != (byte)crc || frame[total - 1] != (byte)(crc >> 8))
             {
                 Received.RemoveAt(0);
                 status = 2;

@@ -116,7 +116,6 @@ namespace QuaviTec
 
         public async Task<Int32> SendData(byte[] Data, UInt16 Command, byte Option1, byte Option2, byte Option3, byte Option4)
         {
-            Int32 ResultInt = 0;
             // As in ComPortClass, the frame is built and written on the main thread and 0 is
             // returned; a failed write throws. A request made by an answer still on its way when
             // DisconnectAndStopWait (also on the main thread) closed the link is not sent.
@@ -127,7 +126,7 @@ namespace QuaviTec
                 var DataToSend = App.protocolData.PripareDataForSend(Data, Command, Option1, Option2, Option3, Option4);
                 await ClientStream.WriteAsync(DataToSend);
             });
-            return ResultInt;
+            return 0;
         }
     }
 }

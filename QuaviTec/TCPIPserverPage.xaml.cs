@@ -42,8 +42,7 @@ public partial class TCPIPserverPage : ContentPage
     }
     public async void GetNetworkInfo()
     {
-        var networkService = new NetworkInfoService();
-        var info = await networkService.GetNetworkInfoAsync();
+        var info = await new NetworkInfoService().GetNetworkInfoAsync();
 
         LocalIP_Label.Text = info.PrimaryIPv4;
         NameHost_Label.Text = info.HostName;
