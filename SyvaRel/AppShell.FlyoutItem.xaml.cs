@@ -6,7 +6,7 @@ namespace SyvaRel;
 
 public partial class AppShell
 {
-	private object LoadFlyoutItemTemplate()
+	private object BuildFlyoutItem()
 	{
 		var grid = new Grid
 		{

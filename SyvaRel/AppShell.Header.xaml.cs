@@ -9,7 +9,7 @@ public partial class AppShell : Shell
     /// <summary>
     /// Builds the header in code: logo and module version on top, then title and company name.
     /// </summary>
-    private View LoadHeaderTemplate()
+    private View BuildHeader()
     {
         var versionLabel = new Label
         {

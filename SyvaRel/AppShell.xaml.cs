@@ -17,7 +17,7 @@ namespace SyvaRel
         public SyvaRel.ViewModels.AppShellViewModel appShellViewModel = new SyvaRel.ViewModels.AppShellViewModel();
         public static AppShell appShell;
         public delegate void CloseConnect();
-        public static CloseConnect сloseсonnect;
+        public static CloseConnect closeConnect;
         public static DataManager dataManager;
         public delegate Task<int> DataEventHandler(byte[] DataSend, ushort Command, byte Option1, byte Option2, byte Option3, byte Option4);
         public static DataEventHandler SendData;
@@ -40,11 +40,11 @@ namespace SyvaRel
         public static DatchikiRasxodaPage datchikiRasxodaPage;
 
         public static PokazaniyaFunctions pokazaniyaFunctions;
-        private static double ProgressBarDivide, ProgressBarCountDouble;
+        private static double ProgressBarStepPercent, ProgressBarPercentTotal;
 
         public delegate void SetMessageInConnectionContent(string Message);
         public static SetMessageInConnectionContent setMessageInConnectionContent;
-        public delegate void SetProgressInConnectionContent(double Message);
+        public delegate void SetProgressInConnectionContent(double Progress);
         public static SetProgressInConnectionContent setProgressInConnectionContent;
         public delegate void SetButtonTextInConnectionContent(string Message);
         public static SetButtonTextInConnectionContent setButtonTextInConnectionContent;
@@ -86,7 +86,7 @@ namespace SyvaRel
             DirectoryDownloadsPath = DirectoryDownloadsPath_in;
             AppShell.appShell = this;
             SendData = SendData_in;
-            сloseсonnect = closeConnect_in;
+            closeConnect = closeConnect_in;
             setMessageInConnectionContent = setMessageInConnectionContent_in;
             setProgressInConnectionContent = setProgressInConnectionContent_in;
             setButtonTextInConnectionContent = setButtonTextInConnectionContent_in;
@@ -102,12 +102,12 @@ namespace SyvaRel
             Routing.RegisterRoute(nameof(ArxivPageLoad), typeof(ArxivPageLoad));
             Routing.RegisterRoute(nameof(ArxivPageShow), typeof(ArxivPageShow));
             Routing.RegisterRoute(nameof(ParamColdWaterPage), typeof(ParamColdWaterPage));
-            FlyoutHeader = LoadHeaderTemplate();
-            ItemTemplate = new DataTemplate(LoadFlyoutItemTemplate);
+            FlyoutHeader = BuildHeader();
+            ItemTemplate = new DataTemplate(BuildFlyoutItem);
             FlyoutFooterTemplate = CreateTimeBarTemplate();
             VersionTracking.Track();
-            Assembly appShell = Assembly.GetAssembly(typeof(AppShell));
-            Version? version = appShell.GetName().Version;
+            Assembly assembly = Assembly.GetAssembly(typeof(AppShell));
+            Version? version = assembly.GetName().Version;
             appShellViewModel.VersionProgram = "v" + version?.ToString(3);
 
             // Room for eight accounting subsystems; the entries start at their default values
@@ -119,26 +119,26 @@ namespace SyvaRel
             dataManager = new DataManager();
         }
         /// <summary>
-        /// Resets the progress counter and sets the step added per increment. Divides is a percent
+        /// Resets the progress counter and sets the step added per increment. stepPercent is a percent
         /// per step, so for 20 loading steps pass 5.0 to reach 100 after the twentieth increment.
         /// </summary>
-        public static void ProgressBarClearAndSetDivides(double Divides)            // ManagerSave
+        public static void ProgressBarClearAndSetDivides(double stepPercent)        // ManagerSave
         {
-            ProgressBarDivide = Divides;
-            ProgressBarCountDouble = 0;
+            ProgressBarStepPercent = stepPercent;
+            ProgressBarPercentTotal = 0;
         }
         public static void ProgressBarIncrement()                                   // ManagerSave
         {
             // Once the running total reaches 100 further increments are ignored, so the completion
             // branch in ProgressBarShowPercent is not re-entered by extra steps.
-            if (ProgressBarCountDouble >= 100)
+            if (ProgressBarPercentTotal >= 100)
             {
                 return;
             }
-            ProgressBarCountDouble += ProgressBarDivide;
+            ProgressBarPercentTotal += ProgressBarStepPercent;
             // The total is truncated, not rounded: with a step of 33.4 the shown values are 33, 66
             // and 100.
-            ProgressBarShowPercent((int)ProgressBarCountDouble);
+            ProgressBarShowPercent((int)ProgressBarPercentTotal);
         }
         /// <summary>
         /// Values above 100 are clamped, so a step size that overshoots still ends on exactly 100
@@ -193,12 +193,12 @@ namespace SyvaRel
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 Shell.Current.DisplayAlert("Ошибка соединения", "Соединение прервано", "OK");
-                сloseсonnect();
+                closeConnect();
             });
         }
         private void CloseConnect_OnMenuItemClicked(object sender, EventArgs e)
         {
-            сloseсonnect();
+            closeConnect();
         }
         private void AppClose_OnMenuItemClicked(object sender, EventArgs e)
         {
@@ -212,16 +212,16 @@ namespace SyvaRel
         /// </summary>
         private void OnMenuItemClicked(object sender, EventArgs e)
         {
-            if (sender is Button contentView)
+            if (sender is Button button)
             {
-                if (contentView.CommandParameter is string tappedButton)
+                if (button.CommandParameter is string commandParameter)
                 {
-                    if (tappedButton == "Отключиться от устройства")
+                    if (commandParameter == "Отключиться от устройства")
                     {
                         CloseConnect_OnMenuItemClicked(sender, e);
                         return;
                     }
-                    else if (tappedButton == "Закрыть приложение")
+                    else if (commandParameter == "Закрыть приложение")
                     {
                         AppClose_OnMenuItemClicked(sender, e);
                         return;
@@ -232,11 +232,9 @@ namespace SyvaRel
         public void UpdateDateTime(DateTime DT)
         {
             _ = Shell.Current.CurrentItem;
-            Span timeLabel;
             // Assumes the current item holds a Span named "ShellTimeLabel"; the cast fails if the
-            // element is of another type, and a missing name leaves timeLabel null.
-            timeLabel = (Span)CurrentItem.FindByName("ShellTimeLabel");
-            timeLabel.Text = DT.ToString();
+            // element is of another type, and a missing name leaves the looked-up Span null.
+            ((Span)CurrentItem.FindByName("ShellTimeLabel")).Text = DT.ToString();
         }
         
         void OnAboutTapped(System.Object sender, TappedEventArgs e)
@@ -252,8 +250,7 @@ namespace SyvaRel
 
         private void AboutProgramButton_Clicked(object sender, EventArgs e)
         {
-            var popup = new AboutProgramPage();
-            this.ShowPopupAsync(popup);
+            this.ShowPopupAsync(new AboutProgramPage());
         }
     }
 }

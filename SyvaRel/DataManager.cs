@@ -86,14 +86,13 @@ namespace SyvaRel
                     case 9:
                         AppShell.NotSecurityOptionsTable = (Structures.NotSecurityOptionsTable)CONVERTS.ByteToStructura(DataReceive, AppShell.NotSecurityOptionsTable);
                         AppShell.ProgressBarShowPercent(50);
-                        Structures.LoadTable loadTable = AppShell.LoadTable;
                         // The counter is reset before subsystems are requested, so a second full
                         // load starts again from index 0 instead of continuing from the last
                         // count.
                         AppShell.AlgoritmsCountLoadedSystemTY = 0;
                         // With zero subsystems the loop of command 5 is skipped and the chain goes
                         // straight to the configuration string.
-                        if (loadTable.CountPodSystemsYchetaTY != AppShell.AlgoritmsCountLoadedSystemTY)
+                        if (AppShell.LoadTable.CountPodSystemsYchetaTY != AppShell.AlgoritmsCountLoadedSystemTY)
                         {
                             return await AppShell.SendData(null, 5, AppShell.AlgoritmsCountLoadedSystemTY, 0, 0, 0);
                         }
@@ -601,21 +600,21 @@ namespace SyvaRel
                         {
                             MainThread.BeginInvokeOnMainThread(() =>
                             {
-                                AppShell.arxivPageShow.ShowPodSystemSonPicker();
+                                AppShell.arxivPageShow.ShowPodSystemsInPicker();
                             });
                         }
                         if (AppShell.arxivPageLoad != null)
                         {
                             MainThread.BeginInvokeOnMainThread(() =>
                             {
-                                AppShell.arxivPageLoad.ShowPodSystemSonPicker();
+                                AppShell.arxivPageLoad.ShowPodSystemsInPicker();
                             });
                         }
                         if (AppShell.grafikArxivPage != null)
                         {
                             MainThread.BeginInvokeOnMainThread(() =>
                             {
-                                AppShell.grafikArxivPage.ShowPodSystemSonPicker();
+                                AppShell.grafikArxivPage.ShowPodSystemsInPicker();
                             });
                         }
                         return 1;
@@ -663,16 +662,16 @@ namespace SyvaRel
             byte[] data = CONVERTS.StructuraToByte(ArxivDateTime);
             switch (typeData)
             {
-                case 0:
+                case ChasovueRow:
                     await AppShell.SendData(data, 50, ParamReadArxiv, 0, 0, 0);
                     break;
-                case 1:
+                case SytochnueRow:
                     await AppShell.SendData(data, 52, ParamReadArxiv, 0, 0, 0);
                     break;
-                case 2:
+                case MesyachnueRow:
                     await AppShell.SendData(data, 54, ParamReadArxiv, 0, 0, 0);
                     break;
-                case 3:
+                case SummarnueRow:
                     await AppShell.SendData(data, 56, ParamReadArxiv, 0, 0, 0);
                     break;
             }
@@ -683,7 +682,7 @@ namespace SyvaRel
         /// </summary>
         public void ReadArxivData(int typeData, Structures.datetime ArxivDateTime)
         {
-            ReadArxivData(typeData, 1, ArxivDateTime);
+            ReadArxivData(typeData, MoreOrEqual, ArxivDateTime);
         }
 
         public async void GSMStartConnectToServer()
@@ -702,8 +701,7 @@ namespace SyvaRel
         /// </summary>
         public async void SendSMS(string SendSMStext)
         {
-            byte[] data = CONVERTS.GetBytesFromASCIIString(SendSMStext);
-            await AppShell.SendData(data, 94, 0, 0, 0, 0);
+            await AppShell.SendData(CONVERTS.GetBytesFromASCIIString(SendSMStext), 94, 0, 0, 0, 0);
         }
 
         public async void ReadLogGSM()
@@ -738,8 +736,7 @@ namespace SyvaRel
 
         public async void SetDateTime(Structures.datetime DateTimeStruct)
         {
-            byte[] data = CONVERTS.StructuraToByte(DateTimeStruct);
-            await AppShell.SendData(data, 25, 0, 0, 0, 0);
+            await AppShell.SendData(CONVERTS.StructuraToByte(DateTimeStruct), 25, 0, 0, 0, 0);
         }
 
         /// <summary>
@@ -748,8 +745,7 @@ namespace SyvaRel
         /// </summary>
         public async void SaveLoadTableWithConfigString()
         {
-            byte[] data = CONVERTS.StructuraToByte(AppShell.LoadTable);
-            await AppShell.SendData(data, 14, 0, 0, 0, 0);
+            await AppShell.SendData(CONVERTS.StructuraToByte(AppShell.LoadTable), 14, 0, 0, 0, 0);
         }
 
         /// <summary>
@@ -758,14 +754,12 @@ namespace SyvaRel
         /// </summary>
         public async void SaveLoadTable()
         {
-            byte[] data = CONVERTS.StructuraToByte(AppShell.LoadTable);
-            await AppShell.SendData(data, 20, 0, 0, 0, 0);
+            await AppShell.SendData(CONVERTS.StructuraToByte(AppShell.LoadTable), 20, 0, 0, 0, 0);
         }
 
         public async void SaveNotSecurityOptionsTable()
         {
-            byte[] data = CONVERTS.StructuraToByte(AppShell.NotSecurityOptionsTable);
-            await AppShell.SendData(data, 22, 0, 0, 0, 0);
+            await AppShell.SendData(CONVERTS.StructuraToByte(AppShell.NotSecurityOptionsTable), 22, 0, 0, 0, 0);
         }
 
         /// <summary>
@@ -778,8 +772,7 @@ namespace SyvaRel
 
         public async void AlgoritmsAddPodSystemaYchetaTY(Structures.PodSystemaYchetaTY podSystemaYchetaTY)
         {
-            byte[] data = CONVERTS.StructuraToByte(podSystemaYchetaTY);
-            await AppShell.SendData(data, 15, 0, 0, 0, 0);
+            await AppShell.SendData(CONVERTS.StructuraToByte(podSystemaYchetaTY), 15, 0, 0, 0, 0);
         }
     }
 }

@@ -19,13 +19,13 @@ public class PokazaniyaFunctions
     /// <summary>
     /// Splits AppShell.ConfigurationVaribleString into blocks of an 18-byte name followed by config
     /// bytes up to and including a 255 byte. Each block is added to PodSystemsList and its name to
-    /// CBox in the same order, so a picker index also indexes the list.
+    /// picker in the same order, so a picker index also indexes the list.
     /// </summary>
-    public void  PriparePokazViewFromConfigurationString(Picker CBox ) 
+    public void  PriparePokazViewFromConfigurationString(Picker picker ) 
     {
-        System.Text.UTF8Encoding _Encoding = new System.Text.UTF8Encoding();
-        PodSytemStruct TempStruct = new PodSytemStruct();
-        CBox.Items.Clear();
+        System.Text.UTF8Encoding utf8 = new System.Text.UTF8Encoding();
+        PodSytemStruct block = new PodSytemStruct();
+        picker.Items.Clear();
         PodSystemsList.Clear();
         // Less than one full name cannot form a block, so the picker and list stay empty.
         if (AppShell.ConfigurationVaribleString.Length < 18) return;
@@ -33,21 +33,21 @@ public class PokazaniyaFunctions
         for (int i = 0; i < AppShell.ConfigurationVaribleString.Length; i++) //цикл по всем байтам конфигурации
         {
             // A nonzero mode means a name has been read and bytes are going into
-            // TempStruct.config.
+            // block.config.
             if (mode == 0)
             {
                 // Fewer than 18 bytes left cannot hold another name, so the tail is ignored.
                 if (AppShell.ConfigurationVaribleString.Length - i < 18) break;
-                String tempStr = "";
-                tempStr = _Encoding.GetString(AppShell.ConfigurationVaribleString, i, 18);
+                String name = "";
+                name = utf8.GetString(AppShell.ConfigurationVaribleString, i, 18);
                 System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex("\0");
                 // Removes the zero padding of the fixed-width name, e.g. "T1" plus 16 zero bytes
                 // becomes "T1".
-                tempStr = rgx.Replace(tempStr, "");                
-                TempStruct = new PodSytemStruct();
-                TempStruct.Name = tempStr; // name
-                TempStruct.config = new byte[256];
-                TempStruct.configLen = 0;
+                name = rgx.Replace(name, "");                
+                block = new PodSytemStruct();
+                block.Name = name;
+                block.config = new byte[256];
+                block.configLen = 0;
                 // With the loop's own i++, this moves i past all 18 name bytes.
                 i += 17;
                 mode = 17;
@@ -56,8 +56,8 @@ public class PokazaniyaFunctions
             {
                 // A block longer than 256 bytes stops the whole parse, and that block is never
                 // added.
-                if (TempStruct.configLen >= TempStruct.config.Length) break;
-                TempStruct.config[TempStruct.configLen++] = AppShell.ConfigurationVaribleString[i];
+                if (block.configLen >= block.config.Length) break;
+                block.config[block.configLen++] = AppShell.ConfigurationVaribleString[i];
             }
             // Checked after both branches, so a 255 is stored as the last config byte of the block
             // it ends. Just after a name, i points at the name's 18th byte, so a 255 there closes
@@ -67,16 +67,16 @@ public class PokazaniyaFunctions
                 mode = 0;
                 // Only blocks closed by a 255 are kept, so bytes after the last 255 produce no
                 // entry.
-                PodSystemsList.Add(TempStruct);
-                CBox.Items.Add(TempStruct.Name);
+                PodSystemsList.Add(block);
+                picker.Items.Add(block.Name);
 
             }
 
         }
         // Selects the first block only when at least one was found.
-        if (CBox.Items.Count != 0)
+        if (picker.Items.Count != 0)
         {
-            CBox.SelectedIndex = 0;
+            picker.SelectedIndex = 0;
         }
     }
     public string RazdelitelForShowPokaz = "";

@@ -145,7 +145,7 @@ namespace SyvaRel.ViewModels
         /// <summary>
         /// The series starts with an empty ObservableCollection, which AddItemOnChart later casts
         /// to and appends to. IndexScale must be a position in MeasureYAxes, such as the value
-        /// returned by SetYAxesOnMeasureChart.
+        /// returned by AddYAxisOnMeasureChart.
         /// </summary>
         public void AddMeasureSeries(ObservableCollection<ISeries> series,int IndexScale, string Name_in)
         {
@@ -166,7 +166,7 @@ namespace SyvaRel.ViewModels
         /// Returns the new axis's index in MeasureYAxes, which is the value series pass as
         /// ScalesYAt.
         /// </summary>
-        public int SetYAxesOnMeasureChart(string Name_in, bool ShowSeparatorLines_in, AxisPosition axisPosition_in, IList<string> ListLabels)
+        public int AddYAxisOnMeasureChart(string Name_in, bool ShowSeparatorLines_in, AxisPosition axisPosition_in, IList<string> ListLabels)
         {
             Padding NamePaddingAxis;
             Padding PaddingAxis;

@@ -168,8 +168,7 @@ namespace SyvaRel.ViewModels
                 double value_dd;
                 // Commas are turned into dots before parsing, which is then done in the invariant
                 // culture, so "1.5" and "1,5" both read as 1.5.
-                var str = value.Replace(',', '.');
-                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
+                if (!Double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     // On a parse failure the red colour replaces the yellow or white set above.
                     // The backing field keeps its last valid value while the entry shows the
@@ -235,8 +234,7 @@ namespace SyvaRel.ViewModels
 
 
                 double value_dd;
-                var str = value.Replace(',', '.');
-                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
+                if (!Double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     Rasxod_MinValue_color = Colors.Red;
                     return;
@@ -298,8 +296,7 @@ namespace SyvaRel.ViewModels
 
 
                 double value_dd;
-                var str = value.Replace(',', '.');
-                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
+                if (!Double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     Rasxod_PerValue_color = Colors.Red;
                     return;
@@ -361,8 +358,7 @@ namespace SyvaRel.ViewModels
 
 
                 double value_dd;
-                var str = value.Replace(',', '.');
-                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
+                if (!Double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     Rasxod_MaxValue_color = Colors.Red;
                     return;

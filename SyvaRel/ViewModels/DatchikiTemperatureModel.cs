@@ -283,8 +283,7 @@ namespace SyvaRel.ViewModels
                 double value_dd;
                 // The comma is mapped to a dot and then parsed in the invariant culture, as on the
                 // flow screen.
-                var str = value.Replace(',', '.');
-                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
+                if (!Double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     Temperatura_color = Colors.Red;
                     return;
@@ -347,8 +346,7 @@ namespace SyvaRel.ViewModels
 
 
                 double value_dd;
-                var str = value.Replace(',', '.');
-                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
+                if (!Double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     Temperatura_MinValue_color = Colors.Red;
                     return;
@@ -429,8 +427,7 @@ namespace SyvaRel.ViewModels
 
 
                 double value_dd;
-                var str = value.Replace(',', '.');
-                if (!Double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
+                if (!Double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value_dd))
                 {
                     Temperatura_MaxValue_color = Colors.Red;
                     return;

@@ -115,7 +115,7 @@ namespace SyvaRel.ViewModels
 
                 // Each flag is true only when its first byte is exactly 1; any other value reads
                 // as false.
-                IsModuleEnabled = status.SwitchModule[0] == 1;
+                IsModuleEnabled = status.SwitchModule[0] == WIFI_SWITCH_ON;
                 IsConnectedToSSID = status.IsConnectedToSSID[0] == 1;
                 IsConnectedToServer = status.IsConnectedToServer[0] == 1;
 
@@ -137,8 +137,7 @@ namespace SyvaRel.ViewModels
                     unsafe
                     {
                         // Reads at most 16 bytes from the start of the fixed IP buffer.
-                        string ipString = _converts.GetStringFromFixedBytes(status.IP, 16);
-                        IPAddressText = $"IP адрес: {ipString}";
+                        IPAddressText = $"IP адрес: {_converts.GetStringFromFixedBytes(status.IP, 16)}";
                     }
                 }
                 else
@@ -176,7 +175,7 @@ namespace SyvaRel.ViewModels
         {
             switch (status)
             {
-                case WIFI_SWITCH_OFF:
+                case 0:
                     StatusText = "Статус: включение Wi-Fi...";
                     StatusIcon = "status_connecting.png";
                     StatusBackgroundColor = "#FFF3E0";
@@ -239,8 +238,7 @@ namespace SyvaRel.ViewModels
                 {
                     // Splitting on both CR and LF turns "a\r\nb" into two entries, not one with an
                     // empty line between.
-                    var lines = logText.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                    foreach (var line in lines)
+                    foreach (var line in logText.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         if (!string.IsNullOrWhiteSpace(line))
                         {

@@ -25,14 +25,14 @@ public partial class AddNewPodsystemPage : ContentPage
         AppShell.addNewPodsystemPage = this;
         AlgoritmsLoadCountNotUsedChenals();
         AlgoritmCountChenalsBox.PropertyChanged += AlgoritmCountChenalsBox_PropertyChanged;
-        AlgoritmAddsCheckBox1.PropertyChanged += AlgoritmMassaComboBox1_PropertyChanged;
-        AlgoritmAddsCheckBox2.PropertyChanged += AlgoritmMassaComboBox2_PropertyChanged;
-        AlgoritmAddsCheckBox3.PropertyChanged += AlgoritmMassaComboBox3_PropertyChanged;
-        AlgoritmAddsCheckBox4.PropertyChanged += AlgoritmMassaComboBox4_PropertyChanged;
-        AlgoritmQCheckBox1.PropertyChanged += AlgoritmQComboBox1_PropertyChanged;
-        AlgoritmQCheckBox2.PropertyChanged += AlgoritmQComboBox2_PropertyChanged;
-        AlgoritmQCheckBox3.PropertyChanged += AlgoritmQComboBox3_PropertyChanged;
-        AlgoritmQCheckBox4.PropertyChanged += AlgoritmQComboBox4_PropertyChanged;
+        AlgoritmAddsCheckBox1.PropertyChanged += AlgoritmAddsCheckBox1_PropertyChanged;
+        AlgoritmAddsCheckBox2.PropertyChanged += AlgoritmAddsCheckBox2_PropertyChanged;
+        AlgoritmAddsCheckBox3.PropertyChanged += AlgoritmAddsCheckBox3_PropertyChanged;
+        AlgoritmAddsCheckBox4.PropertyChanged += AlgoritmAddsCheckBox4_PropertyChanged;
+        AlgoritmQCheckBox1.PropertyChanged += AlgoritmQCheckBox1_PropertyChanged;
+        AlgoritmQCheckBox2.PropertyChanged += AlgoritmQCheckBox2_PropertyChanged;
+        AlgoritmQCheckBox3.PropertyChanged += AlgoritmQCheckBox3_PropertyChanged;
+        AlgoritmQCheckBox4.PropertyChanged += AlgoritmQCheckBox4_PropertyChanged;
     }
 
     /// <summary>
@@ -52,8 +52,8 @@ public partial class AddNewPodsystemPage : ContentPage
         // CountUsedNumberChenal + 1. For example, with 5 channels used the offered channels are
         // numbered 6, 7 and 8.
         int Nomer1 = LoadTable.CountUsedNumberChenal + AlgoritmCountChenalsBox.Items.Count + 1;
-        int Nomer11 = Nomer1 + 1;
-        int Nomer12 = Nomer1 + 2;
+        int Nomer2 = Nomer1 + 1;
+        int Nomer3 = Nomer1 + 2;
 
         // A subsystem may only take channels that still fit within 8 in total. With 6 used, only
         // the one- and two-channel options are listed. With 8 used, none are listed.
@@ -66,13 +66,13 @@ public partial class AddNewPodsystemPage : ContentPage
         if (LoadTable.CountUsedNumberChenal + 2 <= 8)
         {
             AlgoritmCountChenalsBox.Items.Add(
-                "2 [t" + Nomer1.ToString() + ", P" + Nomer1.ToString() + ", V" + Nomer1.ToString() + "] [t" + Nomer11.ToString() + ", P" + Nomer11.ToString() + ", V" + Nomer11.ToString() + "]"
+                "2 [t" + Nomer1.ToString() + ", P" + Nomer1.ToString() + ", V" + Nomer1.ToString() + "] [t" + Nomer2.ToString() + ", P" + Nomer2.ToString() + ", V" + Nomer2.ToString() + "]"
                 );
         }
         if (LoadTable.CountUsedNumberChenal + 3 <= 8)
         {
             AlgoritmCountChenalsBox.Items.Add(
-                "3 [t" + Nomer1.ToString() + ", P" + Nomer1.ToString() + ", V" + Nomer1.ToString() + "] [t" + Nomer11.ToString() + ", P" + Nomer11.ToString() + ", V" + Nomer11.ToString() + "] [t" + Nomer12.ToString() + ", P" + Nomer12.ToString() + ", V" + Nomer12.ToString() + "]"
+                "3 [t" + Nomer1.ToString() + ", P" + Nomer1.ToString() + ", V" + Nomer1.ToString() + "] [t" + Nomer2.ToString() + ", P" + Nomer2.ToString() + ", V" + Nomer2.ToString() + "] [t" + Nomer3.ToString() + ", P" + Nomer3.ToString() + ", V" + Nomer3.ToString() + "]"
                 );
         }
 
@@ -94,22 +94,22 @@ public partial class AddNewPodsystemPage : ContentPage
     /// Keeps the mass formula picker usable only while its checkbox is ticked. The handler fires on
     /// any checkbox property change, and it simply copies the state again each time.
     /// </summary>
-    private void AlgoritmMassaComboBox1_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private void AlgoritmAddsCheckBox1_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         AlgoritmMassaComboBox1.IsEnabled = AlgoritmAddsCheckBox1.IsChecked;
     }
 
-    private void AlgoritmMassaComboBox2_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private void AlgoritmAddsCheckBox2_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         AlgoritmMassaComboBox2.IsEnabled = AlgoritmAddsCheckBox2.IsChecked;
     }
 
-    private void AlgoritmMassaComboBox3_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private void AlgoritmAddsCheckBox3_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         AlgoritmMassaComboBox3.IsEnabled = AlgoritmAddsCheckBox3.IsChecked;
     }
 
-    private void AlgoritmMassaComboBox4_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private void AlgoritmAddsCheckBox4_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         AlgoritmMassaComboBox4.IsEnabled = AlgoritmAddsCheckBox4.IsChecked;
     }
@@ -118,7 +118,7 @@ public partial class AddNewPodsystemPage : ContentPage
     /// Mirrors the checkbox into the Q1 formula picker. The two-channel rule below reads IsEnabled,
     /// so that assignment has to come first.
     /// </summary>
-    private void AlgoritmQComboBox1_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private void AlgoritmQCheckBox1_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         AlgoritmQComboBox1.IsEnabled = AlgoritmQCheckBox1.IsChecked;
         // With two channels, the sum or difference in Q3 uses both per-channel Q values. Q3 is
@@ -137,7 +137,7 @@ public partial class AddNewPodsystemPage : ContentPage
     /// Same as the Q1 handler. The enabled state is set first so that the rule below sees the new
     /// value.
     /// </summary>
-    private void AlgoritmQComboBox2_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private void AlgoritmQCheckBox2_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         AlgoritmQComboBox2.IsEnabled = AlgoritmQCheckBox2.IsChecked;
         if (AlgoritmCountChenalsBox.SelectedIndex == 1)  // 2 ТЭ
@@ -150,7 +150,7 @@ public partial class AddNewPodsystemPage : ContentPage
 
     }
 
-    private void AlgoritmQComboBox3_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private void AlgoritmQCheckBox3_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // The check runs before the combo is enabled, so that the combo follows the corrected
         // checkbox value. Setting IsChecked here raises this same handler again; the second pass
@@ -168,7 +168,7 @@ public partial class AddNewPodsystemPage : ContentPage
     /// <summary>
     /// Q4 has no dependency rule; it only mirrors its checkbox.
     /// </summary>
-    private void AlgoritmQComboBox4_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private void AlgoritmQCheckBox4_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         AlgoritmQComboBox4.IsEnabled = AlgoritmQCheckBox4.IsChecked;
     }
@@ -183,16 +183,16 @@ public partial class AddNewPodsystemPage : ContentPage
     {
         Structures.LoadTable LoadTable = AppShell.LoadTable;
 
-        int QperemenLastIndex = LoadTable.CountUsedQperemen;
+        int NextQperemenIndex = LoadTable.CountUsedQperemen;
         // Mass-difference variables are numbered from 1, so the next dGm index is the used count +
         // 1. The Q letter instead indexes Qchar from 0, so the used count itself is the next
         // letter; for example, 2 used gives 'c'.
-        int MassaPeremenLastIndex = LoadTable.CountUsedDeltaMassaPeremen + 1;
-        // Channel numbers are 1-based and continue after the channels already used. Nomer11 and
-        // Nomer12 are the second and third channels of this subsystem.
+        int NextDeltaMassaNomer = LoadTable.CountUsedDeltaMassaPeremen + 1;
+        // Channel numbers are 1-based and continue after the channels already used. Nomer2 and
+        // Nomer3 are the second and third channels of this subsystem.
         int Nomer1 = LoadTable.CountUsedNumberChenal + 1; // +1, т. к. следующий G1
-        int Nomer11 = Nomer1 + 1;
-        int Nomer12 = Nomer1 + 2;
+        int Nomer2 = Nomer1 + 1;
+        int Nomer3 = Nomer1 + 2;
 
         // The branches set checkboxes in the order Q1, Q2, Q3. Checking Q1 or Q2 with two channels
         // selected runs the rule that unchecks Q3 while the other Q box may still be off. Q3
@@ -267,18 +267,18 @@ public partial class AddNewPodsystemPage : ContentPage
                     + " = M" + Nomer1.ToString()
                     + " * (h" + Nomer1.ToString() + " - hx)"
                     );
-                // Formulas that mention channel Nomer11 are offered only when a second channel
+                // Formulas that mention channel Nomer2 are offered only when a second channel
                 // exists.
                 AlgoritmQComboBox1.Items.Add(
                     "Q" + Nomer1.ToString()
                     + " = M" + Nomer1.ToString()
                     + " * (h" + Nomer1.ToString()
-                    + " - h" + Nomer11.ToString() + ")"
+                    + " - h" + Nomer2.ToString() + ")"
                     );
                 AlgoritmQComboBox1.Items.Add(
                     "Q" + Nomer1.ToString()
                     + " = (M" + Nomer1.ToString()
-                    + " - M" + Nomer11.ToString() + ")"
+                    + " - M" + Nomer2.ToString() + ")"
                     + " * (h" + Nomer1.ToString() + " - hx)"
                     );
                 AlgoritmQComboBox1.SelectedIndex = 0;
@@ -289,27 +289,27 @@ public partial class AddNewPodsystemPage : ContentPage
                 AlgoritmQCheckBox2.IsChecked = true;
                 AlgoritmQComboBox2.Items.Clear();
                 AlgoritmQComboBox2.Items.Add(
-                    "Q" + Nomer11.ToString()
-                    + " = M" + Nomer11.ToString()
-                    + " * h" + Nomer11.ToString()
+                    "Q" + Nomer2.ToString()
+                    + " = M" + Nomer2.ToString()
+                    + " * h" + Nomer2.ToString()
                     );
                 AlgoritmQComboBox2.Items.Add(
-                    "Q" + Nomer11.ToString()
-                    + " = M" + Nomer11.ToString()
-                    + " * (h" + Nomer11.ToString() + " - hx)"
+                    "Q" + Nomer2.ToString()
+                    + " = M" + Nomer2.ToString()
+                    + " * (h" + Nomer2.ToString() + " - hx)"
                     );
                 AlgoritmQComboBox2.Items.Add(
-                    "Q" + Nomer11.ToString()
-                    + " = M" + Nomer11.ToString()
+                    "Q" + Nomer2.ToString()
+                    + " = M" + Nomer2.ToString()
                     + " * (h"
                     + Nomer1.ToString() + " - h"
-                    + Nomer11.ToString() + ")"
+                    + Nomer2.ToString() + ")"
                     );
                 AlgoritmQComboBox2.Items.Add(
-                    "Q" + Nomer11.ToString()
+                    "Q" + Nomer2.ToString()
                     + " = (M" + Nomer1.ToString()
-                    + " - M" + Nomer11.ToString()
-                    + ") * (h" + Nomer11.ToString()
+                    + " - M" + Nomer2.ToString()
+                    + ") * (h" + Nomer2.ToString()
                     + " - hx)"
                     );
                 AlgoritmQComboBox2.SelectedIndex = 0;
@@ -322,18 +322,18 @@ public partial class AddNewPodsystemPage : ContentPage
                 // The combined Q takes a new letter variable instead of a channel number, because
                 // it is not tied to any one channel.
                 AlgoritmQComboBox3.Items.Add(
-                    "Q" + Qchar[QperemenLastIndex].ToString()
+                    "Q" + Qchar[NextQperemenIndex].ToString()
                     + " = Q" + Nomer1.ToString()
-                    + " + Q" + Nomer11.ToString()
+                    + " + Q" + Nomer2.ToString()
                     );
                 AlgoritmQComboBox3.Items.Add(
-                    "Q" + Qchar[QperemenLastIndex].ToString()
+                    "Q" + Qchar[NextQperemenIndex].ToString()
                     + " = Q" + Nomer1.ToString()
-                    + " - Q" + Nomer11.ToString()
+                    + " - Q" + Nomer2.ToString()
                     );
                 AlgoritmQComboBox3.Items.Add(
-                    "Q" + Qchar[QperemenLastIndex].ToString()
-                    + " = Q" + Nomer11.ToString()
+                    "Q" + Qchar[NextQperemenIndex].ToString()
+                    + " = Q" + Nomer2.ToString()
                     + " - Q" + Nomer1.ToString()
                     );
                 AlgoritmQComboBox3.SelectedIndex = 0;
@@ -354,7 +354,7 @@ public partial class AddNewPodsystemPage : ContentPage
                     );
                 AlgoritmMassaComboBox1.Items.Add(
                     "M" + Nomer1.ToString()
-                    + " = M" + Nomer11.ToString()
+                    + " = M" + Nomer2.ToString()
                     );
                 AlgoritmMassaComboBox1.SelectedIndex = 0;
                 //  M2
@@ -364,12 +364,12 @@ public partial class AddNewPodsystemPage : ContentPage
                 AlgoritmAddsCheckBox2.IsChecked = true;
                 AlgoritmMassaComboBox2.Items.Clear();
                 AlgoritmMassaComboBox2.Items.Add(
-                    "M" + Nomer11.ToString()
-                    + " = p" + Nomer11.ToString()
-                    + "V" + Nomer11.ToString()
+                    "M" + Nomer2.ToString()
+                    + " = p" + Nomer2.ToString()
+                    + "V" + Nomer2.ToString()
                     );
                 AlgoritmMassaComboBox2.Items.Add(
-                    "M" + Nomer11.ToString()
+                    "M" + Nomer2.ToString()
                     + " = M" + Nomer1.ToString()
                     );
                 AlgoritmMassaComboBox2.SelectedIndex = 0;
@@ -380,9 +380,9 @@ public partial class AddNewPodsystemPage : ContentPage
                 AlgoritmAddsCheckBox3.IsChecked = true;
                 AlgoritmMassaComboBox3.Items.Clear();
                 AlgoritmMassaComboBox3.Items.Add(
-                    "dGm" + MassaPeremenLastIndex.ToString()
+                    "dGm" + NextDeltaMassaNomer.ToString()
                     + " = M" + Nomer1.ToString()
-                    + " - M" + Nomer11.ToString()
+                    + " - M" + Nomer2.ToString()
                     );
                 AlgoritmMassaComboBox3.SelectedIndex = 0;
                 // M4
@@ -411,19 +411,19 @@ public partial class AddNewPodsystemPage : ContentPage
                     "Q" + Nomer1.ToString()
                     + " = M" + Nomer1.ToString()
                     + " * (h" + Nomer1.ToString()
-                    + " - h" + Nomer11.ToString() + ")"
+                    + " - h" + Nomer2.ToString() + ")"
                     );
                 AlgoritmQComboBox1.Items.Add(
                     "Q" + Nomer1.ToString()
                     + " = (M" + Nomer1.ToString()
-                    + " - M" + Nomer11.ToString() + ")"
+                    + " - M" + Nomer2.ToString() + ")"
                     + " * (h" + Nomer1.ToString() + " - hx)"
                     );
                 // A third channel adds formulas that weigh one channel's enthalpy by the third
                 // channel's mass.
                 AlgoritmQComboBox1.Items.Add(
                     "Q" + Nomer1.ToString()
-                    + " = M" + Nomer12.ToString()
+                    + " = M" + Nomer3.ToString()
                     + " * (h" + Nomer1.ToString() + " - hx)"
                     );
                 AlgoritmQComboBox1.SelectedIndex = 0;
@@ -434,40 +434,40 @@ public partial class AddNewPodsystemPage : ContentPage
                 AlgoritmQCheckBox2.IsChecked = true;
                 AlgoritmQComboBox2.Items.Clear();
                 AlgoritmQComboBox2.Items.Add(
-                    "Q" + Nomer11.ToString()
-                    + " = M" + Nomer11.ToString()
-                    + " * h" + Nomer11.ToString()
+                    "Q" + Nomer2.ToString()
+                    + " = M" + Nomer2.ToString()
+                    + " * h" + Nomer2.ToString()
                     );
                 AlgoritmQComboBox2.Items.Add(
-                    "Q" + Nomer11.ToString()
-                    + " = M" + Nomer11.ToString()
-                    + " * (h" + Nomer11.ToString() + " - hx)"
+                    "Q" + Nomer2.ToString()
+                    + " = M" + Nomer2.ToString()
+                    + " * (h" + Nomer2.ToString() + " - hx)"
                     );
                 AlgoritmQComboBox2.Items.Add(
-                    "Q" + Nomer11.ToString()
-                    + " = M" + Nomer11.ToString()
+                    "Q" + Nomer2.ToString()
+                    + " = M" + Nomer2.ToString()
                     + " * (h"
-                    + Nomer11.ToString() + " - h"
-                    + Nomer12.ToString() + ")"
+                    + Nomer2.ToString() + " - h"
+                    + Nomer3.ToString() + ")"
                     );
                 AlgoritmQComboBox2.Items.Add(
-                    "Q" + Nomer11.ToString()
-                    + " = M" + Nomer11.ToString()
+                    "Q" + Nomer2.ToString()
+                    + " = M" + Nomer2.ToString()
                     + " * (h"
                     + Nomer1.ToString() + " - h"
-                    + Nomer11.ToString() + ")"
+                    + Nomer2.ToString() + ")"
                     );
                 AlgoritmQComboBox2.Items.Add(
-                    "Q" + Nomer11.ToString()
+                    "Q" + Nomer2.ToString()
                     + " = (M" + Nomer1.ToString()
-                    + " - M" + Nomer11.ToString()
-                    + ") * (h" + Nomer11.ToString()
+                    + " - M" + Nomer2.ToString()
+                    + ") * (h" + Nomer2.ToString()
                     + " - hx)"
                     );
                 AlgoritmQComboBox2.Items.Add(
-                    "Q" + Nomer11.ToString()
-                    + " = M" + Nomer12.ToString()
-                    + " * (h" + Nomer11.ToString() + " - hx)"
+                    "Q" + Nomer2.ToString()
+                    + " = M" + Nomer3.ToString()
+                    + " * (h" + Nomer2.ToString() + " - hx)"
                     );
                 AlgoritmQComboBox2.SelectedIndex = 0;
                 // Q3
@@ -477,24 +477,24 @@ public partial class AddNewPodsystemPage : ContentPage
                 AlgoritmQCheckBox3.IsChecked = true;
                 AlgoritmQComboBox3.Items.Clear();
                 AlgoritmQComboBox3.Items.Add(
-                    "Q" + Nomer12.ToString()
-                    + " = M" + Nomer12.ToString()
-                    + " * h" + Nomer12.ToString()
+                    "Q" + Nomer3.ToString()
+                    + " = M" + Nomer3.ToString()
+                    + " * h" + Nomer3.ToString()
                     );
                 AlgoritmQComboBox3.Items.Add(
-                    "Q" + Nomer12.ToString()
-                    + " = M" + Nomer12.ToString()
+                    "Q" + Nomer3.ToString()
+                    + " = M" + Nomer3.ToString()
                     + " * (h" + Nomer1.ToString() + " - hx)"
                     );
                 AlgoritmQComboBox3.Items.Add(
-                    "Q" + Nomer12.ToString()
-                    + " = M" + Nomer12.ToString()
-                    + " * (h" + Nomer11.ToString() + " - hx)"
+                    "Q" + Nomer3.ToString()
+                    + " = M" + Nomer3.ToString()
+                    + " * (h" + Nomer2.ToString() + " - hx)"
                     );
                 AlgoritmQComboBox3.Items.Add(
-                    "Q" + Nomer12.ToString()
-                    + " = M" + Nomer12.ToString()
-                    + " * (h" + Nomer12.ToString() + " - hx)"
+                    "Q" + Nomer3.ToString()
+                    + " = M" + Nomer3.ToString()
+                    + " * (h" + Nomer3.ToString() + " - hx)"
                     );
                 AlgoritmQComboBox3.SelectedIndex = 0;
                 // Q4
@@ -504,34 +504,34 @@ public partial class AddNewPodsystemPage : ContentPage
                 AlgoritmQCheckBox4.IsChecked = true;
                 AlgoritmQComboBox4.Items.Clear();
                 // With three channels the combined Q moves to the fourth row, because the third
-                // row is the channel Q of Nomer12.
+                // row is the channel Q of Nomer3.
                 AlgoritmQComboBox4.Items.Add(
-                    "Q" + Qchar[QperemenLastIndex].ToString()
+                    "Q" + Qchar[NextQperemenIndex].ToString()
                     + " = Q" + Nomer1.ToString()
-                    + " + Q" + Nomer11.ToString()
+                    + " + Q" + Nomer2.ToString()
                     );
                 AlgoritmQComboBox4.Items.Add(
-                    "Q" + Qchar[QperemenLastIndex].ToString()
-                    + " = Q" + Nomer11.ToString()
-                    + " + Q" + Nomer12.ToString()
+                    "Q" + Qchar[NextQperemenIndex].ToString()
+                    + " = Q" + Nomer2.ToString()
+                    + " + Q" + Nomer3.ToString()
                     );
                 AlgoritmQComboBox4.Items.Add(
-                    "Q" + Qchar[QperemenLastIndex].ToString()
+                    "Q" + Qchar[NextQperemenIndex].ToString()
                     + " = Q" + Nomer1.ToString()
-                    + " + Q" + Nomer11.ToString()
-                    + " + Q" + Nomer12.ToString()
+                    + " + Q" + Nomer2.ToString()
+                    + " + Q" + Nomer3.ToString()
                     );
                 AlgoritmQComboBox4.Items.Add(
-                    "Q" + Qchar[QperemenLastIndex].ToString()
+                    "Q" + Qchar[NextQperemenIndex].ToString()
                     + " = Q" + Nomer1.ToString()
-                    + " + Q" + Nomer11.ToString()
-                    + " - Q" + Nomer12.ToString()
+                    + " + Q" + Nomer2.ToString()
+                    + " - Q" + Nomer3.ToString()
                     );
                 AlgoritmQComboBox4.Items.Add(
-                    "Q" + Qchar[QperemenLastIndex].ToString()
+                    "Q" + Qchar[NextQperemenIndex].ToString()
                     + " = Q" + Nomer1.ToString()
-                    + " - Q" + Nomer11.ToString()
-                    + " - Q" + Nomer12.ToString()
+                    + " - Q" + Nomer2.ToString()
+                    + " - Q" + Nomer3.ToString()
                     );
                 AlgoritmQComboBox4.SelectedIndex = 0;
                 // M1
@@ -547,12 +547,12 @@ public partial class AddNewPodsystemPage : ContentPage
                     );
                 AlgoritmMassaComboBox1.Items.Add(
                     "M" + Nomer1.ToString()
-                    + " = M" + Nomer11.ToString()
+                    + " = M" + Nomer2.ToString()
                     );
                 AlgoritmMassaComboBox1.Items.Add(
                     "M" + Nomer1.ToString()
-                    + " = M" + Nomer11.ToString()
-                    + " + M" + Nomer12.ToString()
+                    + " = M" + Nomer2.ToString()
+                    + " + M" + Nomer3.ToString()
                     );
                 AlgoritmMassaComboBox1.SelectedIndex = 0;
                 //  M2
@@ -562,12 +562,12 @@ public partial class AddNewPodsystemPage : ContentPage
                 AlgoritmAddsCheckBox2.IsChecked = true;
                 AlgoritmMassaComboBox2.Items.Clear();
                 AlgoritmMassaComboBox2.Items.Add(
-                    "M" + Nomer11.ToString()
-                    + " = p" + Nomer11.ToString()
-                    + "V" + Nomer11.ToString()
+                    "M" + Nomer2.ToString()
+                    + " = p" + Nomer2.ToString()
+                    + "V" + Nomer2.ToString()
                     );
                 AlgoritmMassaComboBox2.Items.Add(
-                    "M" + Nomer11.ToString()
+                    "M" + Nomer2.ToString()
                     + " = M" + Nomer1.ToString()
                     );
                 AlgoritmMassaComboBox2.SelectedIndex = 0;
@@ -578,9 +578,9 @@ public partial class AddNewPodsystemPage : ContentPage
                 AlgoritmAddsCheckBox3.IsChecked = true;
                 AlgoritmMassaComboBox3.Items.Clear();
                 AlgoritmMassaComboBox3.Items.Add(
-                    "M" + Nomer12.ToString()
-                    + " = p" + Nomer12.ToString()
-                    + "V" + Nomer12.ToString()
+                    "M" + Nomer3.ToString()
+                    + " = p" + Nomer3.ToString()
+                    + "V" + Nomer3.ToString()
                     );
                 AlgoritmMassaComboBox3.SelectedIndex = 0;
                 // M4 = dGm
@@ -590,13 +590,13 @@ public partial class AddNewPodsystemPage : ContentPage
                 AlgoritmAddsCheckBox4.IsChecked = true;
                 AlgoritmMassaComboBox4.Items.Clear();
                 AlgoritmMassaComboBox4.Items.Add(
-                    "dGm" + MassaPeremenLastIndex.ToString()
+                    "dGm" + NextDeltaMassaNomer.ToString()
                     + " = M" + Nomer1.ToString()
-                    + " - M" + Nomer11.ToString()
+                    + " - M" + Nomer2.ToString()
                     );
                 AlgoritmMassaComboBox4.Items.Add(
-                    "dGm" + MassaPeremenLastIndex.ToString()
-                    + " = M" + Nomer12.ToString()
+                    "dGm" + NextDeltaMassaNomer.ToString()
+                    + " = M" + Nomer3.ToString()
                     );
                 AlgoritmMassaComboBox4.SelectedIndex = 0;
                 break;

@@ -120,12 +120,12 @@ public partial class ArxivPageLoad : ContentPage
         {
             // GroupBy keeps groups in the order their keys first appear. All rows here share one
             // group name, so they form a single group in insertion order.
-            var DataTypeList = from p in InfoData
-                               group p by p.GroupName into g
-                               select new InfoListItemViewModel.Grouping<string, InfoListItemViewModel>(g.Key, g);
+            var groups = from p in InfoData
+                         group p by p.GroupName into g
+                         select new InfoListItemViewModel.Grouping<string, InfoListItemViewModel>(g.Key, g);
             // A new collection is assigned instead of changing the old one in place, and the list
             // is pointed at it again.
-            InfoGroups = new ObservableCollection<InfoListItemViewModel.Grouping<string, InfoListItemViewModel>>(DataTypeList);
+            InfoGroups = new ObservableCollection<InfoListItemViewModel.Grouping<string, InfoListItemViewModel>>(groups);
             InfoArxivListView.ItemsSource = InfoGroups;
         });
     }

@@ -55,7 +55,7 @@ public partial class ArxivPageLoad : ContentPage
     /// </summary>
     Picker PodSystemPicker = new Picker();
 
-    public void ShowPodSystemSonPicker()
+    public void ShowPodSystemsInPicker()
     {
         AppShell.pokazaniyaFunctions.PriparePokazViewFromConfigurationString(PodSystemPicker);
     }
@@ -113,7 +113,7 @@ public partial class ArxivPageLoad : ContentPage
                     ((List<Structures.PokazaniyaTable>)ListArxiv).Add(TempPokazaniyaTable);
                     // Recursion depth grows with the number of records, one await frame per
                     // record.
-                    return await AsyncReadArxiv(ArxivNum, 0x02, TempPokazaniyaTable.date_time, ListArxiv, StructuresTypeOfObject);
+                    return await AsyncReadArxiv(ArxivNum, DataManager.MoreNotEqual, TempPokazaniyaTable.date_time, ListArxiv, StructuresTypeOfObject);
                 }
                 else
                     return true;
@@ -136,7 +136,7 @@ public partial class ArxivPageLoad : ContentPage
                 if (NowDateTime <= EndDateTime)//если дата записи меньше чем дата окончания запроса
                 {
                     ((List<Structures.SummarnueTable>)ListArxiv).Add(TempSummarnueTable);
-                    return await AsyncReadArxiv(ArxivNum, 0x02, TempSummarnueTable.date_time, ListArxiv, StructuresTypeOfObject);
+                    return await AsyncReadArxiv(ArxivNum, DataManager.MoreNotEqual, TempSummarnueTable.date_time, ListArxiv, StructuresTypeOfObject);
                 }
                 else
                     return true;
@@ -204,12 +204,12 @@ public partial class ArxivPageLoad : ContentPage
         ArxivDateTime.Year = (byte)(StartPeriodDate_Picker.Date.Value.Year - 2000);
         ArxivDateTime.Month = (byte)(StartPeriodDate_Picker.Date.Value.Month);
         ArxivDateTime.Day = (byte)(StartPeriodDate_Picker.Date.Value.Day);
-        ArxivDateTime.Minute = (byte)0;
-        ArxivDateTime.Second = (byte)0;
+        ArxivDateTime.Minute = 0;
+        ArxivDateTime.Second = 0;
         if (Chasovue_CheckBox.IsChecked == true)//если запрос на часовой архив
         {
             ArxivDateTime.Hour = (byte)(StartPeriodTime_Picker.Time.Value.Hours);
-            if (!await AsyncReadArxiv(0, 0x01, ArxivDateTime, ChasovueArxiv, typeof(Structures.PokazaniyaTable)))
+            if (!await AsyncReadArxiv(DataManager.ChasovueRow, DataManager.MoreOrEqual, ArxivDateTime, ChasovueArxiv, typeof(Structures.PokazaniyaTable)))
             {
                 // The load ends here, so its progress popup closes before the error is shown.
                 AppShell.closeConnectionContent(0);
@@ -233,7 +233,7 @@ public partial class ArxivPageLoad : ContentPage
         }
         if (Sytochnue_CheckBox.IsChecked == true)//если запрос на суточный архив
         {
-            if (!await AsyncReadArxiv(1, 0x01, ArxivDateTime, SytochnueArxiv, typeof(Structures.PokazaniyaTable)))
+            if (!await AsyncReadArxiv(DataManager.SytochnueRow, DataManager.MoreOrEqual, ArxivDateTime, SytochnueArxiv, typeof(Structures.PokazaniyaTable)))
             {
                 AppShell.closeConnectionContent(0);
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Суточные данные не корректны", "OK");
@@ -254,7 +254,7 @@ public partial class ArxivPageLoad : ContentPage
         }
         if (Mesyachnue_CheckBox.IsChecked == true)//если запрос на месячный архив
         {
-            if (!await AsyncReadArxiv(2, 0x01, ArxivDateTime, MesyachnueArxiv, typeof(Structures.PokazaniyaTable)))
+            if (!await AsyncReadArxiv(DataManager.MesyachnueRow, DataManager.MoreOrEqual, ArxivDateTime, MesyachnueArxiv, typeof(Structures.PokazaniyaTable)))
             {
                 AppShell.closeConnectionContent(0);
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Месячные данные не корректны", "OK");
@@ -275,7 +275,7 @@ public partial class ArxivPageLoad : ContentPage
         }
         if (Summarnue_CheckBox.IsChecked == true)//если запрос на суммарный архив
         {
-            if (!await AsyncReadArxiv(3, 0x01, ArxivDateTime, SummarnueArxiv, typeof(Structures.SummarnueTable)))
+            if (!await AsyncReadArxiv(DataManager.SummarnueRow, DataManager.MoreOrEqual, ArxivDateTime, SummarnueArxiv, typeof(Structures.SummarnueTable)))
             {
                 AppShell.closeConnectionContent(0);
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Суммарные (интегральные) данные не корректны", "OK");
@@ -298,7 +298,7 @@ public partial class ArxivPageLoad : ContentPage
         {
             if (!await tryToSaveArxivInProgramPath(SourceFolderPath, ArxivFolderName))
             {
-                if (!await tryToSaveArxivInTempPath(SourceFolderPath, ArxivFolderName))
+                if (!await tryToSaveArxivInAppDataPath(SourceFolderPath, ArxivFolderName))
                 {
                     AppShell.closeConnectionContent(0);
                     await Shell.Current.DisplayAlert("Ошибка", "Ошибка архивирования файлов", "OK");
@@ -351,7 +351,7 @@ public partial class ArxivPageLoad : ContentPage
             return false;
         }
     }
-    async Task<bool> tryToSaveArxivInTempPath(string SourceFolderPath, string ArxivFolderName)
+    async Task<bool> tryToSaveArxivInAppDataPath(string SourceFolderPath, string ArxivFolderName)
     {
         string DestinationFilePath;
         DestinationFilePath = Path.Combine(FileSystem.AppDataDirectory, ArxivFolderName + ".zip");

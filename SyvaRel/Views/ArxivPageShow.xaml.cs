@@ -31,7 +31,7 @@ public partial class ArxivPageShow : ContentPage
 
         ArxivPokazaniyaData = new List<PokazaniyaListViewModel>();
 
-        ShowPodSystemSonPicker();
+        ShowPodSystemsInPicker();
 
         RazrezPicker.Items.Add("Часовые");
         RazrezPicker.Items.Add("Суточные");
@@ -40,7 +40,7 @@ public partial class ArxivPageShow : ContentPage
 
     }
 
-    public void ShowPodSystemSonPicker()
+    public void ShowPodSystemsInPicker()
     {
         AppShell.pokazaniyaFunctions.PriparePokazViewFromConfigurationString(PodSystemPicker);
     }
@@ -211,14 +211,14 @@ public partial class ArxivPageShow : ContentPage
     /// </summary>
     public void ReadArxivPokazaniyaData()
     {
-        Structures.datetime DateTime = new Structures.datetime();
-        DateTime.Year = (byte)(SetArxivDateTime.Year - 2000);
-        DateTime.Month = (byte)SetArxivDateTime.Month;
-        DateTime.Day = (byte)SetArxivDateTime.Day;
-        DateTime.Hour = (byte)SetArxivDateTime.Hour;
-        DateTime.Minute = 0;
-        DateTime.Second = 0;
-        AppShell.dataManager.ReadArxivData(RazrezPicker.SelectedIndex, DateTime); // Запрашиваем все архивные записи на указанную глубину с интрвалом в зависимости от типа архива
+        Structures.datetime ArxivDateTime = new Structures.datetime();
+        ArxivDateTime.Year = (byte)(SetArxivDateTime.Year - 2000);
+        ArxivDateTime.Month = (byte)SetArxivDateTime.Month;
+        ArxivDateTime.Day = (byte)SetArxivDateTime.Day;
+        ArxivDateTime.Hour = (byte)SetArxivDateTime.Hour;
+        ArxivDateTime.Minute = 0;
+        ArxivDateTime.Second = 0;
+        AppShell.dataManager.ReadArxivData(RazrezPicker.SelectedIndex, ArxivDateTime); // Запрашиваем все архивные записи на указанную глубину с интрвалом в зависимости от типа архива
     }
 
     /// <summary>
@@ -368,10 +368,10 @@ public partial class ArxivPageShow : ContentPage
             // The list and the buttons are touched only on the main thread, so this method may be
             // called from a non-UI thread. Groups keep the order in which their names first appear
             // in the data.
-            var sorted = from p in ArxivPokazaniyaData
+            var groups = from p in ArxivPokazaniyaData
                          group p by p.GroupName into pokazaniyaGroup
                          select new PokazaniyaListViewModel.Grouping<string, PokazaniyaListViewModel>(pokazaniyaGroup.Key, pokazaniyaGroup);
-            ArxivPokazaniyaGroups = new ObservableCollection<PokazaniyaListViewModel.Grouping<string, PokazaniyaListViewModel>>(sorted);
+            ArxivPokazaniyaGroups = new ObservableCollection<PokazaniyaListViewModel.Grouping<string, PokazaniyaListViewModel>>(groups);
 
             // Перемещаем "Нештатные ситуации" в хвост списка вспомогательной коллекции
             for (int i = 0; i < ArxivPokazaniyaGroups.Count; i++)

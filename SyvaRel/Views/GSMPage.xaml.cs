@@ -8,9 +8,9 @@ namespace SyvaRel.Views
 {
    public partial class GSMPage : ContentPage
    {
-       bool ISTerminal_MakeConnectionToServer = false;
-       bool ISTerminal_MakeStopConnectionToServer = false;
-       bool ISTerminal_SendSMS = false;
+       bool connectRequested = false;
+       bool disconnectRequested = false;
+       bool sendSmsRequested = false;
 
        const byte GSM_mode_OFF = 0;
        const byte GSM_mode_ON = 1;
@@ -59,19 +59,19 @@ namespace SyvaRel.Views
                    // At most one pending request is served per tick, in this priority: start
                    // connection, stop connection, send SMS, otherwise read the log. Each flag is
                    // cleared before its call, so a request is sent once even if the call fails.
-                   if (ISTerminal_MakeConnectionToServer == true)
+                   if (connectRequested == true)
                    {
-                       ISTerminal_MakeConnectionToServer = false;
+                       connectRequested = false;
                        AppShell.dataManager.GSMStartConnectToServer();
                    }
-                   else if (ISTerminal_MakeStopConnectionToServer == true)
+                   else if (disconnectRequested == true)
                    {
-                       ISTerminal_MakeStopConnectionToServer = false;
+                       disconnectRequested = false;
                        AppShell.dataManager.GSMStopConnectToServer();
                    }
-                   else if (ISTerminal_SendSMS == true)
+                   else if (sendSmsRequested == true)
                    {
-                       ISTerminal_SendSMS = false;
+                       sendSmsRequested = false;
                        // The textbox holds exactly 10 digits (checked in SendSMSbutton_Clicked),
                        // so the number sent is "+7" followed by them, e.g. "9001234567" becomes
                        // "+79001234567".
@@ -120,8 +120,8 @@ namespace SyvaRel.Views
                {
                    case GSM_mode_WAIT:
                    case GSM_mode_OFF:
-                       if ((ISTerminal_MakeConnectionToServer == false) && 
-                           (ISTerminal_MakeStopConnectionToServer == false))
+                       if ((connectRequested == false) && 
+                           (disconnectRequested == false))
                        {
                            MakeConnectionToServerButton.IsEnabled = true;
                            MakeStopConnectionToServerButton.IsEnabled = false;
@@ -135,8 +135,8 @@ namespace SyvaRel.Views
                        break;
                    case GSM_mode_CONNECTION:
                    case GSM_mode_TCPIP:
-                       if ((ISTerminal_MakeConnectionToServer == false) && 
-                           (ISTerminal_MakeStopConnectionToServer == false))
+                       if ((connectRequested == false) && 
+                           (disconnectRequested == false))
                        {
                            MakeConnectionToServerButton.IsEnabled = false;
                            MakeStopConnectionToServerButton.IsEnabled = true;
@@ -247,16 +247,16 @@ namespace SyvaRel.Views
            SendSMSbutton.IsEnabled = false;
            // Sending an SMS cancels a pending stop request so the tick does not serve the stop
            // first and drop the SMS.
-           ISTerminal_SendSMS = true;
+           sendSmsRequested = true;
            MakeStopConnectionToServerButton.IsEnabled = false;
-           ISTerminal_MakeStopConnectionToServer = false;
+           disconnectRequested = false;
        }
 
        private void MakeStopConnectionToServerButton_Clicked(object sender, EventArgs e)
        {
            SendSMSbutton.IsEnabled = false;
            MakeStopConnectionToServerButton.IsEnabled = false;
-           ISTerminal_MakeStopConnectionToServer = true;
+           disconnectRequested = true;
        }
 
        private void ClearLog_Clicked(object sender, EventArgs e)
@@ -272,7 +272,7 @@ namespace SyvaRel.Views
        {
            SendSMSbutton.IsEnabled = false;
            MakeConnectionToServerButton.IsEnabled = false;
-           ISTerminal_MakeConnectionToServer = true;
+           connectRequested = true;
        }
    }
 }

@@ -50,7 +50,7 @@ public partial class GrafikArxivPage : ContentPage
         PeriodDate_PropertyChanged(null, null);
     }
 
-    public void ShowPodSystemSonPicker()
+    public void ShowPodSystemsInPicker()
     {
         // заполнить квадратики 
         pokazaniyaFunctions.PriparePokazViewFromConfigurationString(PodSystemPicker);
@@ -319,19 +319,19 @@ public partial class GrafikArxivPage : ContentPage
         MeasureChart.IsVisible = true;
 
         // установка чек-боксов
-        List<PokazaniyaListViewModel> farstDataList = DataListList[0];
-        for (int t = 0; t < farstDataList.Count; t++)
+        List<PokazaniyaListViewModel> firstDataList = DataListList[0];
+        for (int t = 0; t < firstDataList.Count; t++)
         {
-            if (farstDataList[t].GroupName == "Температура")
-                TemperatureCheckboxContainer.AddItem(farstDataList[t].Name);
-            if (farstDataList[t].GroupName == "Давление")
-                PressureCheckboxContainer.AddItem(farstDataList[t].Name);
-            if (farstDataList[t].GroupName == "Объемный расход")
-                VolumeFlowCheckboxContainer.AddItem(farstDataList[t].Name);
-            if (farstDataList[t].GroupName == "Массовый расход")
-                MassFlowCheckboxContainer.AddItem(farstDataList[t].Name);
-            if (farstDataList[t].GroupName == "Тепловая энергия")
-                EnergyCheckboxContainer.AddItem(farstDataList[t].Name);
+            if (firstDataList[t].GroupName == "Температура")
+                TemperatureCheckboxContainer.AddItem(firstDataList[t].Name);
+            if (firstDataList[t].GroupName == "Давление")
+                PressureCheckboxContainer.AddItem(firstDataList[t].Name);
+            if (firstDataList[t].GroupName == "Объемный расход")
+                VolumeFlowCheckboxContainer.AddItem(firstDataList[t].Name);
+            if (firstDataList[t].GroupName == "Массовый расход")
+                MassFlowCheckboxContainer.AddItem(firstDataList[t].Name);
+            if (firstDataList[t].GroupName == "Тепловая энергия")
+                EnergyCheckboxContainer.AddItem(firstDataList[t].Name);
         }
     }
     public void ShowCharts(object sender, CheckedChangedEventArgs e)
@@ -398,7 +398,7 @@ public partial class GrafikArxivPage : ContentPage
                 List<DateTimePoint> valueList = param.Value;
 
                 // устанавливаем график
-                int scaleIndex = ChartModel.SetYAxesOnMeasureChart(name, false, AxisPosition.Start, null);
+                int scaleIndex = ChartModel.AddYAxisOnMeasureChart(name, false, AxisPosition.Start, null);
                 ChartModel.CreateMeasureSeriesWithValues(name, scaleIndex, valueList);
             }
         }
@@ -469,7 +469,7 @@ public partial class GrafikArxivPage : ContentPage
                 // record's own time. Reading stops in three cases: the device answers with Option1
                 // other than 1, a record lies past the end hour, or a record has an invalid date.
                 // The recursion depth therefore equals the number of records read.
-                return await AsyncReadArxiv(ArxivNum, 2, table.date_time, ListArxiv);  // Запрос на чтение следующих строк в архиве
+                return await AsyncReadArxiv(ArxivNum, DataManager.MoreNotEqual, table.date_time, ListArxiv);  // Запрос на чтение следующих строк в архиве
             }
             else return true;
         }
@@ -528,8 +528,7 @@ public partial class GrafikArxivPage : ContentPage
             // struct. They get Hour 0 from the new struct, or the hourly start hour when the
             // hourly archive was also requested.
             ArxivDateTime.Hour = (byte)StartPeriodTime_Picker.Time.Value.Hours;                         // час
-            bool result = await AsyncReadArxiv(0, 1, ArxivDateTime, ChasovueArxiv);   // Запрос на чтение часового архива
-            if (!result)
+            if (!await AsyncReadArxiv(DataManager.ChasovueRow, DataManager.MoreOrEqual, ArxivDateTime, ChasovueArxiv))   // Запрос на чтение часового архива
             {
                 // The load ends here, so its progress popup closes before the error is shown.
                 AppShell.closeConnectionContent(0);
@@ -544,8 +543,7 @@ public partial class GrafikArxivPage : ContentPage
         //  только для суточного архива, у него нет часов, минут и секунд
         if (Sytochnue_CheckBox.IsChecked)
         {
-            bool result = await AsyncReadArxiv(1, 1, ArxivDateTime, SytochnueArxiv);   // Запрос на чтение суточного архива
-            if (!result)
+            if (!await AsyncReadArxiv(DataManager.SytochnueRow, DataManager.MoreOrEqual, ArxivDateTime, SytochnueArxiv))   // Запрос на чтение суточного архива
             {
                 AppShell.closeConnectionContent(0);
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Суточные данные не корректны", "OK");
@@ -559,8 +557,7 @@ public partial class GrafikArxivPage : ContentPage
         //  только для месячного архива, у него нет дней, часов, минут и секунд
         if (Mesyachnue_CheckBox.IsChecked)
         {
-            bool result = await AsyncReadArxiv(2, 1, ArxivDateTime, MesyachnueArxiv);   // Запрос на чтение месячного архива
-            if (!result)
+            if (!await AsyncReadArxiv(DataManager.MesyachnueRow, DataManager.MoreOrEqual, ArxivDateTime, MesyachnueArxiv))   // Запрос на чтение месячного архива
             {
                 AppShell.closeConnectionContent(0);
                 await Shell.Current.DisplayAlert("Ошибка", "Ошибка в базе данных. Месячные данные не корректны", "OK");
@@ -671,40 +668,40 @@ public partial class GrafikArxivPage : ContentPage
     // Контейнер для получения фиксированной группы Чек-боксов
     public class CheckboxContainer
     {
-        public class clContainer
+        public class CheckBoxEntry
         {
             public CheckBox checkBox;
             public Label label;
         }
 
-        private HorizontalStackLayout HSL;
-        private ResourceDictionary RD;
-        private EventHandler<CheckedChangedEventArgs> EH;
-        private List<clContainer> list = new List<clContainer>();
+        private HorizontalStackLayout layout;
+        private ResourceDictionary resources;
+        private EventHandler<CheckedChangedEventArgs> checkedChanged;
+        private List<CheckBoxEntry> list = new List<CheckBoxEntry>();
 
-        public CheckboxContainer(HorizontalStackLayout HSL_in, ResourceDictionary RD_in, EventHandler<CheckedChangedEventArgs> EH_in)
+        public CheckboxContainer(HorizontalStackLayout layout_in, ResourceDictionary resources_in, EventHandler<CheckedChangedEventArgs> checkedChanged_in)
         {
-            HSL = HSL_in;
-            RD = RD_in;
-            EH = EH_in;
+            layout = layout_in;
+            resources = resources_in;
+            checkedChanged = checkedChanged_in;
         }
 
         public void AddItem(string text)
         {
             HorizontalStackLayout CheckBoxItem = new HorizontalStackLayout { Spacing = 0, VerticalOptions = LayoutOptions.Center };
             CheckBox checkBox = new CheckBox { VerticalOptions = LayoutOptions.Center };
-            checkBox.CheckedChanged += EH;
+            checkBox.CheckedChanged += checkedChanged;
             Label label = new Label { Text = text, VerticalOptions = LayoutOptions.Center, FontSize = 16 };
             CheckBoxItem.Children.Add(checkBox);
             CheckBoxItem.Children.Add(label);
-            Border CheckBoxBorder = new Border { Style = (Style)RD["StatusIndicatorStyle"], Content = CheckBoxItem };
+            Border CheckBoxBorder = new Border { Style = (Style)resources["StatusIndicatorStyle"], Content = CheckBoxItem };
 
-            HSL.Add(CheckBoxBorder);
+            layout.Add(CheckBoxBorder);
 
-            clContainer cont = new clContainer();
-            cont.label = label;
-            cont.checkBox = checkBox;
-            list.Add(cont);
+            CheckBoxEntry entry = new CheckBoxEntry();
+            entry.label = label;
+            entry.checkBox = checkBox;
+            list.Add(entry);
         }
         public void Clear()
         {
@@ -713,11 +710,11 @@ public partial class GrafikArxivPage : ContentPage
             foreach (var item in list)
             {
                 if (item?.checkBox != null)
-                    item.checkBox.CheckedChanged -= EH;
+                    item.checkBox.CheckedChanged -= checkedChanged;
             }
 
             list.Clear();
-            HSL?.Clear();
+            layout?.Clear();
         }
 
         public void MakeCheckAllCheckBox(bool check)
@@ -726,9 +723,9 @@ public partial class GrafikArxivPage : ContentPage
             {
                 // The handler is detached while IsChecked is set, so changing many boxes does not
                 // redraw the chart once per box. Callers redraw once afterwards with ShowCharts.
-                list[i].checkBox.CheckedChanged -= EH;
+                list[i].checkBox.CheckedChanged -= checkedChanged;
                 list[i].checkBox.IsChecked = check;
-                list[i].checkBox.CheckedChanged += EH;
+                list[i].checkBox.CheckedChanged += checkedChanged;
             }
         }
 

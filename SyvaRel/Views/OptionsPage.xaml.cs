@@ -79,7 +79,7 @@ namespace SyvaRel.Views
                 }
                 catch { }
                 // Called by hand with null arguments to rebuild the period picker for the loaded
-                // mode. Mode 1 keeps the selection made above, because AddPickerString restores it
+                // mode. Mode 1 keeps the selection made above, because SetPickerItems restores it
                 // by text. Modes 0 and 2 replace it with a single disabled item at index 0, which
                 // SaveSecurityOptions stores as 5 seconds.
                 Work_function_Picker_SelectedIndexChanged(null, null);
@@ -378,15 +378,15 @@ namespace SyvaRel.Views
             switch (work_function_Picker.SelectedIndex)
             {
                 case 0:
-                    SetPickerNone(time_integrirov_Picker, "---");
+                    SetPickerSingleItem(time_integrirov_Picker, "---");
                     break;
                 case 1:
                     // The label order matches index 0 to 6 in the save mapping: 5, 10, 30, 60,
                     // 120, 300 and 600 seconds.
-                    AddPickerString(time_integrirov_Picker, new string[] {"5 сек", "10 сек", "30 сек", "1 мин", "2 мин", "5 мин", "10 мин" });
+                    SetPickerItems(time_integrirov_Picker, new string[] {"5 сек", "10 сек", "30 сек", "1 мин", "2 мин", "5 мин", "10 мин" });
                     break;
                 case 2:
-                    SetPickerNone(time_integrirov_Picker, "5 сек");
+                    SetPickerSingleItem(time_integrirov_Picker, "5 сек");
                     break;
             }
             // Drops focus so a picker that is open does not keep showing the old list.
@@ -400,18 +400,18 @@ namespace SyvaRel.Views
             if (switch_GSM_modul_Picker.SelectedIndex == 0)
             {
                 //Выключен
-                SetPickerNone(GSM_wait_Picker, "---");
+                SetPickerSingleItem(GSM_wait_Picker, "---");
                 GSM_wait_Grid.IsVisible = false;
-                SetPickerNone(GSM_timeconnect_Picker, "---");
+                SetPickerSingleItem(GSM_timeconnect_Picker, "---");
                 GSM_timeconnect_Grid.IsVisible = false;
             }
             else
             {
                 //Режим GSM ожидания
-                AddPickerString(GSM_wait_Picker, new string[] { "Выключен", "Включен" });
+                SetPickerItems(GSM_wait_Picker, new string[] { "Выключен", "Включен" });
                 GSM_wait_Grid.IsVisible = true;
                 //Расписание подкл. GSM
-                AddPickerString(GSM_timeconnect_Picker, new string[] { "В 24:00", "В 24:00, 7:00", "В 24:00, 7:00, 12:00",
+                SetPickerItems(GSM_timeconnect_Picker, new string[] { "В 24:00", "В 24:00, 7:00", "В 24:00, 7:00, 12:00",
                                                                                     "В 24:00, 7:00, 16:00", "В 24:00, 7:00, 12:00, 16:00",
                                                                                     "В 24:00, 7:00, 12:00, 16:00, 20:00", "Каждый час" });
                 GSM_timeconnect_Grid.IsVisible = true;
@@ -426,11 +426,11 @@ namespace SyvaRel.Views
                 case 1:
                     //Клиент ******************************************
                     WiFi_powermode_Grid.IsVisible = true;
-                    AddPickerString(WiFi_powermode_Picker, new string[] { "От внешнего питания", "От внутреннего и внешнего питания" });
+                    SetPickerItems(WiFi_powermode_Picker, new string[] { "От внешнего питания", "От внутреннего и внешнего питания" });
                     WiFi_timeconnect_Grid.IsVisible = true;
                     timeconnect_chenal_label.Text = "Расписание подкл.";
                     //Расписание подкл. WiFi
-                    AddPickerString(WiFi_timeconnect_Picker, new string[] { "В 24:00", "В 24:00, 7:00", "В 24:00, 7:00, 12:00",
+                    SetPickerItems(WiFi_timeconnect_Picker, new string[] { "В 24:00", "В 24:00, 7:00", "В 24:00, 7:00, 12:00",
                                                                                     "В 24:00, 7:00, 16:00", "В 24:00, 7:00, 12:00, 16:00",
                                                                                     "В 24:00, 7:00, 12:00, 16:00, 20:00", "Каждый час" });
                     WiFi_ssid_Grid.IsVisible = true;
@@ -441,17 +441,17 @@ namespace SyvaRel.Views
                 case 2:
                     //Точка доступа ******************************************
                     WiFi_powermode_Grid.IsVisible = true;
-                    AddPickerString(WiFi_powermode_Picker, new string[] { "От внешнего питания", "От внутреннего и внешнего питания" });
+                    SetPickerItems(WiFi_powermode_Picker, new string[] { "От внешнего питания", "От внутреннего и внешнего питания" });
                     WiFi_timeconnect_Grid.IsVisible = true;
                     timeconnect_chenal_label.Text = "Канал";
                     //Канал
-                    string[] chanels = new string[13];
+                    string[] channels = new string[13];
                     // Channels 1 to 13 go into slots 0 to 12.
                     for (int i = 1; i <= 13; i++)
                     {
-                        chanels[i - 1] = $"{i}";
+                        channels[i - 1] = $"{i}";
                     }
-                    AddPickerString(WiFi_timeconnect_Picker, chanels);
+                    SetPickerItems(WiFi_timeconnect_Picker, channels);
                     WiFi_ssid_Grid.IsVisible = true;
                     WiFi_ssid_Entry.IsEnabled = true;
                     // The access point SSID defaults to the device name plus the serial number.
@@ -462,10 +462,10 @@ namespace SyvaRel.Views
                 default:
                     //Выключен ******************************************
                     WiFi_powermode_Grid.IsVisible = false;
-                    SetPickerNone(WiFi_powermode_Picker, "---");
+                    SetPickerSingleItem(WiFi_powermode_Picker, "---");
                     WiFi_timeconnect_Grid.IsVisible = false;
                     timeconnect_chenal_label.Text = "Расписание подкл.";
-                    SetPickerNone(WiFi_timeconnect_Picker, "---");
+                    SetPickerSingleItem(WiFi_timeconnect_Picker, "---");
                     WiFi_ssid_Grid.IsVisible = false;
                     WiFi_ssid_Entry.IsEnabled = false;
                     // Clearing the entries means a later switch back to client mode shows empty
@@ -478,7 +478,7 @@ namespace SyvaRel.Views
             }
         }
 
-        void AddPickerString(Picker picker, string[] strings)
+        void SetPickerItems(Picker picker, string[] strings)
         {
             string SelectedText = "";
             if (picker.SelectedIndex != -1)
@@ -503,7 +503,7 @@ namespace SyvaRel.Views
             picker.IsEnabled = true;
         }
 
-        void SetPickerNone(Picker picker, string Text)
+        void SetPickerSingleItem(Picker picker, string Text)
         {
             picker.IsEnabled = false;
             picker.SelectedIndex = -1;

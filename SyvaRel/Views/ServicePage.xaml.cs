@@ -22,8 +22,7 @@ namespace SyvaRel.Views
 
         private async void ClearArxivDeviceButton_Clicked(object sender, EventArgs e)
         {
-            bool res = await Shell.Current.DisplayAlert("Очистка архива", "Вы действительно хотите очистить архив?", "Да", "Нет");
-            if (res)
+            if (await Shell.Current.DisplayAlert("Очистка архива", "Вы действительно хотите очистить архив?", "Да", "Нет"))
             {
                 try
                 {
@@ -43,8 +42,7 @@ namespace SyvaRel.Views
 
         private async void ClearNacoplenPokazButton_Clicked(object sender, EventArgs e)
         {
-            bool res = await Shell.Current.DisplayAlert("Сброс накопленных значений", "Вы действительно хотите сбросить накопленные значения?", "Да", "Нет");
-            if (res)
+            if (await Shell.Current.DisplayAlert("Сброс накопленных значений", "Вы действительно хотите сбросить накопленные значения?", "Да", "Нет"))
             {
                 try
                 {
