@@ -139,13 +139,13 @@ namespace SyvaRel.Views
                 // used" is left.
                 if (loadTable.CountUsedNumberChenal + 1 <= 8)
                 {
-                    switch_RasxodColdWater_Picker.ItemsSource = new List<string> { "Не используется", "Исп. переменная" };
                     RasxodListOfPeremens.Add("= V" + (loadTable.CountUsedNumberChenal + 1));
+                    switch_RasxodColdWater_Picker.ItemsSource = new List<string> { "Не используется", "Исп. переменная" };
                 }
                 else
                 {
-                    switch_RasxodColdWater_Picker.ItemsSource = new List<string> { "Не используется" };
                     RasxodListOfPeremens.Add("---");
+                    switch_RasxodColdWater_Picker.ItemsSource = new List<string> { "Не используется" };
                 }
                 // Any mode other than 1 shows as not used. If "Исп. переменная" is not in the
                 // list, this selection does not match any item.

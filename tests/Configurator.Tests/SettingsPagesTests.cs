@@ -74,11 +74,14 @@ public class SettingsPagesTests
     public void ParamColdWaterPage_HandSetValueIsReadBackAfterReconnecting()
     {
         string screens = Run(null, port => new[] { "tab Параметры хол. воды/подпитки", "set tx_summer_Entry 17.5",
-            "set Px_winter_Entry 0.45", "set Px_summer_Entry 0,3", "click Сохранить", "wait 2", "click Отключиться от устройства" }
+            "set Px_winter_Entry 0.45", "set Px_summer_Entry 0,3", "pick switch_RasxodColdWater_Picker Исп. переменная",
+            "pick Peremen_RasxodColdWater_Picker #1", "click Сохранить", "wait 2", "click Обновить", "wait 1", "click Отключиться от устройства" }
             .Concat(Connect(port)).Concat(new[] { "tab Параметры хол. воды/подпитки", "click Отключиться от устройства" }).ToArray());
 
         string saved = Screen(screens, "wait 2");
         Assert.DoesNotContain("-- Popup", saved);
+        // The page reloaded from the device still offers and selects the saved flow variable.
+        Assert.Contains("picker Peremen_RasxodColdWater_Picker: [= V4]", Screen(screens, "wait 1"));
         string again = Screen(screens, "tab Параметры хол. воды/подпитки", 1);
         Assert.Contains("entry tx_summer_Entry: \"17.5\"", again);
         Assert.Contains("entry Px_winter_Entry: \"0.45\"", again);
